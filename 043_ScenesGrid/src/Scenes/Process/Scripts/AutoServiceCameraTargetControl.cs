@@ -1,0 +1,34 @@
+using IF.Unity.Engine.Scripts;
+using UnityEngine;
+
+namespace Scenes.Grid.Scenes.Process.Scripts
+{
+    /// <summary>
+    /// Registers this object with the service camera target group while enabled, at weight 1 and
+    /// with the given Radius.
+    /// </summary>
+    public class AutoServiceCameraTargetControl : StrictMonoBehaviour
+    {
+        public float Radius = 50f;
+
+        /// <summary>
+        /// Adds the target on enable but removes it only on destroy, so a disable followed by a
+        /// re-enable adds the same transform again.
+        /// </summary>
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+
+            this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
+                .Add(transform, 1f, Radius);
+        }
+
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+
+            this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
+                .Remove(transform);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace IF.Unity.Engine.Scripts
+{
+    public interface ILateUpdateBehaviour
+    {
+        /// <summary>
+        /// Same name as the Unity message, so a behaviour implementing this receives it.
+        /// </summary>
+        void LateUpdate();
+    }
+}
