@@ -21,10 +21,8 @@ namespace IF.Unity.Interpolation.Scripts
         {
             if (Vector3.Distance(transform.position, _currentTarget.position) <= MinDistance)
             {
-                // The first arrival yields Targets[0] again because _index starts at zero, so the
-                // path visits element 0 twice before advancing; the modulo wraps back to the
-                // start.
-                _currentTarget = Targets[_index++ % Targets.Length];
+                // Each arrival moves on to the next element; the modulo wraps back to the start.
+                _currentTarget = Targets[++_index % Targets.Length];
             }
 
             transform.position = Vector3.Slerp(transform.position, new Vector3(_currentTarget.position.x, _currentTarget.position.y, _currentTarget.position.z), Time.deltaTime * MoveRate);

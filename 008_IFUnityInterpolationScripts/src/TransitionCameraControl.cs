@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace IF.Unity.Interpolation.Scripts
 {
+    using Camera = UnityEngine.Camera;
+
     [RequireComponent(typeof(Camera))]
     public class TransitionCameraControl : MonoBehaviour
     {

@@ -54,7 +54,44 @@ namespace IF.Unity.Engine.Scripts
             );
         }
 
-        public static T GetSingleInstanceComponent<T>(this MonoBehaviour behaviour, bool dontDestroyOnLoad = true, bool autoCreate = true) where T : Component
+        /// <param name="includeInactive">The scene search also finds components on inactive objects.</param>
+        /// <param name="forceActiveInHierarchy">An instance on an inactive object is activated before it is returned.</param>
+        /// <param name="createAsChildIfMissing">A created instance is put under the caller, not at the scene root.</param>
+        /// <param name="createInResourcesIfMissing">A created instance comes from the Resources prefab named after the type, where there is one.</param>
+        /// <param name="requireInstance">Throws when no instance is found or created.</param>
+        /// <param name="logUnavailable">Logs a warning when no instance is found or created (with <paramref name="logErrorIfNull"/>).</param>
+        /// <param name="logErrorWhenMissing">Logs an error when no instance is found or created.</param>
+        /// <param name="autoCreateIfMissing">Same as <paramref name="autoCreate"/>, where given.</param>
+        /// <param name="addInstance">Same as <paramref name="autoCreate"/>, where given.</param>
+        public static T GetSingleInstanceComponent<T>(this MonoBehaviour behaviour, bool dontDestroyOnLoad = true, bool autoCreate = true,
+            bool includeInactive = false, bool forceActiveInHierarchy = false, bool createAsChildIfMissing = false,
+            bool createInResourcesIfMissing = false, bool requireInstance = false, bool logUnavailable = true,
+            bool logErrorIfNull = true, bool logErrorWhenMissing = false, bool? autoCreateIfMissing = null, bool? addInstance = null)
+            where T : Component
+        {
+            var found = Find<T>(behaviour, dontDestroyOnLoad, autoCreateIfMissing ?? addInstance ?? autoCreate, includeInactive,
+                createAsChildIfMissing, createInResourcesIfMissing);
+
+            if (found == null)
+            {
+                if (requireInstance)
+                    throw new System.InvalidOperationException("No " + typeof(T).Name + " instance is available.");
+                if (logErrorWhenMissing)
+                    Debug.LogError("No " + typeof(T).Name + " instance is available.");
+                else if (logUnavailable && logErrorIfNull)
+                    Debug.LogWarning("No " + typeof(T).Name + " instance is available.");
+                return null;
+            }
+
+            if (forceActiveInHierarchy)
+                for (var t = found.transform; t != null && !found.gameObject.activeInHierarchy; t = t.parent)
+                    t.gameObject.SetActive(true);
+
+            return found;
+        }
+
+        private static T Find<T>(MonoBehaviour behaviour, bool dontDestroyOnLoad, bool autoCreate, bool includeInactive,
+            bool createAsChildIfMissing, bool createInResourcesIfMissing) where T : Component
         {
             var type = typeof(T);
 
@@ -70,7 +107,7 @@ namespace IF.Unity.Engine.Scripts
 
             // Falls back to a scene search, which caches whatever it finds even if it was never
             // registered.
-            var existingInScene = Object.FindFirstObjectByType<T>();
+            var existingInScene = Object.FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
             if (existingInScene != null)
             {
                 Singletons.TryAdd(type, existingInScene);
@@ -82,12 +119,16 @@ namespace IF.Unity.Engine.Scripts
 
             // Created objects carry the same " (Singleton)" suffix as registered ones, so both are
             // recognisable in the hierarchy.
-            var gameObject = new GameObject { name = typeof(T).Name + " (Singleton)" };
+            var prefab = createInResourcesIfMissing ? Resources.Load<GameObject>(typeof(T).Name) : null;
+            var gameObject = prefab != null ? Object.Instantiate(prefab) : new GameObject();
+            gameObject.name = typeof(T).Name + " (Singleton)";
 
-            if (Application.isPlaying && dontDestroyOnLoad)
+            if (createAsChildIfMissing && behaviour != null)
+                gameObject.transform.SetParent(behaviour.transform, false);
+            else if (Application.isPlaying && dontDestroyOnLoad)
                 Object.DontDestroyOnLoad(gameObject);
 
-            var component = gameObject.AddComponent<T>();
+            var component = gameObject.GetComponent<T>() ?? gameObject.AddComponent<T>();
 
             Singletons.AddOrUpdate(
                 type,

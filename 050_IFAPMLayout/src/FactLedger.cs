@@ -374,7 +374,7 @@ namespace IF.APM.Layout
             {
                 throw new ArgumentNullException(nameof(subject));
             }
-            return _byKey.ContainsKey(FactKeys.Key(subject.Grid, FactKind.Seen, subject.Key, bucket.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            return _byKey.ContainsKey(FactKeys.Key(subject.Grid, FactKind.Seen, new[] { subject.Key, bucket.ToString(System.Globalization.CultureInfo.InvariantCulture) }));
         }
 
         /// <summary>

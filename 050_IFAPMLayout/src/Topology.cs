@@ -12,7 +12,11 @@ namespace IF.APM.Layout
         /// <summary>A known message type, given to a renderer for naming.</summary>
         MessageType,
         /// <summary>A new-value bin.</summary>
-        NewValues
+        NewValues,
+        /// <summary>Something services call that sends no spans of its own.</summary>
+        Dependency,
+        /// <summary>A node the telemetry implies but never shows.</summary>
+        Phantom
     }
 
     /// <summary>A node of a layout topology.</summary>

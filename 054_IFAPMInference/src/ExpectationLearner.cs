@@ -877,16 +877,16 @@ namespace IF.APM.Inference
                     FirstLearnedAt = FirstLearnedAt,
                     LastConfirmedAt = LastConfirmedAt,
                     RelearnedAt = RelearnedAt,
+                    // Only the discovery row carries run history and the continuous flag; scheduled
+                    // rows always store none.
+                    RecentRuns = IsDiscovery ? RecentRuns : Array.Empty<LearnedRun>(),
+                    Continuous = IsDiscovery && Continuous,
+                    // Miss streaks and suspension are carried over from the loaded record unchanged;
+                    // this fold never alters them.
+                    ConsecutiveMisses = Original.ConsecutiveMisses,
+                    LastMissedOccurrence = Original.LastMissedOccurrence,
+                    SuspendedUntil = Original.SuspendedUntil,
                 };
-                // Only the discovery row carries run history and the continuous flag; scheduled
-                // rows always store none.
-                record.RecentRuns = IsDiscovery ? RecentRuns : Array.Empty<LearnedRun>();
-                record.Continuous = IsDiscovery && Continuous;
-                // Miss streaks and suspension are carried over from the loaded record unchanged;
-                // this fold never alters them.
-                record.ConsecutiveMisses = Original.ConsecutiveMisses;
-                record.LastMissedOccurrence = Original.LastMissedOccurrence;
-                record.SuspendedUntil = Original.SuspendedUntil;
                 return record;
             }
         }

@@ -27,6 +27,10 @@ public sealed class InferenceEngine
     private readonly IdentityResolver _resolver;
     private RenameMap? _renames;
 
+    public InferenceEngine(GridId grid, IdentityResolver resolver, InferenceOptions options) : this(grid.IsDefined ? grid.ToString() : null, resolver, options, true)
+    {
+    }
+
     [Obsolete("Pass the grid as a GridId, whose string is canonical (Analytics #4837).")]
     public InferenceEngine(string gridId, IdentityResolver resolver, InferenceOptions options) : this(gridId, resolver, options, false)
     {
@@ -442,7 +446,7 @@ public sealed class InferenceEngine
                     candidate.Silence,
                     candidate.LastSeen,
                     candidate.LastDemand,
-                    Threshold: binding?.Grace ?? threshold,
+                    thresholdUsed: binding?.Grace ?? threshold,
                     view.EvidenceHorizon,
                     candidate.FirstSeen,
                     view.Signals.Completeness,
@@ -469,20 +473,20 @@ public sealed class InferenceEngine
                 subject,
                 held.State,
                 PlatformState.Dependency,
-                PhantomReason: null,
-                IndeterminateReason: null,
-                AbsenceClass: null,
+                phantomReason: null,
+                indeterminateReason: null,
+                absenceClass: null,
                 at: asOf,
                 new InferenceInputs(
                     NoServer,
-                    Silence: null,
-                    LastSeen: null,
-                    LastDemand: null,
-                    Threshold: threshold,
+                    silence: null,
+                    lastSeen: null,
+                    lastDemand: null,
+                    thresholdUsed: threshold,
                     view.EvidenceHorizon,
-                    FirstSeen: null,
+                    subjectFirstSeen: null,
                     view.Signals.Completeness,
-                    Occurrence: null),
+                    expectedAt: null),
                 Witness.None));
         }
 
@@ -516,7 +520,7 @@ public sealed class InferenceEngine
                         view.Signals.Completeness,
                         null),
                     Witness.None,
-                    ResolvedAs: canonical));
+                    resolvedAs: canonical));
             }
 
         // Ordinal ordering by subject keeps the output stable across runs with equal input.
@@ -563,7 +567,7 @@ public sealed class InferenceEngine
         var spec = outcome.Expectation;
         return spec.Kind switch
         {
-            ExpectationKind.Periodic => Instants.Minus(Instants.Minus(asOf, spec.Period), spec.Grace),
+            CadenceKind.Interval => Instants.Minus(Instants.Minus(asOf, spec.Period), spec.Grace),
             _ => Instants.Minus(occurrence, spec.Jitter),
         };
     }

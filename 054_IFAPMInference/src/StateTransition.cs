@@ -17,7 +17,7 @@ namespace IF.APM.Inference
             DateTimeOffset at,
             InferenceInputs inputs,
             Witness witness,
-            string resolvedAs)
+            string resolvedAs = null)
         {
             // Only the subject and the inputs are required. A null witness becomes the empty one,
             // so Witness is never null.

@@ -200,8 +200,8 @@ namespace IF.APM.Identity
                 .Select(g => new ServiceActivity(g.Key, g.Min(p => p.Value.First), g.Max(p => p.Value.Last),
                     callers.TryGetValue(g.Key, out var cs) ? cs : null,
                     dependencies.TryGetValue(g.Key, out var ds) ? ds : null,
-                    g.SelectMany(p => p.Value.Addresses), hostedOn: null, longestGap: g.Max(p => p.Value.LongestGap),
-                    lastSeenByNodeId: lastSeen.TryGetValue(g.Key, out var nodes) ? nodes : null))
+                    g.SelectMany(p => p.Value.Addresses), longestGap: g.Max(p => p.Value.LongestGap),
+                    peersLastSeen: lastSeen.TryGetValue(g.Key, out var nodes) ? nodes : null))
                 .OrderBy(a => a.Service.ToCanonicalString(), StringComparer.Ordinal).ToArray();
         }
 

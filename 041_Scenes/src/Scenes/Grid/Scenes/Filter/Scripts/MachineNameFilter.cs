@@ -1,6 +1,6 @@
 using System;
 using IF.APM.Dto.Adx.Data;
-using IF.Unity.APM.App;
+using IF.Unity.Diagnostics.Scripts;
 using Span = IF.APM.Dto.Adx.Data.Span;
 
 namespace Scenes.Grid.Scenes.Filter.Scripts

@@ -1,0 +1,63 @@
+// Stand-in for the Unity engine: UnityEvent / UnityAction.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+    public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
+
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        internal readonly List<Delegate> Listeners = new List<Delegate>();
+
+        protected void Add(Delegate d) { if (d != null) Listeners.Add(d); }
+        protected void Remove(Delegate d) { var i = Listeners.LastIndexOf(d); if (i >= 0) Listeners.RemoveAt(i); }
+        public void RemoveAllListeners() => Listeners.Clear();
+        public int GetPersistentEventCount() => 0;
+        protected Delegate[] Snapshot() => Listeners.ToArray();
+
+        /// <summary>A listener's exception is logged and the rest still run, as in the engine.</summary>
+        protected static void Call(Action a)
+        {
+            try { a(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) => Add(call);
+        public void RemoveListener(UnityAction call) => Remove(call);
+        public void Invoke() { foreach (UnityAction d in Snapshot()) Call(() => d()); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) => Add(call);
+        public void RemoveListener(UnityAction<T0> call) => Remove(call);
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in Snapshot()) Call(() => d(arg0)); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> d in Snapshot()) Call(() => d(arg0, arg1)); }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1, T2> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
+        public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
+        public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (UnityAction<T0, T1, T2> d in Snapshot()) Call(() => d(arg0, arg1, arg2)); }
+    }
+}
