@@ -29,6 +29,18 @@ namespace IF.Unity.Chat.Scripts
             GaveUpWaiting = false;
         }
 
+        /// <summary>
+        /// Whether queued events may go to the page at <paramref name="now"/>: once it is open, or once
+        /// <see cref="Patience"/> has passed since the load started (then it stops waiting).
+        /// </summary>
+        public bool CanDeliver(double now)
+        {
+            if (IsOpen || GaveUpWaiting) return true;
+            if (_loadStartedAt == null || now - _loadStartedAt.Value < Patience.TotalSeconds) return false;
+            GaveUpWaiting = true;
+            return true;
+        }
+
         public void PageReady()
         {
             IsOpen = true;

@@ -190,7 +190,7 @@ namespace IF.Unity.Assistant.Packs
         /// is last-wins: this overrides it without changing any skill, role or keyword the 
         /// library ships.
         /// </summary>
-        public static void AddPackRouting(IServiceCollection services, PackAttributor attributor)
+        public static void AddPackRouting(this IServiceCollection services, PackAttributor attributor)
         {
             if (services == null)
             {
@@ -217,7 +217,7 @@ namespace IF.Unity.Assistant.Packs
         /// Replaces the plain personality provider registration with the per-pack composer. The
         /// composer carries the core floor: build one through the client's floor and hand it here.
         /// </summary>
-        public static void AddPackComposer(IServiceCollection services, PackComposer composer)
+        public static void AddPackComposer(this IServiceCollection services, PackComposer composer)
         {
             if (services == null)
             {

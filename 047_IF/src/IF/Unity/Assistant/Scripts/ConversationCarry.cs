@@ -29,7 +29,7 @@ namespace IF.Unity.Assistant.Scripts
         {
             // The last UserMessage, not the last chat line. An assistant message
             // cannot name anything the user is going to do.
-            var words = history?.LastOrDefault(m => m.Role == ChatRole.UserMessage)?.Content;
+            var words = history?.LastOrDefault(m => m.Role == ChatRole.User)?.Content;
             // No user message, or one with empty text, names nothing, so the conversation is
             // treated as not following the user.
             if (string.IsNullOrEmpty(words))
@@ -79,7 +79,7 @@ namespace IF.Unity.Assistant.Scripts
             {
                 // User messages with empty text are dropped, but they still end the check for a
                 // leading assistant reply only once one has been added.
-                if (message.Role == ChatRole.UserMessage)
+                if (message.Role == ChatRole.User)
                 {
                     if (!string.IsNullOrEmpty(message.Content))
                     {
@@ -90,7 +90,7 @@ namespace IF.Unity.Assistant.Scripts
 
                 // Assistant replies only count once a user line has been kept, so a greeting or a
                 // prompt-driven opening is not carried.
-                if (message.Role == ChatRole.AssistantMessage && spoken.Count > 0)
+                if (message.Role == ChatRole.Assistant && spoken.Count > 0)
                 {
                     // A reply that is nothing but the tool banner becomes empty here and is
                     // dropped below.
@@ -129,6 +129,9 @@ namespace IF.Unity.Assistant.Scripts
             // or empty name is never detected.
             return squeezed.Length >= ShortestName && words.Contains(squeezed);
         }
+
+        private static string Squeeze(string? text) =>
+            new string((text ?? string.Empty).Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
         private static string WithoutToolRecord(string? text)
         {

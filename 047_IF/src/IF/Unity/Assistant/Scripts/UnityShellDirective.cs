@@ -151,8 +151,8 @@ namespace IF.Unity.Assistant.Scripts
                 workspace,
                 trainId,
                 spawned,
-                shouldResume: () => string.IsNullOrEmpty(trainId) || this._mind.Value.GetTrain(trainId) is not null,
-                commit: () =>
+                stillOpen: () => string.IsNullOrEmpty(trainId) || this._mind.Value.GetTrain(trainId) is not null,
+                switched: () =>
                 {
                     // Clear the slot ONLY if it still holds this exact request:
                     // a newer switch may already have claimed it, and its
@@ -163,7 +163,7 @@ namespace IF.Unity.Assistant.Scripts
                     this.WorkspaceFocused?.Invoke(
                         this, new WorkspaceFocusedEventArgs(workspace, trainId));
                 },
-                abort: () =>
+                dropped: () =>
                 {
                     if (ReferenceEquals(this._pending, request)) this._pending = null;
                     // A train spawned for a switch that is torn down before it

@@ -1,0 +1,4 @@
+namespace IF.Unity.Assistant.Scripts.Checks
+{
+    public enum TessaCheckOutcome { Passed, Failed, Skipped }
+}
