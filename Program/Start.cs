@@ -49,6 +49,9 @@ namespace Program
 
         private static int Run(string scene, int frames, double seconds)
         {
+            // Like a player, the program's data folder lies next to it unless a setting names another.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
+                Application.dataPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Data");
             SceneCatalog.RegisterAll();
             var assemblies = new[] { typeof(Start).Assembly };
             Engine.RunInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration);

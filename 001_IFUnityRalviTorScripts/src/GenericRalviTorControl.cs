@@ -1,12 +1,9 @@
 using System.Collections.Concurrent;
 
-using Demo;
-
 using IF.Unity.Engine.Scripts;
 
 using UnityEngine;
 
-using static Demo.DemoUtils;
 using static IF.Unity.Engine.Scripts.Lumberjack;
 
 namespace IF.Unity.RalviTor.Scripts

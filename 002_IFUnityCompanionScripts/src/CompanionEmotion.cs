@@ -18,6 +18,10 @@ namespace IF.Unity.Companion.Scripts
         Disgust = 6,
         Evil = 7,
         Cry = 8,
-        Love = 9
+        Love = 9,
+        /// <summary>
+        /// The robot has ten faces (0-9); Surprise wears Wonder's face and plays its trigger.
+        /// </summary>
+        Surprise = Wonder
     }
 }

@@ -283,7 +283,7 @@ namespace IF.Unity.Companion.Scripts
             _armatureSubscription = null;
             _headTransform = null;
             _hasTarget = false;
-            _companion?.DespawnProp(instant: false);
+            _companion?.DespawnProp(animated: true);
             base.OnDisable();
         }
 
@@ -300,7 +300,7 @@ namespace IF.Unity.Companion.Scripts
             _restPhase = true;
             _activeSkit = SkitKind.SingleClip;
             _crowdedSince = -1f;
-            _companion?.DespawnProp(instant: false);
+            _companion?.DespawnProp(animated: true);
         }
 
         private static Transform ResolveHead(GameObject armature)
@@ -959,7 +959,7 @@ namespace IF.Unity.Companion.Scripts
             _companion?.StopSpeaking();
             _companion?.ResetAnimation();
             _companion?.SetEmotion(CompanionEmotion.Neutral);
-            _companion?.DespawnProp(instant: true);
+            _companion?.DespawnProp(animated: false);
         }
 
         private void StepWander(Vector3 head, float dt)

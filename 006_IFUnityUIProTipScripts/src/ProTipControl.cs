@@ -1,6 +1,5 @@
 using System.Collections;
 using IF.Unity.Engine.Scripts;
-using IF.Unity.Engine.Scripts.Extensions;
 using IF.Unity.Interpolation.Scripts;
 using IF.Unity.UX.Scripts;
 using TMPro;
@@ -52,7 +51,7 @@ namespace IF.Unity.UI.ProTip.Scripts
         }
 
         /// <summary>
-        /// Applies only the global switch when loading finishes.
+        /// Applies the global switch and this tip's dismissal when loading finishes.
         /// </summary>
         private void OnManagerLoaded(ProTipConfiguration config)
         {
@@ -61,7 +60,7 @@ namespace IF.Unity.UI.ProTip.Scripts
                 return;
             }
 
-            OnProTipGlobalToggle(config.ShowProTips);
+            OnProTipGlobalToggle(config.ShowProTips && !IsDismissed());
         }
 
         private void OnProTipGlobalToggle(bool arg0)

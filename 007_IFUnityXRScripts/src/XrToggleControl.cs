@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reactive.Subjects;
 using UnityEngine;
+using InputDevice = UnityEngine.XR.InputDevice;
 
 namespace IF.Unity.XR.Scripts
 {

@@ -2,6 +2,7 @@ using IF.Unity.Engine.Scripts;
 using IF.Unity.Interpolation.Scripts;
 using IF.Unity.UI.Input.Scripts;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace IF.Unity.UI.ScreenRing.Scripts
 {
@@ -14,11 +15,26 @@ namespace IF.Unity.UI.ScreenRing.Scripts
         private InterpolatedRotationControl _rotationControl;
         public bool UseLowPriorityEvents;
 
+        [Tooltip("Turn the ring back and forth. Held with Shift, a press counts as the alternate key.")]
+        public InputActionReference PreviousAction;
+        public InputActionReference NextAction;
+
         #region Functions
 
         protected override void Start()
         {
             _rotationControl = GetComponent<InterpolatedRotationControl>();
+            Hook(PreviousAction, OnPrevious);
+            Hook(NextAction, OnNext);
+        }
+
+        private void Hook(InputActionReference reference, System.Action<object, GenericEvent> handler)
+        {
+            if (reference == null || reference.action == null) return;
+            reference.action.Enable();
+            System.Action<InputAction.CallbackContext> performed = _ => handler(this, new GenericEvent(Keyboard.current != null && Keyboard.current.shiftKey));
+            reference.action.performed += performed;
+            DisposeOnDestroy(System.Reactive.Disposables.Disposable.Create(() => reference.action.performed -= performed));
         }
 
         /// <summary>

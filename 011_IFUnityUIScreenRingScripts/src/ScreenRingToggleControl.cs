@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace IF.Unity.UI.ScreenRing.Scripts
 {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Toggles between a camera that is static in the scene and the ScreenRing's independent camera.
     /// </summary>

@@ -291,7 +291,7 @@ namespace IF.Unity.Avatar.Scripts
                 : this.GetComponent<PassengerCarriageControl>();
             if (carriage != null)
             {
-                carriage.Sever();
+                carriage.Sever(CarriageReason.Teleport);
             }
 
             // The finally block clears _arriveExact even if the teleport throws, so the next

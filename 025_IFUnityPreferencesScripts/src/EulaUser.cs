@@ -2,6 +2,8 @@ using System;
 
 namespace IF.Unity.Preferences.Scripts
 {
+    using Environment = System.Environment;
+
     /// <summary>
     /// Who is acting, as far as the agreement's record is concerned:
     /// a signed-in identity where one is given, otherwise the

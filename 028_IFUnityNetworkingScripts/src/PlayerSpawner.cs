@@ -90,6 +90,13 @@ namespace IF.Unity.Networking.Scripts
                 _preferences.OnSaved.RemoveListener(ApplyPreferences);
             }
 
+            // The next OnEnable spawns a new avatar, so this one goes with the disable.
+            if (_instance != null)
+            {
+                Destroy(_instance);
+                _instance = null;
+            }
+
             base.OnDisable();
         }
 

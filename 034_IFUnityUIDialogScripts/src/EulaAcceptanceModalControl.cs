@@ -148,14 +148,13 @@ namespace IF.Unity.UI.Dialog.Scripts
         {
             // Guards against a second press or a press after the fallback; on the fallback the
             // button is also disabled, but this keeps a call from code from passing it.
-            if (!this._awaitingAnswer)
+            if (!this._awaitingAnswer || this._document == null)
             {
                 return;
             }
 
             IFPreferences.EulaUser user = IFPreferences.EulaUser.FromEnvironment();
-            // The document is non-null here because _awaitingAnswer is set only by Show with a
-            // parsed document, or by ShowLoadFailed, where Accept is turned off.
+            // The document is non-null here: the guard above turns away the fallback, which has none.
             IFPreferences.EulaAcceptanceOutcome outcome = this._gate.Accept(this._document!, user);
 
             // Recording failures are logged but do not stop the user; the next launch finds no

@@ -280,6 +280,7 @@ namespace IF.Unity.UI.Dialog.Scripts
         private void OnDialogToggle(InputAction.CallbackContext obj)
         {
             this.IsOpen = !this.IsOpen;
+            this._dialogToggled.OnNext(Noop.Instance);
         }
 
         private void OnDialogClose(InputAction.CallbackContext obj)

@@ -1,8 +1,11 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace IF.Unity.UI.Tooltip.Scripts
 {
+    using Camera = UnityEngine.Camera;
+
     public class MouseToolTipControl : MonoBehaviour
     {
         public TMP_Text TooltipValue;
@@ -24,10 +27,13 @@ namespace IF.Unity.UI.Tooltip.Scripts
             }
 
             var mainCam = Camera.main;
-            if (mainCam == null)
+            if (mainCam == null || Pointer.current == null)
             {
                 return;
             }
+
+            // The tooltip sits on a screen-space canvas, laid out in screen pixels, so it follows the pointer as is.
+            transform.position = Pointer.current.position.ReadValue();
         }
 
         public void SetTooltip(string toolTip)

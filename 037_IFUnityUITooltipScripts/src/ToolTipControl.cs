@@ -45,7 +45,7 @@ namespace IF.Unity.UI.Tooltip.Scripts
 
             var text = GetComponent<TMP_Text>();
 
-            var rnd = new Random(Guid.NewGuid().GetHashCode());
+            var rnd = new System.Random(Guid.NewGuid().GetHashCode());
             int indexToTry;
             do
             {

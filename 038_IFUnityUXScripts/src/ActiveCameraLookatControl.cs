@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace IF.Unity.UX.Scripts
 {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Rotates the object so that it faces the active camera. Without <see cref="AllowVerticalRotation"/> the object yaws
     /// only, staying upright, and eases back to its original rotation once the camera looks down more steeply than

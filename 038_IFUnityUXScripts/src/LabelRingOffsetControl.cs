@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace IF.Unity.UX.Scripts
 {
+    using Camera = UnityEngine.Camera;
+
     /// <summary>
     /// Moves the pin name away from its rest position once the camera is looking down at it steeply enough, and gives the
     /// name back once the camera levels off again. See <see cref="LabelOffset"/> for the hysteresis and easing.

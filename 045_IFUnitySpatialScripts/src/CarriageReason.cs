@@ -30,6 +30,8 @@ namespace IF.Unity.Spatial.Scripts
         /// <summary>
         /// An item warped while its riders were on it. Brought back to the transform.
         /// </summary>
-        CarrierMissing
+        CarrierMissing,
+        /// <summary>The route the passenger rode on changed under it (its carrier was removed from the layout).</summary>
+        RouteChanged
     }
 }

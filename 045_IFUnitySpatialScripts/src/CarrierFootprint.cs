@@ -29,12 +29,11 @@ namespace IF.Unity.Spatial.Scripts
                 return false;
             }
 
-            // The X and Z bounds are centred on the local origin, not on the local centre; only Y
-            // uses the centre.
-            if (localPoint.x - radius <= _localSize.x * 0.5f
-                && localPoint.x + radius >= -_localSize.x * 0.5f
-                && localPoint.z - radius <= _localSize.z * 0.5f
-                && localPoint.z + radius >= -_localSize.z * 0.5f)
+            // The X and Z bounds are centred on the local centre, like Y.
+            if (localPoint.x - radius <= _localCenter.x + _localSize.x * 0.5f
+                && localPoint.x + radius >= _localCenter.x - _localSize.x * 0.5f
+                && localPoint.z - radius <= _localCenter.z + _localSize.z * 0.5f
+                && localPoint.z + radius >= _localCenter.z - _localSize.z * 0.5f)
             {
                 return true;
             }

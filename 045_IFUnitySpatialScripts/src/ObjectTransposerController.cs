@@ -69,8 +69,7 @@ namespace IF.Unity.Spatial.Scripts
             Target.position = cur;
             Target.rotation = transform.rotation;
 
-            // This checks this object's parent, but the loop below walks the target's parent.
-            if (transform.parent == null || !TransposeSiblings)
+            if (Target.parent == null || !TransposeSiblings)
             {
                 return;
             }

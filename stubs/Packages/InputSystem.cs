@@ -201,6 +201,7 @@ namespace UnityEngine.InputSystem
         protected InputDevice(string layout) : base(layout, "<" + layout + ">") { }
         public bool added => true;
         public int deviceId => GetHashCode();
+        public double lastUpdateTime { get; internal set; } = -1;
     }
 
     public enum Key
@@ -293,8 +294,11 @@ namespace UnityEngine.InputSystem
 
     public class Gamepad : InputDevice
     {
-        private Gamepad() : base("Gamepad") { }
-        public static Gamepad current => null;
+        private Gamepad() : base("Gamepad") { buttonSouth = new ButtonControl(this, "buttonSouth"); }
+        /// <summary>None until InputSystem.AddDevice&lt;Gamepad&gt;() plugs one in.</summary>
+        public static Gamepad current { get; internal set; }
+        public ButtonControl buttonSouth { get; }
+        internal static Gamepad Create() => new Gamepad();
     }
 
     public static class InputSystem
@@ -302,9 +306,19 @@ namespace UnityEngine.InputSystem
         public static IEnumerable<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
         public static void Update() { }
 
+        /// <summary>Plugs in a device (the stand-in knows gamepads), which becomes the current one.</summary>
+        public static TDevice AddDevice<TDevice>() where TDevice : InputDevice
+        {
+            if (typeof(TDevice) != typeof(Gamepad)) throw new NotSupportedException(typeof(TDevice).Name);
+            return (TDevice)(InputDevice)(Gamepad.current = Gamepad.Create());
+        }
+
+        public static void RemoveDevice(InputDevice device) { if (device == Gamepad.current) Gamepad.current = null; }
+
         /// <summary>Every live action bound to that control path receives the change.</summary>
         internal static void Dispatch(InputControl control, object value, bool press)
         {
+            if (control.device != null) control.device.lastUpdateTime = Time.realtimeSinceStartupAsDouble;
             lock (InputAction.All)
             {
                 InputAction.All.RemoveAll(w => !w.TryGetTarget(out _));
@@ -368,7 +382,9 @@ namespace UnityEngine.InputSystem.Controls
         private Vector2 _value;
         public Vector2Control(InputDevice device, string name) : base(name, device.path + "/" + name) { Parent = device; }
         public Vector2 ReadValue() => _value;
-        public void Set(Vector2 v) { _value = v; InputSystem.Dispatch(this, v, true); }
+        public Vector2 value => _value;
+        internal int ChangedFrame = -1;
+        public void Set(Vector2 v) { _value = v; ChangedFrame = Time.frameCount; InputSystem.Dispatch(this, v, true); }
         public InputControl x => this;
         public InputControl y => this;
     }

@@ -102,8 +102,10 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        private static int _level = 2;
-        public static string[] names { get; set; } = { "Low", "Medium", "High" };
+        // The project orders its levels from the most to the least expensive (its quality slider and the
+        // frame-rate prompt treat the next index as cheaper), and starts on the first.
+        private static int _level;
+        public static string[] names { get; set; } = { "High", "Medium", "Low" };
         public static int GetQualityLevel() => _level;
         public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => _level = Mathf.Clamp(index, 0, names.Length - 1);

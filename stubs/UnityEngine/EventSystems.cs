@@ -68,6 +68,7 @@ namespace UnityEngine.EventSystems
         public Vector3 worldPosition { get; set; }
         public Vector3 worldNormal { get; set; }
         public Vector2 screenPosition { get; set; }
+        public BaseRaycaster module { get; set; }
         public bool isValid => gameObject != null;
     }
 

@@ -104,6 +104,13 @@ namespace UnityEngine
         public static bool Approximately(float a, float b)
             => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         public static bool IsPowerOfTwo(int value) => (value & (value - 1)) == 0;
+        public static int ClosestPowerOfTwo(int value)
+        {
+            if (value <= 1) return 1;
+            var upper = 1;
+            while (upper < value) upper <<= 1;
+            return upper - value <= value - upper / 2 ? upper : upper / 2;
+        }
         public static float PerlinNoise(float x, float y)
         {
             var n = Sin(x * 12.9898f + y * 78.233f) * 43758.5453f;

@@ -92,6 +92,10 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public int antiAliasing { get; set; } = 1;
+        private bool _created;
+        public bool IsCreated() => _created;
+        public bool Create() => _created = true;
+        public void Release() => _created = false;
     }
 
     public sealed class Sprite : Object
@@ -149,6 +153,8 @@ namespace UnityEngine
         public Color[] colors { get; set; } = Array.Empty<Color>();
         public Bounds bounds { get; set; }
         public void Clear() { vertices = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); }
+        public int subMeshCount => 1;
+        public Rendering.SubMeshDescriptor GetSubMesh(int index) => new Rendering.SubMeshDescriptor(0, triangles.Length);
         public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
@@ -217,7 +223,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPoint(Vector3 position) => ColliderShape.ClosestPoint(this, position);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
@@ -285,5 +292,15 @@ namespace UnityEngine.Video
         public void Play() => isPlaying = true;
         public void Pause() => isPlaying = false;
         public void Stop() => isPlaying = false;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct SubMeshDescriptor
+    {
+        public SubMeshDescriptor(int indexStart, int indexCount) { this.indexStart = indexStart; this.indexCount = indexCount; }
+        public int indexStart { get; set; }
+        public int indexCount { get; set; }
     }
 }

@@ -17,6 +17,7 @@ namespace Program.Tests
         {
             Engine.Reset();
             Application.persistentDataPath = DataFolder;
+            Application.dataPath = Path.Combine(AppContext.BaseDirectory, "Data");
             // A new process starts with an empty single-instance registry.
             ((System.Collections.IDictionary)typeof(IF.Unity.Engine.Scripts.MonoBehaviourExtensions)
                 .GetField("Singletons", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)

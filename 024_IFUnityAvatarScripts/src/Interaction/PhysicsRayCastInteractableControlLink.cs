@@ -113,7 +113,7 @@ namespace IF.Unity.Avatar.Scripts.Interaction
 
         private void UpdateHover()
         {
-            Camera cam = Camera.main;
+            UnityEngine.Camera cam = UnityEngine.Camera.main;
             if (cam == null)
             {
                 return;

@@ -62,11 +62,12 @@ namespace IF.Unity.Spatial.Scripts.Map
             lock (_groups)
             {
                 var wopKey = key - _origin;
-                var normalizedKey = new Vector3(wopKey.x, 0, wopKey.z);
-                // Uses exact Vector3 equality with y zeroed. SingleOrDefault throws if two groups
-                // hold the same position; an unknown key returns null and is ignored.
+                var normalizedKey = wopKey;
+                // Matches the stored raw position (Vector3 ==, within float rounding of the origin
+                // offset). SingleOrDefault throws if two groups hold the same position; an unknown
+                // key returns null and is ignored.
                 var usage = _groups
-                    .Where(g => g.Value.Position.Equals(normalizedKey))
+                    .Where(g => g.Value.Position == normalizedKey)
                     .Select(g => g.Value)
                     .SingleOrDefault();
 
@@ -83,10 +84,10 @@ namespace IF.Unity.Spatial.Scripts.Map
 
                 _groups.TryRemove(
                    _groups
-                   .Where(g => g.Value.Position.Equals(normalizedKey))
+                   .Where(g => g.Value.Position == normalizedKey)
                    .Select(g => g.Key)
                    .SingleOrDefault(), out var removed);
-                RawProvider.ReleasePosition(normalizedKey, 0);
+                RawProvider.ReleasePosition(usage.Position, 0);
             }
         }
     }

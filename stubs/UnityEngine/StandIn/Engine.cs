@@ -321,6 +321,7 @@ namespace UnityEngine.StandIn
                 Context.Drain();
                 RunStarts();
                 Broadcast("FixedUpdate");
+                Physics.SyncTriggers();
                 Broadcast("Update");
                 Context.Drain();
                 foreach (var s in Invokes.Where(s => s.At <= Time.time).ToList())

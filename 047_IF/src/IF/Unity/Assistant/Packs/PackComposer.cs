@@ -8,6 +8,8 @@ using IF.AI.Assistant.Core.Personality;
 
 namespace IF.Unity.Assistant.Packs
 {
+    using Environment = System.Environment;
+
     // ============================================================================
     /// <summary>
     /// Composes the Tessa continuity: one core, interchangeable packs around it.

@@ -4,6 +4,8 @@ using System.Text;
 
 namespace IF.Unity.Assistant.Scripts.Checks
 {
+    using Environment = System.Environment;
+
     /// <summary>
     /// Turns check results into a one-line summary and a Markdown log. Run once,
     /// each check is pass, fail or skip. Run more than once, the results are

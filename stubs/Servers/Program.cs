@@ -1,0 +1,29 @@
+// Starts the stand-in servers on 127.0.0.1 until Ctrl+C / SIGTERM.
+//   dotnet run --project stubs/Servers -- [--signin-port N] [--api-port N] [--data FOLDER]
+// Settings also from STANDIN_SIGNIN_PORT, STANDIN_API_PORT, STANDIN_DATA; defaults 5081 (sign-in), 5080 (API), ServerData/ beside the program.
+using Servers;
+using Servers.Api;
+using Servers.SignIn;
+
+string Setting(string arg, string variable, string fallback)
+{
+    var i = Array.IndexOf(args, arg);
+    return i >= 0 && i + 1 < args.Length ? args[i + 1] : Environment.GetEnvironmentVariable(variable) is { Length: > 0 } v ? v : fallback;
+}
+
+var data = StandInData.Load(Setting("--data", "STANDIN_DATA", StandInData.DefaultFolder));
+await using var signIn = await SignInServer.StartAsync(new SignInOptions
+{
+    Port = int.Parse(Setting("--signin-port", "STANDIN_SIGNIN_PORT", "5081")), Data = data
+});
+await using var api = await ApiServer.StartAsync(new ApiOptions
+{
+    Port = int.Parse(Setting("--api-port", "STANDIN_API_PORT", "5080")), Data = data, Issuer = signIn.Address
+});
+Console.WriteLine($"Sign-in service (OIDC issuer): {signIn.Address}");
+Console.WriteLine($"APM HTTP API: {api.Address}/api");
+
+var stop = new TaskCompletionSource();
+using var onInt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });
+using var onTerm = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
+await stop.Task;
