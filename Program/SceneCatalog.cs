@@ -8,6 +8,11 @@ namespace Program
         public static void RegisterAll()
         {
             Engine.RegisterScene("Scenes/Loading", Scenes.LoadingScene.Build);
+            Engine.RegisterScene("Scenes/Login", Scenes.LoginScene.Build);
+            Engine.RegisterScene("Scenes/Lobby", Scenes.LobbyScene.Build);
+            // Sign-in goes on to LoginMenuModalControl.SuccessfulLoginRedirectSceneName, "world": the lobby.
+            Engine.RegisterScene("world", Scenes.LobbyScene.Build);
+            Engine.RegisterScene("Scenes/Grid", Scenes.GridScene.Build);
         }
     }
 }

@@ -10,11 +10,11 @@ namespace Program
     /// <summary>
     /// The engine's part: runs the [RuntimeInitializeOnLoadMethod] methods, loads the first scene and runs frames until
     /// Application.Quit, "quit" on standard input, or the limit.
-    /// Usage: Program [--scene &lt;path&gt;] [--frames N | --seconds S]
+    /// Usage: Program [--scene &lt;path&gt;] [--frames N | --seconds S] [--unattended]
     /// </summary>
     public static class Start
     {
-        public const string FirstScene = "Scenes/Loading";
+        public const string FirstScene = "Scenes/Login";
 
         public static int Main(string[] args)
         {
@@ -23,6 +23,8 @@ namespace Program
             var seconds = double.MaxValue;
             for (var i = 0; i < args.Length; i += 2)
             {
+                // Switches the parts read from the process's command line themselves (UnattendedLaunch).
+                if (args[i] == "--unattended") { i--; continue; }
                 var value = i + 1 < args.Length ? args[i + 1] : null;
                 switch (value == null ? null : args[i])
                 {
@@ -30,7 +32,7 @@ namespace Program
                     case "--frames" when int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var f): frames = f; break;
                     case "--seconds" when double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var s): seconds = s; break;
                     default:
-                        Console.Error.WriteLine("usage: Program [--scene <path>] [--frames N | --seconds S]");
+                        Console.Error.WriteLine("usage: Program [--scene <path>] [--frames N | --seconds S] [--unattended]");
                         return 2;
                 }
             }

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 
 using IF.Auth.Abstractions;
 using IF.Auth.Provider.Broker;
-using IF.Unity.Authentication.Scripts.SceneManager;
-using IF.Unity.Authentication.Scripts.TokenStorage;
 using IF.Unity.Engine.Scripts;
 using IF.Unity.SceneManager.Scripts;
 using IF.Unity.Threading.Tasks.Scripts;
@@ -17,6 +15,8 @@ using IOPath = System.IO.Path;
 
 namespace IF.Unity.Authentication.Scripts
 {
+   using Environment = System.Environment;
+
    /// <summary>
    /// Keeps one access token valid for the signed-in user. All token acquisition, resume, silent
    /// renewal and sign-out go through _semaphore, so only one of them touches token storage or the
@@ -613,7 +613,7 @@ namespace IF.Unity.Authentication.Scripts
          catch (Exception e)
          {
             // Record the failure with the policy, then invalidate the token.
-            TokenFailureDisposition disposition = RenewalPolicy.RecordFailure(TokenFailureClassifier.Classify(e, cancellationToken.IsCancellationRequested), DateTime.UtcNow, cancellationToken.IsCancellationRequested);
+            TokenRenewalDecision disposition = RenewalPolicy.RecordFailure(TokenFailureClassifier.Classify(e, cancellationToken.IsCancellationRequested), DateTime.UtcNow, cancellationToken.IsCancellationRequested);
             if (disposition.JustSuspended)
             {
                _logger.LogWarning("Token failed to get acquired too many times ({Count})", RenewalPolicy.CountedFailures);

@@ -87,8 +87,8 @@ namespace Shared.Scripts
 
                 // A refusal recorded before this modal was enabled is replayed here, so the picker
                 // opens even though the denial event has already fired.
-                if (EnterRefusal.NextScreenFor(_enterProvider.Refusal, fromDirectPost: true) ==
-                    EnterRefusalNextScreen.ShowNotAvailableCard)
+                if (EnterRefusal.NextScreenFor(_enterProvider.Refusal, replay: true) ==
+                    EnterRefusalNextScreen.GridPicker)
                 {
                     IsOpen = true;
                 }
@@ -107,7 +107,7 @@ namespace Shared.Scripts
 
             EnterRefusalNextScreen next = EnterRefusal.NextScreenFor(
                 _enterProvider != null ? _enterProvider.Refusal : EnterRefusalKind.None,
-                fromDirectPost: false);
+                replay: false);
 
             if (next == EnterRefusalNextScreen.None)
             {
@@ -116,7 +116,7 @@ namespace Shared.Scripts
 
             // When a logout is due but the user is already signed out, this falls through and
             // opens the picker.
-            if (next == EnterRefusalNextScreen.RevertAndLogout &&
+            if (next == EnterRefusalNextScreen.SignIn &&
                 _apiClientProvider?.TokenManagerControl != null &&
                 !_apiClientProvider.TokenManagerControl.SignedOut)
             {

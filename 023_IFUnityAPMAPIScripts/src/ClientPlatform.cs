@@ -55,9 +55,15 @@ namespace IF.Unity.APM.API.Scripts
         /// The live resolver: the running platform, process environment, and data directory.
         /// </summary>
         public ClientPlatform()
-            : this(Application.platform, Environment.GetEnvironmentVariable, Application.dataPath)
+            : this(Application.platform, System.Environment.GetEnvironmentVariable, Application.dataPath)
         {
         }
+
+        /// <summary>
+        /// The platform name the release service knows the client by: <see cref="SteamPC"/> for a Steam build,
+        /// else the engine's platform in lower case (e.g. "windowsplayer").
+        /// </summary>
+        public string Name => IsSteam ? SteamPC : _platform.ToString().ToLowerInvariant();
 
         /// <summary>
         /// True when this desktop build was launched by Steam or is installed in a Steam library.

@@ -94,7 +94,7 @@ namespace IF.Unity.Diagnostics.Scripts
 			return null;
 		}
 
-		public static bool IsExceptionEvent(string eventName) => SpanErrors.IsExceptionEventName(eventName);
+		public static bool IsExceptionEvent(this string eventName) => SpanErrors.IsExceptionEventName(eventName);
 
 		/// <summary>The Span's stage, by the identity's derivation rather than a copy of it.</summary>
 		public static OperationStage GetStage(this Span span)

@@ -100,9 +100,9 @@ namespace IF.Unity.Threading.Tasks.Scripts
 			{
 				if (onException != null) onException(exception);
 				else Debug.LogError(new Exception("Unhandled exception while executing async coroutine", exception));
+				yield break;
 			}
 
-			// onComplete still runs after a failure, receiving the default value of T.
 			onComplete?.Invoke(result);
 		}
 

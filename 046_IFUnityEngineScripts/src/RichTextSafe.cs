@@ -33,7 +33,7 @@ namespace IF.Unity.Engine.Scripts
         /// <summary>
         /// The text without invisible or control characters and bounded in length, for logging; "&lt;null&gt;" for null.
         /// </summary>
-        public static string LogValue(string text, int maxLength = LogLength)
+        public static string LogValue(this string text, int maxLength = LogLength)
         {
             // Null is shown as a marker so a log line can tell null from empty.
             return text == null ? "<null>" : Plain(text, maxLength);

@@ -88,7 +88,7 @@ namespace IF.Unity.Chat.VuplexBridge.Scripts
         public event Action TabOpened;
         public event Action TabClosed;
 
-        public IChatSessionRegistry SessionRegistry { get; set; }
+        public IChatSessionRegistry SessionRegistry { get; set; } = new ChatSessionRegistry();
 
         /// <summary>The browser bridge while the tab is open, otherwise null.</summary>
         public IBrowserBridge Bridge => _bridge;
@@ -139,7 +139,7 @@ namespace IF.Unity.Chat.VuplexBridge.Scripts
 
             try
             {
-                tab = WindowManager.CreateChatTab(TabLabel, url: null, size: FloatingSize);
+                tab = WindowManager.CreateChatTab(TabLabel, url: null, floatingSize: FloatingSize);
                 // Stored before the page loads so a close during loading can be detected by
                 // comparing _tab afterwards.
                 _tab = tab;

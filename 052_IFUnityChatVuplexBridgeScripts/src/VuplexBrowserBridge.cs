@@ -87,6 +87,7 @@ namespace IF.Unity.Chat.VuplexBridge.Scripts
             _webView = _prefab.WebView;
             // Subscribed before LoadUrl so a Ready sent early by the page is not missed.
             _webView.MessageEmitted += OnMessageEmitted;
+            _pageGate.LoadStarted(Time.realtimeSinceStartupAsDouble);
             _webView.LoadUrl(url);
             // Set last, so IsReady true implies the handler is attached and the page load has been
             // requested.
@@ -120,7 +121,7 @@ namespace IF.Unity.Chat.VuplexBridge.Scripts
                 return;
 
             // The flag is set on the message thread and only read here, so the gate itself is
-            // touched only from the pump.
+            // touched only on the main thread (here and when the load starts).
             if (_pageSaidReady)
                 _pageGate.PageReady();
 

@@ -30,7 +30,7 @@ namespace IF.Unity.IO.Scripts
             Load();
         }
 
-        private void Load()
+        protected virtual void Load()
         {
             var writer = Writer;
             try

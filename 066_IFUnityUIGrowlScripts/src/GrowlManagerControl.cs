@@ -23,6 +23,13 @@ namespace IF.Unity.UI.Growl.Scripts
             Show(text, NotificationColor);
         }
 
+        /// <summary>A notice whose text comes from outside (service names, telemetry): clipped and made rich-text safe.</summary>
+        public void AddNotificationSafe(string text) => AddNotification(RichTextSafe.Text(text, SafeLength));
+
+        public void AddWarningSafe(string text) => AddWarning(RichTextSafe.Text(text, SafeLength));
+
+        private const int SafeLength = 200;
+
         public void AddWarning(string text)
         {
             Debug.LogWarning("[Growl] " + text);

@@ -56,6 +56,7 @@ namespace IF.APM.App.Http.Api.Client
     public class EnterInstanceViewModel
     {
         public InstanceViewModel Instance { get; set; }
+        public InstanceBusViewModel Bus { get; set; }
         public InstanceAssistantViewModel Assistant { get; set; }
         public EnergyViewModel Energy { get; set; }
     }

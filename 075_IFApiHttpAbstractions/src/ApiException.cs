@@ -42,6 +42,10 @@ namespace IF.Api.Http.Abstractions
         public int? Status { get; set; }
         public string Detail { get; set; }
         public string Instance { get; set; }
+
+        /// <summary>The members beyond the standard ones, such as the API's own "code".</summary>
+        [System.Text.Json.Serialization.JsonExtensionData]
+        public IDictionary<string, object> AdditionalProperties { get; set; }
     }
 
     /// <summary>Where the API is and the bearer token its clients send.</summary>

@@ -73,9 +73,10 @@ namespace Unity.Cinemachine
         {
             var live = ActiveVirtualCamera;
             if (live == null) return;
-            transform.SetPositionAndRotation(live.transform.position, live.transform.rotation);
+            var state = CinemachineExtension.RunPipeline(live, Time.deltaTime);
+            transform.SetPositionAndRotation(state.RawPosition, state.RawOrientation);
             var cam = GetComponent<UnityEngine.Camera>();
-            if (cam != null) cam.fieldOfView = live.Fov;
+            if (cam != null) cam.fieldOfView = state.Lens.FieldOfView;
         }
     }
 

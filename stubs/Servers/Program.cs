@@ -1,8 +1,10 @@
 // Starts the stand-in servers on 127.0.0.1 until Ctrl+C / SIGTERM.
-//   dotnet run --project stubs/Servers -- [--signin-port N] [--api-port N] [--data FOLDER]
-// Settings also from STANDIN_SIGNIN_PORT, STANDIN_API_PORT, STANDIN_DATA; defaults 5081 (sign-in), 5080 (API), ServerData/ beside the program.
+//   dotnet run --project stubs/Servers -- [--signin-port N] [--api-port N] [--shoebox-port N] [--data FOLDER]
+// Settings also from STANDIN_SIGNIN_PORT, STANDIN_API_PORT, STANDIN_SHOEBOX_PORT, STANDIN_DATA; defaults 5081 (sign-in),
+// 5080 (API), 5082 (Shoebox), ServerData/ beside the program.
 using Servers;
 using Servers.Api;
+using Servers.Shoebox;
 using Servers.SignIn;
 
 string Setting(string arg, string variable, string fallback)
@@ -20,8 +22,10 @@ await using var api = await ApiServer.StartAsync(new ApiOptions
 {
     Port = int.Parse(Setting("--api-port", "STANDIN_API_PORT", "5080")), Data = data, Issuer = signIn.Address
 });
+await using var shoebox = await ShoeboxServer.StartAsync(int.Parse(Setting("--shoebox-port", "STANDIN_SHOEBOX_PORT", "5082")));
 Console.WriteLine($"Sign-in service (OIDC issuer): {signIn.Address}");
 Console.WriteLine($"APM HTTP API: {api.Address}/api");
+Console.WriteLine($"Shoebox service: {shoebox.Address}");
 
 var stop = new TaskCompletionSource();
 using var onInt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });

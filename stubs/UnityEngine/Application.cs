@@ -80,6 +80,7 @@ namespace UnityEngine
         {
             OpenedUrls.Add(url);
             Console.WriteLine("[OpenURL] " + url);
+            Browser.Open(url);
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();

@@ -19,7 +19,8 @@ namespace UnityEngine.Events
         protected void Remove(Delegate d) { var i = Listeners.LastIndexOf(d); if (i >= 0) Listeners.RemoveAt(i); }
         public void RemoveAllListeners() => Listeners.Clear();
         public int GetPersistentEventCount() => 0;
-        protected Delegate[] Snapshot() => Listeners.ToArray();
+        // As in the engine, a listener whose target object was destroyed is skipped.
+        protected Delegate[] Snapshot() => Listeners.FindAll(d => !(d.Target is Object o) || o != null).ToArray();
 
         /// <summary>A listener's exception is logged and the rest still run, as in the engine.</summary>
         protected static void Call(Action a)

@@ -4,7 +4,11 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Minus = 45, Plus = 43, Equals = 61, KeypadMinus = 269, KeypadPlus = 270 }
+    public enum KeyCode
+    {
+        None = 0, Return = 13, Minus = 45, Plus = 43, Equals = 61, B = 98, F = 102, H = 104, T = 116, V = 118, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271,
+        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightCommand = 309, LeftCommand = 310
+    }
 
     public static class Input
     {
@@ -14,6 +18,19 @@ namespace UnityEngine
             KeyCode.Plus or KeyCode.Equals => Key.Equals,
             KeyCode.KeypadMinus => Key.NumpadMinus,
             KeyCode.KeypadPlus => Key.NumpadPlus,
+            KeyCode.Return => Key.Enter,
+            KeyCode.KeypadEnter => Key.NumpadEnter,
+            KeyCode.V => Key.V,
+            KeyCode.B => Key.B,
+            KeyCode.F => Key.F,
+            KeyCode.H => Key.H,
+            KeyCode.T => Key.T,
+            KeyCode.LeftShift => Key.LeftShift,
+            KeyCode.RightShift => Key.RightShift,
+            KeyCode.LeftControl => Key.LeftCtrl,
+            KeyCode.RightControl => Key.RightCtrl,
+            KeyCode.LeftCommand => Key.LeftMeta,
+            KeyCode.RightCommand => Key.RightMeta,
             _ => Key.None,
         };
 

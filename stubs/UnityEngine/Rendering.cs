@@ -79,6 +79,50 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
+        public void SetPixels32(Color32[] colors) => _pixels = Array.ConvertAll(colors, c => (Color)c);
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = Mathf.Clamp(u * width - 0.5f, 0, width - 1), y = Mathf.Clamp(v * height - 0.5f, 0, height - 1);
+            int x0 = (int)x, y0 = (int)y, x1 = Math.Min(x0 + 1, width - 1), y1 = Math.Min(y0 + 1, height - 1);
+            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x1, y0), x - x0), Color.Lerp(GetPixel(x0, y1), GetPixel(x1, y1), x - x0), y - y0);
+        }
+
+        /// <summary>The pixels as an RGBA PNG (rows bottom-up in the texture, top-down in the file, as the engine writes them).</summary>
+        public byte[] EncodeToPNG()
+        {
+            var raw = new System.IO.MemoryStream();
+            for (var y = height - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (var x = 0; x < width; x++) { Color32 c = GetPixel(x, y); raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a); }
+            }
+            var packed = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Fastest, true)) raw.WriteTo(z);
+            var png = new System.IO.MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            var header = new byte[13];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8; header[9] = 6;
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", packed.ToArray());
+            Chunk(png, "IEND", Array.Empty<byte>());
+            return png.ToArray();
+        }
+
+        private static void Chunk(System.IO.Stream s, string type, byte[] data)
+        {
+            var body = new byte[4 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, body, 0);
+            data.CopyTo(body, 4);
+            var n = new byte[4];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(n, data.Length);
+            s.Write(n); s.Write(body);
+            var crc = 0xFFFFFFFFu;
+            foreach (var b in body) { crc ^= b; for (var k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (uint)-(int)(crc & 1)); }
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(n, ~crc);
+            s.Write(n);
+        }
         public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -251,9 +295,32 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
+        private float[] _data = Array.Empty<float>();
         public float length { get; set; }
+        public int samples { get; private set; }
+        public int channels { get; private set; } = 1;
+        public int frequency { get; private set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, length = frequency > 0 ? lengthSamples / (float)frequency : 0f };
+            => new AudioClip
+            {
+                name = name, length = frequency > 0 ? lengthSamples / (float)frequency : 0f, samples = lengthSamples,
+                channels = channels, frequency = frequency, _data = new float[lengthSamples * channels]
+            };
+
+        /// <summary>Copies samples from the offset (in sample frames) on, wrapping round the clip like the engine.</summary>
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (_data.Length == 0) return false;
+            for (var i = 0; i < data.Length; i++) data[i] = _data[(offsetSamples * channels + i) % _data.Length];
+            return true;
+        }
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (_data.Length == 0) return false;
+            for (var i = 0; i < data.Length; i++) _data[(offsetSamples * channels + i) % _data.Length] = data[i];
+            return true;
+        }
     }
 
     /// <summary>Plays nothing: it keeps time, so isPlaying is true for the clip's length after Play.</summary>

@@ -163,7 +163,18 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        private Vector2 _sizeDelta = new Vector2(100f, 100f);
+        /// <summary>A change sends OnRectTransformDimensionsChange to the components of this object, like the engine.</summary>
+        public Vector2 sizeDelta
+        {
+            get => _sizeDelta;
+            set
+            {
+                if (_sizeDelta == value) return;
+                _sizeDelta = value;
+                foreach (var c in gameObject.GetComponents<Component>()) StandIn.Messages.Send(c, "OnRectTransformDimensionsChange");
+            }
+        }
         public Vector2 anchoredPosition
         {
             get => new Vector2(localPosition.x, localPosition.y);

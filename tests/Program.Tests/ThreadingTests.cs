@@ -51,7 +51,7 @@ namespace Program.Tests
             host.StartCoroutine(host.RunAsyncInCoroutine(Task.FromException<int>(new InvalidOperationException("x")), r => result = -1, e => fault = e));
             Assert.True(Engine.RunUntil(() => fault != null, 10));
             Assert.IsType<InvalidOperationException>(fault.InnerException ?? fault);
-            Assert.Equal(-1, result);
+            Assert.Equal(42, result); // a failed task does not complete
 
             var completed = false;
             host.StartCoroutine(host.RunAsyncInCoroutine(Task.CompletedTask, () => completed = true));

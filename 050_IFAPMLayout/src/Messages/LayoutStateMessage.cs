@@ -84,6 +84,12 @@ namespace IF.APM.Layout.Messages
             }
         }
 
+        /// <summary>A pushed state replaces the held one only when it is of a later instant.</summary>
+        public bool Supersedes(LayoutStateMessage held) => held == null || Grid == held.Grid && AsOf > held.AsOf;
+
+        /// <summary>A solicited reply is the server's answer for now: it replaces states of the same instant too.</summary>
+        public bool ReplacesOnReply(LayoutStateMessage held) => held == null || Grid == held.Grid && AsOf >= held.AsOf;
+
         private string AliasOf(string id)
         {
             if (Aliases == null) return null;

@@ -32,7 +32,7 @@ public sealed class GridsArea : IApiArea
             if (body?.TargetSecondaryId is not { } target) return ApiServer.Problem(400, "targetSecondaryId is required.");
             if (store.Find(target) is { } grid)
                 return store.MayAccess(ApiCaller.Of(http).Subject, grid)
-                    ? Results.Json(Instance(grid.InstanceId ?? grid.SecondaryId, grid.Name, grid.Scope, grid.Assistant, grid.Energy), StandInData.Json)
+                    ? Results.Json(Instance(grid.InstanceId ?? grid.SecondaryId, grid.Name, grid.Scope, grid.Assistant, grid.Energy, data.Read<BusData>("bus")), StandInData.Json)
                     : ApiServer.Problem(403, "This grid is not shared with you.");
             if (store.Spaces.FirstOrDefault(s => s.SecondaryId == target) is { } space)
                 return Results.Json(Instance(space.InstanceId ?? space.SecondaryId, space.Name, "Global", space.Assistant, space.Energy), StandInData.Json);
@@ -40,9 +40,10 @@ public sealed class GridsArea : IApiArea
         });
     }
 
-    private static object Instance(Guid id, string name, string scope, AssistantTiers tiers, EnergyData energy) => new
+    private static object Instance(Guid id, string name, string scope, AssistantTiers tiers, EnergyData energy, BusData bus = null) => new
     {
         instance = new { id, name, scope },
+        bus,
         assistant = tiers == null ? null : new
         {
             tiers = new
@@ -126,6 +127,13 @@ public sealed class AssistantTiers
     public string Heavy { get; set; }
     public string Medium { get; set; }
     public string Light { get; set; }
+}
+
+/// <summary>The telemetry bus a grid's instance is reached on: the bus proxy stand-in and the exchange (ServerData/bus.json).</summary>
+public sealed class BusData
+{
+    public string ProxyUrl { get; set; }
+    public string Exchange { get; set; }
 }
 
 public sealed class EnergyData

@@ -20,6 +20,9 @@ namespace UnityEngine.StandIn
         private static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
         private static readonly List<ButtonControl> Held = new List<ButtonControl>();
 
+        /// <summary>Commands other stand-ins add (e.g. "chat" by the chat page): name → run(rest of the line) → what it printed.</summary>
+        public static readonly Dictionary<string, Func<string, string>> Commands = new Dictionary<string, Func<string, string>>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>Reads standard input on a background thread; each frame runs the lines that arrived.</summary>
         public static void Attach(TextReader input)
         {
@@ -61,6 +64,8 @@ namespace UnityEngine.StandIn
                     return Click(string.Join(" ", parts.Skip(1)));
                 case "type" when parts.Length > 2:
                     return Type(parts[1], parts[2]);
+                case var name when Commands.TryGetValue(name, out var run):
+                    return run(line.Trim().Substring(name.Length).Trim());
                 default:
                     return "commands: key <name> | click <object path> | type <object path> <text> | show | quit";
             }

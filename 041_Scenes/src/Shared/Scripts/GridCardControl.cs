@@ -20,7 +20,7 @@ namespace Shared.Scripts
         public GameObject LastUsedPill;
         public Button CardButton;
 
-        private GridRowViewModel _grid;
+        private GridPickerItemViewModel _grid;
         private float _lastClickTime;
         private const float DoubleClickThreshold = 0.3f;
 
@@ -32,6 +32,8 @@ namespace Shared.Scripts
         public Guid? EnvironmentSecondaryId => _grid?.EnvironmentSecondaryId;
         public string GridName => _grid?.Name;
         public string EnvironmentName => _grid?.EnvironmentName;
+        public string Description => _grid?.Description;
+        public bool ShowBanner => _grid?.ShowBanner ?? false;
 
         private void Awake()
         {
@@ -60,7 +62,7 @@ namespace Shared.Scripts
         /// The grid must not be null; its fields are read without a check. A missing node count
         /// shows as "0", and configuring always resets the card to unselected.
         /// </summary>
-        public void Configure(GridRowViewModel grid, bool isLastUsed)
+        public void Configure(GridPickerItemViewModel grid, bool isLastUsed)
         {
             _grid = grid;
 

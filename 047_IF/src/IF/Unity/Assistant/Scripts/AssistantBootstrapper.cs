@@ -88,6 +88,9 @@ namespace IF.Unity.Assistant.Scripts
 		[Tooltip("Assign a DesktopConfigurationProviderControl to get config from server (required).")]
 		public DesktopConfigurationProviderControl ConfigurationProvider;
 
+		[Tooltip("The Shoebox service the shoebox tools post to; also the one host web posts may reach.")]
+		public string ShoeboxBaseUrl = "https://bin-host.example";
+
 		private UnityShell _shell;
 		private ServiceProvider _serviceProvider;
 		private bool _waitingForConfig;
@@ -340,7 +343,7 @@ namespace IF.Unity.Assistant.Scripts
 						// It is separate from the app's DI graph.
 						var appServices = new ServiceCollection();
 						appServices.AddSingleton<IChatCompletionService>(chatService);
-						var kernel = new Kernel(appServices.BuildServiceProvider());
+						var kernel = new Microsoft.SemanticKernel.Kernel(appServices.BuildServiceProvider());
 
 						// Resolve ILoggerFactory from the service provider for typed backend logger
 						var backendLoggerFactory = sp.GetService<ILoggerFactory>();
@@ -374,7 +377,7 @@ namespace IF.Unity.Assistant.Scripts
 				// Enable thinking channel display
 				["LLM:ThinkingChannelEnabled"] = "true",
 				// The shoebox host is the allowed POST host.
-				["WebTools:AllowedPostHosts:0"] = "bin-host.example"
+				["WebTools:AllowedPostHosts:0"] = new Uri(ShoeboxBaseUrl).Host
 			};
 
 			// The server-supplied deployment and endpoint go only into this in-memory
@@ -407,7 +410,7 @@ namespace IF.Unity.Assistant.Scripts
 			services.AddThirdPartyInstructions();
 
 			// Localization/consent services, stored under the user profile.
-			var consentRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ifa", "consent");
+			var consentRoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".ifa", "consent");
 			// Consent data lives under the user profile, outside the project, so it persists
 			// across runs and builds.
 			services.AddWorkspaceLocalization(consentRoot);
@@ -438,7 +441,7 @@ namespace IF.Unity.Assistant.Scripts
 				var resp = await shoeboxHttp.PostAsync(url, content, ct).ConfigureAwait(false);
 				return await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 			}
-			const string shoeboxBaseUrl = "https://bin-host.example";
+			var shoeboxBaseUrl = ShoeboxBaseUrl;
 			// All three shoebox tools share one context and session, so state from MakeShoebox is
 			// visible to Run and Share.
 			var shoeboxContext = new ShoeboxToolContext(new ShoeboxSession(), new ShoeboxPost(shoeboxPost), shoeboxBaseUrl);
@@ -576,9 +579,9 @@ namespace IF.Unity.Assistant.Scripts
 					_glossary.BuildPlaceSection(),
 					new[] { SpokenChannelRule }),
 				() => packAttributor.Current,
-				observe: null,
-				onShapeMismatch: message => packsLogger.LogWarning(message),
-				onLayerVanished: message => packsLogger.LogInformation(message)));
+				inner: null,
+				warn: message => packsLogger.LogWarning(message),
+				info: message => packsLogger.LogInformation(message)));
 
 			// Options apply in this order: LLM section, base values, ConfigureAssistantOptions,
 			// then the core floor.
@@ -854,13 +857,13 @@ namespace IF.Unity.Assistant.Scripts
 					var growl = this.GetSingleInstanceComponent<GrowlManagerControl>(createAsChildIfMissing: true);
 					shellDirective.Connect(
 						rebindAsync: RebindShellAsync,
-						notification: (text, urgency) => growl?.AddNotification(ToolApprovalWords.FromTessa(UntrustedText.ForRichText(text))),
+						showNotification: (text, urgency) => growl?.AddNotification(ToolApprovalWords.FromTessa(UntrustedText.ForRichText(text))),
 						surfaceInline: (text, trainId) =>
 						{
 							Debug.Log($"<color=#888888>[inline {UntrustedText.ForRichText(trainId)}] {UntrustedText.ForRichText(text)}</color>");
 							return true;
 						},
-						focusedTrainId: () => _focusedTrainId);
+						getFocusedTrainId: () => _focusedTrainId);
 				}
 			}
 			catch (Exception e)

@@ -424,7 +424,7 @@ namespace IF.Unity.Assistant.Scripts
                 return;
             }
 
-            _bridge?.Send(ChatEvent.Notice("Commands you can type:" + Environment.NewLine + list.TrimEnd()));
+            _bridge?.Send(ChatEvent.Notice("Commands you can type:" + System.Environment.NewLine + list.TrimEnd()));
         }
 
         /// <summary>

@@ -159,7 +159,7 @@ public class ContextApplicatorControl : StrictMonoBehaviour, IContextApplicator
         else
         {
             _logger?.LogWarning("Assistant shell not available after {Seconds}s. Context applicator will not be active.", maxAttempts);
-            var growlManager = GetSingleInstanceComponent<GrowlManagerControl>();
+            var growlManager = this.GetSingleInstanceComponent<GrowlManagerControl>();
             growlManager?.AddWarning("Assistant is not available.");
         }
 

@@ -83,9 +83,8 @@ namespace IF.Unity.Assistant.Tools
                     }
 
                     // The registry is bound before reading so that descriptors with a Source
-                    // report their live value. Passing false means this read does not load the
-                    // configuration the way opening the menu would.
-                    _binder.Bind(_gateway.Registry, loadConfigurationIfOpeningMenu: false);
+                    // report their live value, without warning of unmatched keys on every read.
+                    _binder.Bind(_gateway.Registry, warnOnUnmatched: false);
 
                     var settings = _gateway.Read(scene.Value);
                     done.TrySetResult(ToolResult.Success(JsonSerializer.Serialize(settings)));

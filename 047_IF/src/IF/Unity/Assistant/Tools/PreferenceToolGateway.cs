@@ -150,7 +150,7 @@ namespace IF.Unity.Assistant.Tools
         /// </summary>
         private static string Choices(PreferenceDescriptor descriptor)
         {
-            if (descriptor.ControlKind != PreferenceControlKind.Choice) return string.Empty;
+            if (descriptor.ControlKind != PreferenceControlKind.Dropdown) return string.Empty;
 
             var options = Options(descriptor);
             if (options == null || options.Count == 0) return string.Empty;
@@ -195,7 +195,7 @@ namespace IF.Unity.Assistant.Tools
         {
             if (descriptor.ComingSoon) return "Not finished yet.";
 
-            if (descriptor.ControlKind == PreferenceControlKind.Choice)
+            if (descriptor.ControlKind == PreferenceControlKind.Dropdown)
             {
                 // A Choice setting with no options is flagged, since neither a label nor a value
                 // can be checked against it.

@@ -81,7 +81,7 @@ namespace IF.Unity.Assistant.Tools
                         return;
                     }
 
-                    _binder.Bind(_gateway.Registry, loadConfigurationIfOpeningMenu: false);
+                    _binder.Bind(_gateway.Registry, warnOnUnmatched: false);
 
                     // The write changes the in-memory configuration only; Save below is what
                     // persists and applies it.

@@ -43,9 +43,7 @@ namespace IF.Unity.Assistant.Scripts.Checks
         private static readonly TimeSpan TurnTimeout = TimeSpan.FromMinutes(4);
         private static readonly TimeSpan SessionTimeout = TimeSpan.FromSeconds(30);
 
-        /// <summary>
-        /// Not read by the members of this class.
-        /// </summary>
+        /// <summary>How long a turn that ended without a reply is given to report its error.</summary>
         internal static readonly TimeSpan NoReplyGrace = TimeSpan.FromSeconds(3);
 
         /// <summary>Breathing room between turns, taken from <see cref="TessaCheckPace"/>.</summary>

@@ -14,6 +14,8 @@ using Newtonsoft.Json;
 
 namespace IF.Unity.Assistant.Scripts.Proxy
 {
+    using Kernel = Microsoft.SemanticKernel.Kernel;
+
     /// <summary>
     /// A10.4: Custom IChatCompletionService that routes chat requests through the APM proxy.
     /// No API keys, no endpoints — just APM instance ID for auth.
