@@ -8,7 +8,7 @@ using UnityEngine;
 using Random = System.Random;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using IF.APM.Client.Direct.Receiver;
+using IF.APM.Client.Abstractions;
 using IF.APM.Dto.Adx.Data;
 using RabbitMQ.Client;
 using Span = IF.APM.Dto.Adx.Data.Span;
@@ -44,9 +44,10 @@ namespace IF.Unity.Diagnostics.Scripts
             // Built once and reused each loop; a change to TraceDelay after construction would not
             // take effect.
             var waitFor = new WaitForSeconds(Convert.ToSingle(_scenario.TraceDelay.TotalSeconds));
+            var token = _cts.Token;
             // Stops when play mode ends or the source is cancelled, so the coroutine does not keep
             // emitting after shutdown.
-            while (Application.isPlaying && !_cts.Token.IsCancellationRequested)
+            while (Application.isPlaying && !token.IsCancellationRequested)
             {
                 var messages = _scenario.GetMessages();
                 // Copying into queues drains each batch in order: all spans first, then all logs.
@@ -66,10 +67,9 @@ namespace IF.Unity.Diagnostics.Scripts
 
         public void Dispose()
         {
-            // Only disposes; it never cancels, so a running Run loop is ended only by play mode
-            // stopping.
             if (_cts != null)
             {
+                _cts.Cancel();
                 _cts.Dispose();
             }
         }

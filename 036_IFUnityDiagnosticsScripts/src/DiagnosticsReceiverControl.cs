@@ -419,7 +419,7 @@ namespace IF.Unity.Diagnostics.Scripts
             // Reads the field _resourceAffinity, not the local snapshot from the start of this
             // method. If affinity changes mid-connect, the name suffix can name a different grid
             // than gridSecondaryId.
-            var suffix = string.Format("{0}-{1}-{2}", bus.Exchange, _resourceAffinity.GridSecondaryId, Environment.MachineName);
+            var suffix = string.Format("{0}-{1}-{2}", bus.Exchange, _resourceAffinity.GridSecondaryId, System.Environment.MachineName);
             var proxyUrl = bus.ProxyUrl;
             var proxyUri = new Uri(proxyUrl);
 
@@ -600,6 +600,7 @@ namespace IF.Unity.Diagnostics.Scripts
                                 span.ServiceName ?? "(null)");
                         }
 
+                        _sanitizer?.Sanitize(span);
                         _spanReceived.OnNext(span);
                     }
                     catch (Exception e)
@@ -652,6 +653,7 @@ namespace IF.Unity.Diagnostics.Scripts
                 {
                     try
                     {
+                        _sanitizer?.Sanitize(log);
                         _recentLogs.Enqueue(log);
                         while (_recentLogs.Count > RecentBufferCapacity)
                         {
@@ -700,6 +702,7 @@ namespace IF.Unity.Diagnostics.Scripts
             // Tears down in reverse dependency order: simulator, then receivers, then the
             // connection they consume from. Each field is set to null, so calling Disconnect twice
             // is harmless.
+            var wasConnected = Connection != null;
             _simulator?.Dispose();
             _simulator = null;
 
@@ -711,6 +714,8 @@ namespace IF.Unity.Diagnostics.Scripts
 
             Connection?.Dispose();
             Connection = null;
+
+            if (wasConnected) OnDisconnected.Invoke();
         }
 
         public class ConnectData

@@ -28,6 +28,8 @@ namespace IF.Unity.Diagnostics.Scripts
 		/// <summary>The minted UUID once bound; <c>null</c> before.</summary>
 		public string Key { get; private set; }
 
+		private object _boundOn;
+
 		/// <summary>
 		/// A 36-character <c>8-4-4-4-12</c> hyphenated UUID — the canonical form.
 		/// </summary>
@@ -45,7 +47,8 @@ namespace IF.Unity.Diagnostics.Scripts
 		/// </summary>
 		public async Task<string> EnsureBoundAsync(
 			Func<string, CancellationToken, Task> bind,
-			CancellationToken cancellationToken
+			CancellationToken cancellationToken,
+			object boundOn = null
 		)
 		{
 			if (bind == null)
@@ -54,8 +57,9 @@ namespace IF.Unity.Diagnostics.Scripts
 			}
 
 			// This fast path skips the gate once a key is published.
+			// A key bound on another receiver (a reconnect made a new queue) is bound again.
 			var current = Key;
-			if (current != null)
+			if (current != null && ReferenceEquals(boundOn, _boundOn))
 			{
 				return current;
 			}
@@ -64,13 +68,14 @@ namespace IF.Unity.Diagnostics.Scripts
 			try
 			{
 				// Checked again under the gate, so concurrent callers bind only once.
-				if (Key == null)
+				if (Key == null || !ReferenceEquals(boundOn, _boundOn))
 				{
-					var minted = _mint();
-					// If the bind throws, Key stays null and the next call mints a new key.
+					var minted = Key ?? _mint();
+					// If the bind throws, Key stays as it was and the next call binds again.
 					await bind(minted, cancellationToken).ConfigureAwait(false);
 
 					// Published only after the bind: a reader never sees a key whose route is absent.
+					_boundOn = boundOn;
 					Key = minted;
 				}
 

@@ -1,7 +1,7 @@
 // Starts the stand-in servers on 127.0.0.1 until Ctrl+C / SIGTERM.
-//   dotnet run --project stubs/Servers -- [--signin-port N] [--api-port N] [--shoebox-port N] [--data FOLDER]
-// Settings also from STANDIN_SIGNIN_PORT, STANDIN_API_PORT, STANDIN_SHOEBOX_PORT, STANDIN_DATA; defaults 5081 (sign-in),
-// 5080 (API), 5082 (Shoebox), ServerData/ beside the program.
+//   dotnet run --project stubs/Servers -- [--signin-port N] [--api-port N] [--shoebox-port N] [--bus-port N] [--data FOLDER]
+// Settings also from STANDIN_SIGNIN_PORT, STANDIN_API_PORT, STANDIN_SHOEBOX_PORT, STANDIN_BUS_PORT, STANDIN_DATA; defaults 5081 (sign-in),
+// 5080 (API), 5082 (Shoebox), 5083 (bus proxy), ServerData/ beside the program.
 using Servers;
 using Servers.Api;
 using Servers.Shoebox;
@@ -26,6 +26,9 @@ await using var shoebox = await ShoeboxServer.StartAsync(int.Parse(Setting("--sh
 Console.WriteLine($"Sign-in service (OIDC issuer): {signIn.Address}");
 Console.WriteLine($"APM HTTP API: {api.Address}/api");
 Console.WriteLine($"Shoebox service: {shoebox.Address}");
+await using var bus = await Servers.Bus.BusProxyServer.StartAsync(new Servers.Bus.BusProxyOptions
+    { Port = int.Parse(Setting("--bus-port", "STANDIN_BUS_PORT", "5083")) });
+Console.WriteLine($"Bus proxy: {bus.Address}");
 
 var stop = new TaskCompletionSource();
 using var onInt = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });

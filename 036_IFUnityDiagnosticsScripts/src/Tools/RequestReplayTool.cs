@@ -254,7 +254,7 @@ namespace IF.Unity.Diagnostics.Scripts.Tools
 				// Name the session's reply routing key and bind it on the trace receiver.
 				var replyRoutingKey = await _replyKey.EnsureBoundAsync(
 						(key, ct) => _receiver.TraceReceiver.BindToAdditionalRoutingKeyAsync(key, ct),
-						cancellationToken)
+						cancellationToken, _receiver.TraceReceiver)
 					.ConfigureAwait(false);
 				// This is stored on the tool because the background sequence and DispatchAsync
 				// read the key from the field rather than from a parameter.
@@ -312,6 +312,9 @@ namespace IF.Unity.Diagnostics.Scripts.Tools
 					await Task.Delay(plan.Spacing, cancellationToken).ConfigureAwait(false);
 					await DispatchAsync(plan.Segments[index], cancellationToken).ConfigureAwait(false);
 				}
+				// The last segment's replies get one spacing to arrive; then live flow resumes.
+				await Task.Delay(plan.Spacing, cancellationToken).ConfigureAwait(false);
+				_receiver?.EndReplay();
 			}
 			catch (OperationCanceledException)
 			{

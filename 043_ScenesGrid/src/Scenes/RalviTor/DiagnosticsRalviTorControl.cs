@@ -20,6 +20,7 @@ using UnityEngine;
 
 namespace Scenes.Grid.Scenes.RalviTor
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     public class DiagnosticsRalviTorControl : GenericRalviTorControl
     {
         private readonly RalviTorEntryPlanner _entryPlanner = new RalviTorEntryPlanner();

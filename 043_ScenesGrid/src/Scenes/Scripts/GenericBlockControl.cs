@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using IF.System.Scripts;
 using IF.Unity.Engine.Scripts;
 using IF.Unity.IO.Scripts;
 using IF.Unity.Preferences.Scripts;

@@ -63,7 +63,7 @@ namespace Scenes.Grid.Scripts.Table
             var readings = dependencies.Select(source.Read).ToList();
             // A consumer key's own reading is left out of the rows, so only its dependencies name
             // its callers.
-            if (includeOwn && !Scenes.Grid.Scenes.Process.Scripts.Phantom.PhantomPresentation.IsConsumerKey(selfKey))
+            if (includeOwn && !global::Scenes.Grid.Scenes.Process.Scripts.Phantom.PhantomPresentation.IsConsumerKey(selfKey))
                 readings.Insert(0, own);
 
             // Rows are grouped by key with ordinal comparison, so keys differing only in case stay

@@ -194,7 +194,7 @@ namespace Scenes.Grid.Scenes.Log.Scripts
             try
             {
                 // Any exception from the map is treated as no free space.
-                mapPosition = CohortMapProvider.GetCohortGridMap().MapProvider.GetNextAvailablePosition(correlationGuid, out subIndex, timestamp: message.Timestamp);
+                mapPosition = CohortMapProvider.GetCohortGridMap().MapProvider.GetNextAvailablePosition(correlationGuid, out subIndex, dt: message.Timestamp);
             }
             catch (Exception)
             {

@@ -7,6 +7,7 @@ using IF.APM.Dto.Adx.Data;
 
 namespace Scenes.Grid.Scenes.Process.Scripts
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     /// <summary>
     /// What one segment of one service has observed: its own counters, the instances
     /// it runs, and its recent error spans and logs.

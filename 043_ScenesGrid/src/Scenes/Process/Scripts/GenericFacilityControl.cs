@@ -22,6 +22,7 @@ using UnityEngine;
 using Log = IF.APM.Dto.Adx.Data.Log;
 
 namespace Scenes.Grid.Scenes.Process.Scripts;
+using Log = IF.APM.Dto.Adx.Data.Log;
 
 [DefaultExecutionOrder(-100)]
 public abstract class GenericFacilityControl : InteractableControl, IArrivalAnchor, IUpdateBehaviour, ILateUpdateBehaviour
@@ -339,7 +340,7 @@ public abstract class GenericFacilityControl : InteractableControl, IArrivalAnch
     /* what the budget's grant for this facility is spent on, and therefore whether being granted it is
        worth anything at all: only an active facility with fire to show can turn a grant into work done */
     public bool WantsErrorFire =>
-        _effectsLevel == FacilityEffectsLevel.Active && _errorFireObjects.Length > 0 && ErrorAmbiance != null &&
+        _effectsLevel == FacilityEffectsLevel.Full && _errorFireObjects.Length > 0 && ErrorAmbiance != null &&
         ErrorAmbiance.activeSelf;
 
     public bool IsErrorFireGranted => !_errorFireSuppressed;

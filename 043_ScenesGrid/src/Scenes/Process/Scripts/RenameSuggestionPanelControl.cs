@@ -250,7 +250,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 ? affinity.Value?.GridSecondaryId
                 : null;
             // A configured provider with an empty id counts the same as no grid at all.
-            if (grid is null or Guid.Empty)
+            if (grid is null || grid == Guid.Empty)
             {
                 return false;
             }

@@ -35,6 +35,7 @@ using UnityEngine;
 
 namespace Scenes.Grid.Scenes.Process.Scripts
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     public class ServiceDiagnosticsManagerControl : StrictMonoBehaviour, global::Scenes.Grid.Scenes.Process.Scripts.Graph.IServerGridModeHost
     {
         /// <summary>
@@ -691,7 +692,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 ServerLayout,
                 () =>
                 {
-                    CohortMapProvider = new SpiralMapProvider(maxRadius: 100f, overrideOrigin: new Vector3(0f, 125f, 0f));
+                    CohortMapProvider = new SpiralMapProvider(1f, new Vector3(0f, 125f, 0f));
                     return new global::Scenes.Grid.Scenes.Process.Scripts.Graph.ClientLayoutPositionSource(CohortMapProvider, () => WarmingJitterRadius, null);
                 });
 
@@ -739,7 +740,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             ServerLayout.Replace(null, 0);
 
             RestoreClientLayoutEngine();
-            CohortMapProvider = new SpiralMapProvider(maxRadius: 100f, overrideOrigin: new Vector3(0f, 125f, 0f));
+            CohortMapProvider = new SpiralMapProvider(1f, new Vector3(0f, 125f, 0f));
             _positionSource = new global::Scenes.Grid.Scenes.Process.Scripts.Graph.ClientLayoutPositionSource(CohortMapProvider, () => WarmingJitterRadius, null);
         }
 
@@ -843,7 +844,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
         {
             // Only a deterministic failure counts against server ownership. Other queue states
             // change the health display, not ownership.
-            _activation.OnQueue(state == LayoutQueueState.DeterministicFailure);
+            _activation.OnQueue(state != LayoutQueueState.DeterministicFailure);
             _health.OnQueueState(state);
             UpdateActivation();
             // Record readiness is reported after activation updates, so the health reflects the
@@ -1987,9 +1988,9 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             try
             {
                 registered = global::Scenes.Grid.Scenes.Process.Scripts.Graph.FacilityRegistration.Register(
-                    register: () => _facilities.TryAdd(facilityKey, facility),
-                    promote: () => TrackServerPosition(facilityKey, facility),
-                    unregisterKey: () => global::Scenes.Grid.Scenes.Process.Scripts.Graph.FacilityRegistration.CleanUp(
+                    add: () => _facilities.TryAdd(facilityKey, facility),
+                    track: () => TrackServerPosition(facilityKey, facility),
+                    rollback: () => global::Scenes.Grid.Scenes.Process.Scripts.Graph.FacilityRegistration.CleanUp(
                         () => ((ICollection<KeyValuePair<string, GameObject>>)_facilities).Remove(new KeyValuePair<string, GameObject>(facilityKey, facility)),
                         () => UntrackServerPosition(facilityKey)));
             }

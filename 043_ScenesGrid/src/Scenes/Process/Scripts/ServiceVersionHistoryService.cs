@@ -104,7 +104,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                              && _cache.IsIncomplete(scope);
 
             // Shows at most 8 versions.
-            return ServiceVersionHistory.Format(versions, isPreparing: null, 8, incomplete);
+            return ServiceVersionHistory.Format(versions, toDisplayTime: null, 8, incomplete);
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
 
             if (_noRowsLogged.Add(nodeId))
             {
-                _logInfo(ServiceVersionHistory.NoRowsLogLine(nodeId, _cache.NodeCount, _cache.SampleNodeIds()));
+                _logInfo(ServiceVersionHistory.NoRowsLogLine(nodeId, _cache.NodeCount, _cache.SampleNodeIds(ServiceVersionHistory.SampleNodeHashes)));
             }
         }
 

@@ -104,8 +104,8 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
             // Restarted on every enable, so in-flight elapsed time counts from the latest enable.
             _processWatch = Stopwatch.StartNew();
             _logger = this.GetLogger<SpanBlockControl>();
-            _stageMeter = GetSingleInstanceComponent<TraceStageMeterProvider>();
-            PlayerControls = GetSingleInstanceComponent<PlayerControlsControl>();
+            _stageMeter = this.GetSingleInstanceComponent<TraceStageMeterProvider>();
+            PlayerControls = this.GetSingleInstanceComponent<PlayerControlsControl>();
         }
 
         protected override void UpdateState()

@@ -467,7 +467,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
 
         if (control == null)
         {
-            Debug.LogError("DiagnosticsRalviTorControl not found in scene");
+            UnityEngine.Debug.LogError("DiagnosticsRalviTorControl not found in scene");
             return;
         }
 

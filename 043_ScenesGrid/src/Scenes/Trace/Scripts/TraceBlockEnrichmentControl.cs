@@ -5,8 +5,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
     using IF.APM.Dto.Adx.Data;
     using IF.Unity.Diagnostics.Scripts;
     using IF.Unity.Engine.Scripts;
-    using IF.System.Scripts;
-    using Scenes.Grid.Scenes.Scripts;
+    using global::Scenes.Grid.Scenes.Scripts;
     using TMPro;
     using UnityEngine;
     using Unity.Profiling;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.Engine.Scripts;
+using IF.Unity.Preferences.Scripts;
 using IF.Unity.UI.Input.Scripts;
 using IF.Unity.UX.Scripts;
 using IF.Unity.UI.PlayerControls.Scripts;
@@ -65,7 +67,7 @@ namespace Scenes.Grid.Scenes.Scripts
         protected virtual string DiagnosticsLabel => "Pipeline";
         protected virtual string DiagnosticsDetail => null;
 
-        protected global::Scenes.Grid.Scripts.DiagnosticsReceiverControl Receiver { get; private set; }
+        protected DiagnosticsReceiverControl Receiver { get; private set; }
         public PreferencesManagerControl PreferencesManager { get; private set; }
         protected FilterManagerControl FiltersManager { get; private set; }
         public PlayerControlsControl PlayerControls { get; private set; }
@@ -74,13 +76,23 @@ namespace Scenes.Grid.Scenes.Scripts
 
         protected CohortGridCameraTargetGroupProvider CohortCameraGroupProvider { get; private set; }
 
+        private readonly TelemetryAdmissionPolicy _policy = new TelemetryAdmissionPolicy();
+
+        bool IsPlaying => PlayerControls == null || PlayerControls.IsPlaying;
+
+        bool IsApplyingReplay => Receiver != null && Receiver.IsApplyingReplay;
+
+        protected bool ShouldAdmit(bool isReplay) => _policy.ShouldAdmit(isReplay, IsApplyingReplay, IsPlaying);
+
+        protected bool ShouldRunPopulator() => _policy.ShouldRunPopulator(IsPlaying, IsApplyingReplay);
+
         #region Public
         protected override void OnEnable()
         {
             base.OnEnable();
             // The receiver and player controls are fetched with false, while the other lookups use
             // the default call.
-            Receiver = this.GetSingleInstanceComponent<global::Scenes.Grid.Scripts.DiagnosticsReceiverControl>(false);
+            Receiver = this.GetSingleInstanceComponent<DiagnosticsReceiverControl>(false);
             PreferencesManager = this.GetSingleInstanceComponent<PreferencesManagerControl>();
             FiltersManager = this.GetSingleInstanceComponent<FilterManagerControl>();
             PlayerControls = this.GetSingleInstanceComponent<PlayerControlsControl>(false);

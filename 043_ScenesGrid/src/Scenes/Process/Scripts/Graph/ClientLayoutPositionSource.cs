@@ -76,8 +76,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
             // If all CentroidSearchRings rings are too close, the bare centroid is used, so nodes
             // may overlap.
             var candidate = centroid;
-            foreach (var ring in SpiralMath.GenerateSpiralPositions(0, 0, 0, flatten: false,
-                maxNumCircles: CentroidSearchRings))
+            foreach (var ring in SpiralMath.GenerateSpiralPositions(0, 0, 0, useYAxis: false,
+                maxDistance: CentroidSearchRings))
             {
                 // Spiral offsets are in cells and scaled by spacing; a zero spacing makes every
                 // trial the centroid itself.

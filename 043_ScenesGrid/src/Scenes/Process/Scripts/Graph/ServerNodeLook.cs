@@ -26,8 +26,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
 
         public ServerNodeLook(
             ServerStatePresentation presentation,
-            LayoutPhantomReason? phantomReason,
-            LayoutIndeterminateReason? indeterminateReason)
+            LayoutPhantomReason? phantomReason = null,
+            LayoutIndeterminateReason? indeterminateReason = null)
         {
             Presentation = presentation;
             PhantomReason = phantomReason;

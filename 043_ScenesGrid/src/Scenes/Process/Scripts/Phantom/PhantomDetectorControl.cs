@@ -227,8 +227,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Phantom
             return new PhantomInferencePipeline(
                 gridId,
                 resolver,
-                eventCap: liveScanEventCap,
-                period: PhantomInferencePipeline.WatchedPeriod);
+                maxSpans: liveScanEventCap,
+                watchedPeriod: PhantomInferencePipeline.WatchedPeriod);
         }
 
         private void OnSpanObserved(Span span)

@@ -176,11 +176,9 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Phantom
             // after the same interval a late span is tolerated for.
             _lateness = allowedLateness ?? AllowedLateness;
             _buffer = new SpanReorderBuffer(_lateness);
-            // The engine's watched period is the drawn window, not the watched period, and the
-            // watched period is passed as the maximum; both the evidence and the engine read this
-            // one instance.
-            _options = new InferenceOptions(watchedPeriod: _window,
-                maxWatchedPeriod: watchedPeriod);
+            // The engine's watched period is the drawn window, not the watched period; both the
+            // evidence and the engine read this one instance.
+            _options = new InferenceOptions(watchedPeriod: _window);
             _evidence = new InMemoryEvidence(_options);
             _engine = new InferenceEngine(gridId, resolver, _options);
         }

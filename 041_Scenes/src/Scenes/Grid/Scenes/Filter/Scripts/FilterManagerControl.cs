@@ -14,6 +14,7 @@ using Span = IF.APM.Dto.Adx.Data.Span;
 
 namespace Scenes.Grid.Scenes.Filter.Scripts
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     /// <summary>
     /// Stores filter choices per workspace, keyed by the workspace's secondary id, in an encrypted
     /// file, and holds the applicators built from them.

@@ -3,6 +3,7 @@ using IF.APM.Dto.Adx.Data;
 
 namespace Scenes.Grid.Scenes.Filter.Scripts
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
 /// <summary>
 /// Compares numeric severity; SeverityText is only used for the label and is left out of equality.
 /// </summary>

@@ -5,6 +5,7 @@ using Span = IF.APM.Dto.Adx.Data.Span;
 
 namespace Scenes.Grid.Scenes.Filter.Scripts
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     /// <summary>
     /// One filter type serves both spans and logs, matching the host name without regard to case.
     /// </summary>
