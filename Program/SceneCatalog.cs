@@ -13,6 +13,7 @@ namespace Program
             // Sign-in goes on to LoginMenuModalControl.SuccessfulLoginRedirectSceneName, "world": the lobby.
             Engine.RegisterScene("world", Scenes.LobbyScene.Build);
             Engine.RegisterScene("Scenes/Grid", Scenes.GridScene.Build);
+            Engine.RegisterScene("Scenes/HallOfSupporters", Scenes.HallOfSupportersScene.Build);
         }
     }
 }

@@ -23,5 +23,8 @@ namespace IF.Unity.Companion.Scripts
         /// A healthy facility, visited in a calm tour when nothing is failing.
         /// </summary>
         Admire,
+
+        /// <summary>The healthy tour's reason as the idle exploration reads it (a healthy fleet frames the scenic camera).</summary>
+        Healthy = Admire,
     }
 }

@@ -41,6 +41,11 @@ namespace IF.Unity.UI.Console.Scripts
             _sceneManager.QueueScene("Scenes/SpatialObservatory");
         }
 
+        public void LoadHallOfSupporters()
+        {
+            _sceneManager.QueueScene("Scenes/HallOfSupporters");
+        }
+
         /// <summary>
         /// Exits the application/the player.
         /// </summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using IF.APM.App.Http.Api.Client;
+using IF.APM.Dto.Abstractions;
 using IF.APM.Dto.Adx.Data;
 using IF.Unity.Spatial.Scripts.Map;
 using IF.Unity.UI.Binding.Scripts;
@@ -146,6 +148,39 @@ namespace Scenes.Grid.Scenes.Filter.Scripts
         public bool IsFilterSet(IFilter<Span> filter)
         {
             return FiltersManager.Filters.TraceFilters.IsFilterSet(filter);
+        }
+
+        private readonly List<IFilter<Span>> _prepared = new List<IFilter<Span>>();
+
+        /// <summary>
+        /// Turns the facets the API found into the filters offered: host names filter by machine, "stage" by
+        /// stage, any other facet by that span tag. The options are laid out by <see cref="SetActiveFilters"/>.
+        /// </summary>
+        public void Prepare(TraceFilterListViewModel filters)
+        {
+            _prepared.Clear();
+            foreach (var facet in filters.Facets ?? new List<FacetViewModel>())
+            foreach (var value in (facet.Values ?? new List<FacetValueViewModel>()).Select(v => v.Value).Where(v => !string.IsNullOrEmpty(v)))
+            {
+                if (facet.Key == "host.name")
+                    _prepared.Add(new MachineNameFilter { Value = value, Operator = FilterValueOperators.Equal });
+                else if (facet.Key == "stage" && Enum.TryParse(value, true, out OperationStage stage))
+                    _prepared.Add(new StageFilter { Value = stage, Operator = FilterValueOperators.Equal });
+                else
+                    _prepared.Add(new TagFilter { Key = facet.Key, Value = value, Operator = FilterValueOperators.Equal });
+            }
+        }
+
+        /// <summary>
+        /// Lays out one option per prepared filter, then one per saved filter the facets no longer name, so every
+        /// saved choice shows as active and can be removed.
+        /// </summary>
+        public void SetActiveFilters(FilterManagerControl.SpanFilters active)
+        {
+            var saved = active.StageFilters.Cast<IFilter<Span>>().Concat(active.MachineNameFilters)
+                .Concat(active.TagFilters).Concat(active.DurationFilters);
+            foreach (var filter in _prepared.Concat(saved.Where(f => !_prepared.Contains(f))).ToList())
+                AddFilter(filter);
         }
     }
 }

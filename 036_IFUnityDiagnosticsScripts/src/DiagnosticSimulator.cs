@@ -123,6 +123,7 @@ namespace IF.Unity.Diagnostics.Scripts
                         Attributes = new Dictionary<string, object>(),
                         ResourceAttributes = new Dictionary<string, object>
                         {
+                            { "service.name", "if-gsim" },
                             { "service.instance.id", count.ToString() },
                             { "host.name", "if-gsim" }
                         }
@@ -143,6 +144,7 @@ namespace IF.Unity.Diagnostics.Scripts
                         },
                         ResourceAttributes = new Dictionary<string, object>
                         {
+                            { "service.name", "IF.Test.Consumer" },
                             { "service.instance.id", (i == _facilityCount-1 ? 0 : count+1).ToString() },
                             { "host.name", "if-gsim" }
                         }

@@ -194,7 +194,8 @@ namespace IF.AI.Assistant.Core
             {
                 try
                 {
-                    parameters = string.IsNullOrWhiteSpace(argumentsJson)
+                    parameters = tool.ParameterType == null ? null
+                        : string.IsNullOrWhiteSpace(argumentsJson)
                         ? Activator.CreateInstance(tool.ParameterType)
                         : JsonConvert.DeserializeObject(argumentsJson, tool.ParameterType);
                     result = await tool.ExecuteAsync(parameters, cancellationToken).ConfigureAwait(false)

@@ -76,7 +76,8 @@ namespace IF.AI.Assistant.Backend.SemanticKernel
 
         private static KernelFunction ToFunction(ITool tool, Func<ITool, string, CancellationToken, Task<string>> invoke)
         {
-            var parameters = tool.ParameterType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            // A null ParameterType: the tool takes no parameters.
+            var parameters = (tool.ParameterType?.GetProperties(BindingFlags.Public | BindingFlags.Instance) ?? Array.Empty<PropertyInfo>())
                 .Where(p => p.CanWrite)
                 .Select(p => new KernelParameterMetadata(p.Name)
                 {

@@ -38,8 +38,9 @@ namespace Program.Scenes
             var settings = Interface(selector, cutscene.transform, SettingsInterface, typeof(LobbySettingsInterfaceControl));
             DialogParts.Button(settings, "Preferences", "Preferences", preferences.Open);
             DialogParts.Button(settings, "Back", "Back", () => selector.SelectInterface(1));
-            var main = Interface(selector, cutscene.transform, MainInterface, typeof(LobbyMainInterfaceControl), typeof(LobbyCommonInterfaceControl));
+            var main = Interface(selector, cutscene.transform, MainInterface, typeof(LobbyMainInterfaceControl), typeof(LobbyCommonInterfaceControl), typeof(LobbyHallOfSupportersInterfaceControl));
             var common = main.GetComponent<LobbyCommonInterfaceControl>();
+            DialogParts.Button(main, "HallOfSupporters", "Hall of Supporters", main.GetComponent<LobbyHallOfSupportersInterfaceControl>().EnterHallOfSupporters);
             DialogParts.Button(main, "Grids", "Choose a grid", picker.Open);
             DialogParts.Button(main, "Settings", "Settings", () => selector.SelectInterface(0));
             DialogParts.Button(main, "Menu", "Menu", menu.Open);

@@ -23,6 +23,10 @@ namespace ChartAndGraph
         public void EndBatch() { }
         public void ClearCategory(string category) => _points.Remove(category);
 
+        /// <summary>Categories are set up in the asset's inspector; only those can take points.</summary>
+        public void AddCategory(string category) => _points.TryAdd(category, new List<(DateTime, double)>());
+        public bool HasCategory(string category) => _points.ContainsKey(category);
+
         public void AddPointToCategory(string category, DateTime x, double y, double pointSize = -1) => Add(category, x, y);
 
         public void AddPointToCategoryRealtime(string category, DateTime x, double y, double slideTime = 0, double pointSize = -1) => Add(category, x, y);

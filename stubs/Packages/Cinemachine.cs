@@ -65,6 +65,9 @@ namespace Unity.Cinemachine
     /// <summary>Sits on the Unity camera: the highest-priority enabled virtual camera is live each LateUpdate.</summary>
     public class CinemachineBrain : MonoBehaviour
     {
+        /// <summary>Only virtual cameras on these channels may drive this brain (the view switch sets it).</summary>
+        public OutputChannels ChannelMask = (OutputChannels)(-1);
+
         public CinemachineVirtualCameraBase ActiveVirtualCamera
             => FindObjectsByType<CinemachineVirtualCameraBase>(FindObjectsSortMode.None)
                 .Where(c => c.isActiveAndEnabled).OrderByDescending(c => c.Priority).ThenByDescending(c => c.GetInstanceID()).FirstOrDefault();
@@ -105,4 +108,7 @@ namespace Unity.Cinemachine
         public float AmplitudeGain = 1f;
         public float FrequencyGain = 1f;
     }
+
+    [Flags]
+    public enum OutputChannels { Default = 1, Channel01 = 2, Channel02 = 4, Channel03 = 8, Channel04 = 16 }
 }

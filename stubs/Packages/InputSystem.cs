@@ -306,6 +306,13 @@ namespace UnityEngine.InputSystem
         public static IEnumerable<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
         public static void Update() { }
 
+        /// <summary>Every key and button up again, as when the engine starts.</summary>
+        internal static void ResetDevices()
+        {
+            foreach (var key in Keyboard.current.allKeys) key.Clear();
+            foreach (var button in new[] { Mouse.current.leftButton, Mouse.current.rightButton, Mouse.current.middleButton, Mouse.current.press }) button.Clear();
+        }
+
         /// <summary>Plugs in a device (the stand-in knows gamepads), which becomes the current one.</summary>
         public static TDevice AddDevice<TDevice>() where TDevice : InputDevice
         {
@@ -353,6 +360,9 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasPressedThisFrame => _pressFrame == Time.frameCount;
         public bool wasReleasedThisFrame => _releaseFrame == Time.frameCount;
         public float ReadValue() => isPressed ? 1f : 0f;
+
+        /// <summary>Up, with no press or release on record (a new run of the engine).</summary>
+        internal void Clear() { isPressed = false; _pressFrame = _releaseFrame = -1; }
 
         /// <summary>The console stand-in's press: pressed this frame, bound actions started and performed.</summary>
         public void Press()

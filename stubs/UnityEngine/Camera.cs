@@ -171,10 +171,16 @@ namespace UnityEngine
     }
 
     public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorMode { Auto, ForceSoftware }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
+        /// <summary>The cursor image set last (null: the system arrow), its hotspot and mode.</summary>
+        public static Texture2D texture { get; private set; }
+        public static Vector2 hotspot { get; private set; }
+        public static CursorMode mode { get; private set; }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { Cursor.texture = texture; Cursor.hotspot = hotspot; mode = cursorMode; }
     }
 
     public static class GUIUtility

@@ -18,7 +18,16 @@ namespace UnityEngine.Events
         protected void Add(Delegate d) { if (d != null) Listeners.Add(d); }
         protected void Remove(Delegate d) { var i = Listeners.LastIndexOf(d); if (i >= 0) Listeners.RemoveAt(i); }
         public void RemoveAllListeners() => Listeners.Clear();
-        public int GetPersistentEventCount() => 0;
+
+        /// <summary>The calls set up on the asset (the inspector's list): target object and method; a copy of the
+        /// object re-targets those on the object's own copy.</summary>
+        internal readonly List<(Object Target, System.Reflection.MethodInfo Method)> Persistent = new List<(Object, System.Reflection.MethodInfo)>();
+        public int GetPersistentEventCount() => Persistent.Count;
+        protected void CallPersistent(object[] arguments)
+        {
+            foreach (var (target, method) in Persistent.ToArray())
+                if (target != null) Call(() => method.Invoke(target, arguments));
+        }
         // As in the engine, a listener whose target object was destroyed is skipped.
         protected Delegate[] Snapshot() => Listeners.FindAll(d => !(d.Target is Object o) || o != null).ToArray();
 
@@ -35,7 +44,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
         public void RemoveListener(UnityAction call) => Remove(call);
-        public void Invoke() { foreach (UnityAction d in Snapshot()) Call(() => d()); }
+        public void Invoke() { CallPersistent(null); foreach (UnityAction d in Snapshot()) Call(() => d()); }
     }
 
     [Serializable]

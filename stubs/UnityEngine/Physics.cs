@@ -29,6 +29,18 @@ namespace UnityEngine
         public const int AllLayers = ~0;
         public static bool queriesHitTriggers { get; set; } = true;
 
+        private static readonly HashSet<(int, int)> IgnoredLayerPairs = new HashSet<(int, int)>();
+
+        /// <summary>Whether contacts (trigger messages) between the two layers are ignored; queries are not affected, as in the engine.</summary>
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("Layer numbers must be between 0 and 31.");
+            var pair = (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
+            if (ignore) IgnoredLayerPairs.Add(pair); else IgnoredLayerPairs.Remove(pair);
+        }
+
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => IgnoredLayerPairs.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             var triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
@@ -101,7 +113,7 @@ namespace UnityEngine
             foreach (var t in all.Where(c => c.isTrigger))
                 foreach (var o in all)
                     if (o != t && !now.Contains((o, t)) && o.attachedRigidbody is var rb && (rb != null || t.attachedRigidbody != null || o is CharacterController || t is CharacterController)
-                        && (rb == null || rb != t.attachedRigidbody) && ColliderShape.Overlaps(t, o))
+                        && (rb == null || rb != t.attachedRigidbody) && !GetIgnoreLayerCollision(t.gameObject.layer, o.gameObject.layer) && ColliderShape.Overlaps(t, o))
                         now.Add((t, o));
             foreach (var p in Touching.Where(p => !now.Contains(p)).ToList()) { Touching.Remove(p); Notify(p.trigger, p.other, "OnTriggerExit"); }
             foreach (var p in now.Where(p => !Touching.Contains(p)).ToList()) { Touching.Add(p); Notify(p.Item1, p.Item2, "OnTriggerEnter"); }

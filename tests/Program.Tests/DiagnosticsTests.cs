@@ -86,8 +86,8 @@ namespace Program.Tests
             Assert.True(Within(() => connected != null || failure != null), "connected");
             Assert.Equal((null, 1, "Checkout"), (failure, proxy.Tunnels, connected.EnvironmentName));
 
-            await OtlpPublisher.PublishAsync(publisher, "apm.telemetry", Checkout);
-            await OtlpPublisher.PublishAsync(publisher, "apm.telemetry", Guid.NewGuid());
+            await Servers.Bus.TelemetryPublisher.PublishAsync(publisher, "apm.telemetry", Checkout);
+            await Servers.Bus.TelemetryPublisher.PublishAsync(publisher, "apm.telemetry", Guid.NewGuid());
             Assert.True(Within(() => spans.Count >= 3 && logs.Count >= 2), "spans and logs");
             Engine.Run(2);
             Assert.Equal(new[] { "GET /checkout", "POST /orders", "SELECT orders" }, spans.Select(s => s.SpanName).OrderBy(n => n));

@@ -85,14 +85,12 @@ namespace IF.Unity.Diagnostics.Scripts.Tools
                 var apiResult = await GetErrorsFromApiAsync(
                     parameters.TraceId, cancellationToken);
 
-                // A null here means the API call failed, so the tool reports the "none" message
-                // rather than the failure.
                 if (apiResult != null)
                 {
                     return ToolResult.Success(apiResult);
                 }
 
-                // Nothing found
+                // Nothing found: the API answered with no error spans.
                 var emptyJson = JsonSerializer.Serialize(new
                 {
                     source = "none",
@@ -140,28 +138,24 @@ namespace IF.Unity.Diagnostics.Scripts.Tools
         }
 
         /// <summary>
-        /// Returns null on any exception, so a failed API call looks the same to the caller as
-        /// having nothing to report.
+        /// Null when the API lists no error spans; a failed call throws, so it is reported as a failure.
         /// </summary>
         private async Task<string?> GetErrorsFromApiAsync(
             string traceId, CancellationToken cancellationToken)
         {
-            try
-            {
-                var client = _context.ApmContext.GetClient();
-                var gridSecondaryId = _context.ApmContext.GetGridSecondaryId();
-                var result = await client.GetTraceErrorsAsync(gridSecondaryId, traceId);
-
-                return JsonSerializer.Serialize(new
-                {
-                    source = "api",
-                    errors = result
-                });
-            }
-            catch (Exception)
+            var client = _context.ApmContext.GetClient();
+            var gridSecondaryId = _context.ApmContext.GetGridSecondaryId();
+            var result = await client.GetTraceErrorsAsync(gridSecondaryId, traceId);
+            if (result.TryGetProperty("items", out var items) && items.GetArrayLength() == 0)
             {
                 return null;
             }
+
+            return JsonSerializer.Serialize(new
+            {
+                source = "api",
+                errors = result
+            });
         }
 
         /// <summary>

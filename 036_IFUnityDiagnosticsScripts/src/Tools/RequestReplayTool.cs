@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using IF.Unity.APM.ResourceAffinity.Scripts;
 using IF.AI.Assistant.Abstractions;
 using IF.AI.Assistant.Abstractions.Activity;
-using IF.APM.Analytics.Messages.DataPersistence;
+using IF.APM.Analytics.Messages;
 using IF.APM.Client.Abstractions;
 using IF.APM.Client.Direct;
 using Microsoft.Extensions.Logging;

@@ -96,7 +96,9 @@ namespace UnityEngine.StandIn
                 case string _: return value;
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
                 case UnityEventBase e:
-                    return Activator.CreateInstance(e.GetType());
+                    var events = (UnityEventBase)Activator.CreateInstance(e.GetType());
+                    foreach (var (target, method) in e.Persistent) events.Persistent.Add(((Object)Map(target, map), method));
+                    return events;
                 case Array a:
                     var copy = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (var i = 0; i < a.Length; i++) copy.SetValue(Map(a.GetValue(i), map), i);

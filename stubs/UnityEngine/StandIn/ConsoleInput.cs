@@ -1,5 +1,5 @@
 // Stand-in for the input devices and the screen: lines on standard input drive the program
-// (key <name>, click <object path>, type <object path> <text>, show, quit).
+// (key <name>, click <object path>, tap <object path>, type <object path> <text>, show, quit).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -62,12 +62,14 @@ namespace UnityEngine.StandIn
                     return "pressed " + key.name;
                 case "click" when parts.Length > 1:
                     return Click(string.Join(" ", parts.Skip(1)));
+                case "tap" when parts.Length > 1:
+                    return Tap(string.Join(" ", parts.Skip(1)));
                 case "type" when parts.Length > 2:
                     return Type(parts[1], parts[2]);
                 case var name when Commands.TryGetValue(name, out var run):
                     return run(line.Trim().Substring(name.Length).Trim());
                 default:
-                    return "commands: key <name> | click <object path> | type <object path> <text> | show | quit";
+                    return "commands: key <name> | click <object path> | tap <object path> | type <object path> <text> | show | quit";
             }
         }
 
@@ -94,6 +96,20 @@ namespace UnityEngine.StandIn
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
             return "clicked " + Engine.PathOf(target);
+        }
+
+        /// <summary>Points the mouse at an object in the world (as the main camera sees it) and presses the left button for a frame.</summary>
+        private static string Tap(string path)
+        {
+            var go = Find(path);
+            if (go == null) return "no active object " + path;
+            var collider = go.GetComponentInChildren<Collider>();
+            var screen = Camera.main == null ? Vector3.zero : Camera.main.WorldToScreenPoint(collider != null ? collider.bounds.center : go.transform.position);
+            if (screen.z <= 0f || Mouse.current == null) return "not in view " + path;
+            Mouse.current.position.Set(screen);
+            Mouse.current.leftButton.Press();
+            Held.Add(Mouse.current.leftButton);
+            return "tapped " + Engine.PathOf(go);
         }
 
         private static string Type(string path, string text)

@@ -114,6 +114,7 @@ namespace UnityEngine.StandIn
             Context = new MainThreadContext();
             MainThread = Thread.CurrentThread;
             Time.Reset();
+            UnityEngine.InputSystem.InputSystem.ResetDevices();
         }
 
         // ---- lifecycle ---------------------------------------------------------------------------------------

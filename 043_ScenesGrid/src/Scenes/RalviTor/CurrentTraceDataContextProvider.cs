@@ -11,6 +11,7 @@ using UnityEngine;
 
 namespace Scenes.Grid.Scenes.RalviTor
 {
+    using Log = IF.APM.Dto.Adx.Data.Log;
     /// <summary>
     /// Contributes the currently displayed RalviTor trace (the one loaded into
     /// <see cref="TraceDataService.ContextTrace"/>) to the assistant's per-turn

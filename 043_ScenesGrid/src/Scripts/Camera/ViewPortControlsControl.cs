@@ -33,11 +33,17 @@ namespace Scenes.Grid.Scripts.Camera
 
             if (ResetOnAvatarTeleport)
             {
-                GetSingleInstanceComponent<AvatarManagerControl>().OnTeleported.AddListener(OnTeleported);
+                this.GetSingleInstanceComponent<AvatarManagerControl>().OnTeleported.AddListener(OnTeleported);
             }
 
             foreach (var viewPort in ViewPorts)
             {
+                // One entry per view in each list (null where the view has no Button or Action), so
+                // ChangePort and OnDisable can read them by view index.
+                _viewPortButtonSprites.Add(viewPort.Button != null ? viewPort.Button.GetComponent<Image>().sprite : null);
+                _viewPortActionCallbacks.Add(null);
+                _viewPortButtonCallbacks.Add(null);
+
                 if (viewPort.Action != null)
                 {
                     viewPort.Action.action.Enable();
@@ -45,11 +51,7 @@ namespace Scenes.Grid.Scripts.Camera
                     Action<InputAction.CallbackContext> callbackAction = _ => { ChangePort(viewPort); };
 
                     viewPort.Action.action.performed += callbackAction;
-                    _viewPortActionCallbacks.Add(callbackAction);
-                    // Callbacks and sprites are added only for views with an Action, yet
-                    // ChangePort and OnDisable read them by view index; a view without an Action
-                    // shifts every later entry.
-                    _viewPortButtonSprites.Add(viewPort.Button.GetComponent<Image>().sprite);
+                    _viewPortActionCallbacks[^1] = callbackAction;
                 }
 
                 if (viewPort.Button != null)
@@ -58,7 +60,7 @@ namespace Scenes.Grid.Scripts.Camera
                     // was configured with.
                     UnityAction buttonCallbackAction = () => { ChangePort(viewPort); };
                     viewPort.Button.GetComponent<Button>().onClick.AddListener(buttonCallbackAction);
-                    _viewPortButtonCallbacks.Add(buttonCallbackAction);
+                    _viewPortButtonCallbacks[^1] = buttonCallbackAction;
                 }
             }
         }
@@ -139,7 +141,7 @@ namespace Scenes.Grid.Scripts.Camera
                                                                     .pressedSprite;
             }
 
-            GetSingleInstanceComponent<GrowlManagerControl>().AddNotification($"Switched to {viewPort.Name} view.");
+            this.GetSingleInstanceComponent<GrowlManagerControl>().AddNotification($"Switched to {viewPort.Name} view.");
         }
 
         /// <summary>
@@ -183,15 +185,13 @@ namespace Scenes.Grid.Scripts.Camera
             {
                 // Removed under the same flag as it was added, so changing ResetOnAvatarTeleport
                 // while enabled leaves the listener registered.
-                GetSingleInstanceComponent<AvatarManagerControl>().OnTeleported.RemoveListener(OnTeleported);
+                this.GetSingleInstanceComponent<AvatarManagerControl>().OnTeleported.RemoveListener(OnTeleported);
             }
 
             for (int i = 0; i < ViewPorts.Count; i++)
             {
                 if (ViewPorts[i].Action != null)
                 {
-                    // Indexed by view position, which matches the callback lists only while every
-                    // view has an Action.
                     ViewPorts[i].Action.action.performed -= _viewPortActionCallbacks[i];
                 }
 

@@ -7,10 +7,11 @@ using System.Linq;
 
 using IF.APM.Dto.Adx.Data;
 using IF.Unity.Diagnostics.Scripts;
+using IF.Unity.Threading.Tasks.Scripts;
 using IF.Unity.UI.SimpleTable.Scripts;
 
-using Scenes.Grid.Scenes.Process.Scripts;
-using Scenes.Grid.Scenes.Process.Scripts.Graph;
+using global::Scenes.Grid.Scenes.Process.Scripts;
+using global::Scenes.Grid.Scenes.Process.Scripts.Graph;
 
 using UnityEngine;
 

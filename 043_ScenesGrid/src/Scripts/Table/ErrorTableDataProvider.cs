@@ -110,7 +110,7 @@ namespace Scenes.Grid.Scripts.Table
             // after rows have slid.
             var span = RowKey(rowIndex) as Span;
             var diag = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(
-                instantiateIfRequired: false, includeInactive: false);
+                autoCreate: false, includeInactive: false);
             // The service behaviour runs when there is no span, no active cube, or the trace
             // cannot be entered.
             if (span is not null && diag is not null &&

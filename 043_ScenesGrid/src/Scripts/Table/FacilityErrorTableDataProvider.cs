@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq;
+using IF.APM.Dto.Adx.Data;
 using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.Engine.Scripts;
 using IF.Unity.Threading.Tasks.Scripts;
@@ -74,12 +75,11 @@ namespace Scenes.Grid.Scripts.Table
                 // own errors, newest first.
                 var failed = _facility.ReadSenders()?.FailedCalls.Select(f => f.Span).Where(s => s is not null).ToList();
                 // When failed calls exist the lists are merged and sorted newest first; otherwise
-                // the facility's own spans are reversed after Take, which keeps the oldest
-                // RowCount if the list is stored oldest first.
+                // the facility's own (oldest-first) spans are reversed, newest first.
                 var spans = failed is { Count: > 0 }
                     ? _facility.RecentErrorSpans.Concat(failed)
                         .OrderByDescending(s => s.EndTime).Take(RowCount).ToList()
-                    : _facility.RecentErrorSpans.Take(RowCount).Reverse().ToList();
+                    : _facility.RecentErrorSpans.Reverse().Take(RowCount).ToList();
 
                 // Keyed by the span, so the same error keeps its row from one refresh
                 // to the next.
@@ -113,7 +113,7 @@ namespace Scenes.Grid.Scripts.Table
             // A tap does nothing when the row has no span or no active diagnostics cube.
             var span = RowKey(rowIndex) as Span;
             var diag = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(
-                instantiateIfRequired: false, includeInactive: false);
+                autoCreate: false, includeInactive: false);
             if (span is not null && diag is not null)
                 diag.TryEnterTrace(span.TraceId, span);
         }

@@ -43,9 +43,8 @@ namespace Scenes.Grid.Scripts.Table
             if (_facility == null) return;
             try
             {
-                // Takes the first RowCount entries of RecentLogs, then reverses them, so the row
-                // order is the opposite of the buffer order.
-                var logs = _facility.RecentLogs.Take(RowCount).Reverse().ToList();
+                // RecentLogs is oldest first: the newest RowCount entries, newest first.
+                var logs = _facility.RecentLogs.Reverse().Take(RowCount).ToList();
 
                 if (logs.Count == 0 && _facility.ShowsAsPhantom)
                 {
@@ -93,12 +92,12 @@ namespace Scenes.Grid.Scripts.Table
         public override void OnRowTapped(int rowIndex, string cellValue)
         {
             var log = RowKey(rowIndex) as Log;
-            var control = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(false);
+            var control = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(false, false);
             if (log != null && control != null)
             {
                 // A log without a trace still calls through; whether anything opens depends on
                 // TryEnterTrace.
-                control.TryEnterTrace(log.TraceId);
+                control.TryEnterTrace(log.TraceId, null);
             }
         }
     }

@@ -109,7 +109,7 @@ namespace Scenes.Grid.Scripts.Table
 
             // Header row
             var cost = snap.GenAiCostUsd > 0 ? FormatCost(snap.GenAiCostUsd) : "—";
-            // The Req column for All Models holds TotalSpans, which also divides the averages in
+            // The Req column for All Models holds the Gen AI calls, which also divide the averages in
             // the Rate row.
             cells.Add(new TableContent[]
             {
@@ -117,19 +117,19 @@ namespace Scenes.Grid.Scripts.Table
                 new(FormatTokens(snap.GenAiInputTokens)),
                 new(FormatTokens(snap.GenAiOutputTokens)),
                 new(new Color(1f, 0.84f, 0f), cost),
-                new(snap.TotalSpans.ToString()), // "All Models" row - call count in Req column
+                new(snap.GenAiCalls.ToString()), // "All Models" row - call count in Req column
             });
 
             // Rate row from fleet snapshot
             if (snap.GenAiCostPerSecond > 0)
             {
-                // Math.Max keeps the division valid when TotalSpans is zero, e.g. 1200 input
-                // tokens over 4 spans gives "300 avg/call".
+                // Math.Max keeps the division valid when there are no calls, e.g. 1200 input
+                // tokens over 4 calls gives "300 avg/call".
                 cells.Add(new TableContent[]
                 {
                     new(new Color(0.8f, 0.8f, 0.8f), "Rate"),
-                    new($"{snap.GenAiInputTokens / Math.Max(1, snap.TotalSpans)} avg/call"),
-                    new($"{snap.GenAiOutputTokens / Math.Max(1, snap.TotalSpans)} avg/call"),
+                    new($"{snap.GenAiInputTokens / Math.Max(1, snap.GenAiCalls)} avg/call"),
+                    new($"{snap.GenAiOutputTokens / Math.Max(1, snap.GenAiCalls)} avg/call"),
                     new(new Color(1f, 0.84f, 0f), $"{FormatCost(snap.GenAiCostPerSecond)}/s"),
                     new(string.Empty),
                 });

@@ -95,10 +95,10 @@ namespace Scenes.Grid.Scripts.Table
             // A log that carries a trace id takes you straight to that trace;
             // one that doesn't falls through to the row tap.
             var log = RowKey(rowIndex) as IF.APM.Dto.Adx.Data.Log;
-            var control = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(false);
+            var control = this.GetSingleInstanceComponent<DiagnosticsRalviTorControl>(false, false);
             // Opening the trace only counts when TryEnterTrace succeeds; otherwise the tap falls
             // back to row navigation.
-            if (log != null && control != null && control.TryEnterTrace(log.TraceId))
+            if (log != null && control != null && control.TryEnterTrace(log.TraceId, null))
             {
                 return;
             }

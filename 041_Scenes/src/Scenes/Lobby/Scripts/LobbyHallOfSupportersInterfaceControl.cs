@@ -1,7 +1,7 @@
 #nullable enable
 namespace Scenes.Lobby.Scripts
 {
-    using ToLibrary.UI.Scripts;
+    using IF.Unity.UI.Console.Scripts;
     using UnityEngine;
 
     /// <summary>

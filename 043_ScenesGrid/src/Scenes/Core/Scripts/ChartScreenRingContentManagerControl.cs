@@ -10,9 +10,10 @@ using IF.APM.App.Http.Api.Client;
 using IF.Unity.APM.API.Scripts;
 using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.Engine.Scripts;
-using IF.Unity.Threading.Reactive.Scripts.Extensions;
 using IF.Unity.Threading.Tasks.Scripts;
+using IF.Unity.UI.Binding.Scripts;
 using IF.Unity.UI.Binding.Scripts.OneWay;
+using IF.Unity.UI.ContentScreen.Scripts;
 using IF.Unity.UI.ScreenRing.Scripts;
 using UnityEngine;
 
@@ -89,6 +90,15 @@ namespace Scenes.Grid.Scenes.Core.Scripts
 			{
 				Debug.LogException(task.Exception);
 				yield break;
+			}
+
+			// Each tile gets a screen on the ring, titled by its chart, and the chart rendered into it.
+			foreach (var tile in task.Result ?? (ICollection<DashboardTileViewModel>)Array.Empty<DashboardTileViewModel>())
+			{
+				var binding = _bindings.GetOrAdd(tile.ChartSecondaryId, _ =>
+					(TryGetScreen(tile.Title, out var screen) ? screen : AddScreen(tile.Title))
+						.GetComponent<PanelContentControl>().SpriteContent.Bind(Width, Height));
+				RefreshChart(tile.ChartSecondaryId, binding);
 			}
 
 			// Subscribers get one -1 value and then completion.

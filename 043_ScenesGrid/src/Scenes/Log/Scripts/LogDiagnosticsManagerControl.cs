@@ -250,7 +250,7 @@ namespace Scenes.Grid.Scenes.Log.Scripts
                 string severityLabel = GetSeverityLabel(log.SeverityNumber);
                 foreach (var levelFilter in filters.LogLevelFilters)
                 {
-                    if (string.Equals(levelFilter.Label, severityLabel, StringComparison.OrdinalIgnoreCase))
+                    if (levelFilter.IsMatch(log))
                     {
                         severityMatched = true;
                         break;
@@ -273,7 +273,7 @@ namespace Scenes.Grid.Scenes.Log.Scripts
                 bool machineMatched = false;
                 foreach (var machineFilter in filters.MachineNameFilters)
                 {
-                    if (string.Equals(machineFilter.Value, machineName, StringComparison.OrdinalIgnoreCase))
+                    if (machineFilter.IsMatch(log))
                     {
                         machineMatched = true;
                         break;

@@ -23,7 +23,7 @@ namespace Scenes.Grid.Scenes.Log.Scripts
 
 When user asks ""where am I"" or ""what is this"": You are on the Grid near the Log Feed, where log blocks land representing application logs.
 
-Log blocks are organized by severity level and color-coded: gray for Debug, blue for Info, yellow for Warning, red for Error, and purple for Critical. They flow in real-time from connected services. You can walk among them to browse entries, click any log block to see its full content, use filters to show or hide specific levels, and search for specific messages.
+Log blocks are organized by severity level and color-coded: gray for Debug, blue for Info, amber for Warning, and red for Error and Critical. They flow in real-time from connected services. You can walk among them to browse entries, click any log block to see its full content, use filters to show or hide specific levels, and search for specific messages.
 
 **Response style:** Answer conversationally in flowing sentences, not bullet lists. Keep explanations concise but natural.";
 

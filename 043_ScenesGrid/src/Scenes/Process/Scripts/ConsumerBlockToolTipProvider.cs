@@ -52,7 +52,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 IF.APM.Dto.Abstractions.OperationStage.Entry => $"<color=teal>{stage}</color>",
                 IF.APM.Dto.Abstractions.OperationStage.Succeeded => $"<color=green>{stage}</color>",
                 IF.APM.Dto.Abstractions.OperationStage.Failed => $"<color=red>{stage}</color>",
-                IF.APM.Dto.Abstractions.OperationStage.Cancelled => $"<color=orange>{stage}</color>",
+                IF.APM.Dto.Abstractions.OperationStage.Received => $"<color=orange>{stage}</color>",
                 _ => stage.ToString()
             };
 

@@ -260,6 +260,7 @@ public abstract class GenericFacilityControl : InteractableControl, IArrivalAnch
             snapshot.TotalSpans += usage.TotalSpans;
             snapshot.GenAiInputTokens += usage.GenAiInputTokens;
             snapshot.GenAiOutputTokens += usage.GenAiOutputTokens;
+            snapshot.GenAiCalls += usage.GenAiCalls;
             snapshot.GenAiCostUsd += usage.GenAiCostUsd;
             snapshot.GenAiCostPerSecond += usage.GenAiCostPerSecond;
         }

@@ -59,7 +59,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 OperationStage.Sent => $"<color=teal>{stage}</color>",
                 OperationStage.Complete => $"<color=green>{stage}</color>",
                 OperationStage.Error => $"<color=red>{stage}</color>",
-                OperationStage.Retry => $"<color=orange>{stage}</color>",
+                OperationStage.Received => $"<color=orange>{stage}</color>",
                 _ => stage.ToString()
             };
 

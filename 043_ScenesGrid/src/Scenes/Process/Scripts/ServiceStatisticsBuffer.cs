@@ -74,7 +74,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             long errors = 0;
             var latencies = new System.Collections.Generic.List<double>();
             double genAiCost = 0;
-            long genAiInput = 0, genAiOutput = 0;
+            long genAiInput = 0, genAiOutput = 0, genAiCalls = 0;
 
             // A plain buffer reads itself; a union reads each source in turn.
             foreach (var buffer in _sources ?? new[] { this })
@@ -98,6 +98,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                         genAiCost += bucket.GenAiCostUsd;
                         genAiInput += bucket.GenAiInputTokens;
                         genAiOutput += bucket.GenAiOutputTokens;
+                        genAiCalls += bucket.GenAiCalls;
                     }
                 }
             }
@@ -116,7 +117,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 GenAiCostUsd = genAiCost,
                 GenAiCostPerSecond = lastSeconds > 0 ? genAiCost / lastSeconds : 0,
                 GenAiInputTokens = genAiInput,
-                GenAiOutputTokens = genAiOutput
+                GenAiOutputTokens = genAiOutput,
+                GenAiCalls = genAiCalls
             };
         }
 
@@ -173,6 +175,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             public double GenAiCostPerSecond;
             public long GenAiInputTokens;
             public long GenAiOutputTokens;
+            public long GenAiCalls;
 
             public double ErrorRate => TotalSpans > 0 ? (double)TotalErrors / TotalSpans : 0;
             public long GenAiTotalTokens => GenAiInputTokens + GenAiOutputTokens;
@@ -194,6 +197,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             public double GenAiCostUsd => _genAiCostUsd;
             public long GenAiInputTokens => _genAiInputTokens;
             public long GenAiOutputTokens => _genAiOutputTokens;
+            public int GenAiCalls => _genAiCalls;
+            private int _genAiCalls;
 
             public Bucket()
             {
@@ -248,6 +253,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 _genAiCostUsd += costUsd;
                 Interlocked.Add(ref _genAiInputTokens, inputTokens);
                 Interlocked.Add(ref _genAiOutputTokens, outputTokens);
+                Interlocked.Increment(ref _genAiCalls);
             }
 
             /// <summary>
@@ -264,6 +270,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 _genAiCostUsd = 0;
                 _genAiInputTokens = 0;
                 _genAiOutputTokens = 0;
+                _genAiCalls = 0;
             }
         }
     }

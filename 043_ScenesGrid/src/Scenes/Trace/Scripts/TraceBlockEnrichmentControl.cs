@@ -107,8 +107,8 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
             // mapped.
             var material = StatusLooks.LookOf(PrimaryControl.EffectiveStage) switch
                            {
-                               OperationStage.NotSent => PrimaryControl.IsPossiblyStale() ? parent.LostMaterial : parent.PublishedMaterial,
-                               OperationStage.Received => parent.ProcessedMaterial,
+                               OperationStage.Published => PrimaryControl.IsPossiblyStale() ? parent.LostMaterial : parent.PublishedMaterial,
+                               OperationStage.Processed => parent.ProcessedMaterial,
                                OperationStage.Failed => parent.FailedMaterial,
                                OperationStage.Lost => parent.LostMaterial,
                                // Four stages, four looks. A stage added later and never given a material

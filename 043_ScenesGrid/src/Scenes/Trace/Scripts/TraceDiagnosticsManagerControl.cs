@@ -227,7 +227,8 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
         /// Checks if a span matches the current filters.
         /// Machine name: matches span.ResourceAttributes["host.name"]
         /// Stage: matches span stage based on http.route
-        /// Tag: matches span.Attributes keys or values
+        /// Tag: matches the span attribute under the filter's key; Duration: the span's duration.
+        /// Each filter applies its own operator; within one kind any filter may match.
         /// </summary>
         private bool IsSpanMatchingFilters(Span span)
         {
@@ -251,7 +252,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
                 var machineNameMatched = false;
                 foreach (var filter in spanFilters.MachineNameFilters)
                 {
-                    if (string.Equals(filter.Value, hostName, StringComparison.OrdinalIgnoreCase))
+                    if (filter.IsMatch(span))
                     {
                         machineNameMatched = true;
                         break;
@@ -271,7 +272,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
                 var stageMatched = false;
                 foreach (var filter in spanFilters.StageFilters)
                 {
-                    if (filter.Value == spanStage)
+                    if (filter.IsMatch(span))
                     {
                         stageMatched = true;
                         break;
@@ -287,37 +288,19 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
             // Check tag filter
             if (spanFilters.TagFilters.Count > 0)
             {
-                // When tag filters are set, a span with no attributes can never match.
-                if (span.Attributes == null || span.Attributes.Count == 0)
-                {
-                    return false;
-                }
-
-                var tagMatched = false;
-                foreach (var filter in spanFilters.TagFilters)
-                {
-                    foreach (var kv in span.Attributes)
-                    {
-                        // A tag filter value may match either an attribute key or the string form
-                        // of its value, ignoring case.
-                        if (string.Equals(filter.Value, kv.Key, StringComparison.OrdinalIgnoreCase) ||
-                            string.Equals(filter.Value, kv.Value?.ToString(), StringComparison.OrdinalIgnoreCase))
-                        {
-                            tagMatched = true;
-                            break;
-                        }
-                    }
-
-                    if (tagMatched)
-                    {
-                        break;
-                    }
-                }
+                // Each tag filter checks its own key with its own operator.
+                var tagMatched = spanFilters.TagFilters.Any(filter => filter.IsMatch(span));
 
                 if (!tagMatched)
                 {
                     return false;
                 }
+            }
+
+            // Duration filters compare the span's duration in their own unit.
+            if (spanFilters.DurationFilters.Count > 0 && !spanFilters.DurationFilters.Any(filter => filter.IsMatch(span)))
+            {
+                return false;
             }
 
             return true;

@@ -29,7 +29,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
 
 When user asks ""where am I"" or ""what is this"": You are on the Grid near the Trace Feed, where trace blocks land representing distributed traces.
 
-Each trace block represents a complete request journey across services, flowing in real-time from connected services. Blocks are colored by status: green for success, red for errors, and yellow for slow requests. You can walk among them to browse transactions, click any trace block to enter the Diagnostics room for detailed investigation, and filter by service, duration, or error status.
+Each trace block represents a complete request journey across services, flowing in real-time from connected services. Blocks are colored by status: light blue while the request is still in flight, green once it is processed, red when a span failed, and amber when it was lost before it finished. You can walk among them to browse transactions, click any trace block to enter the Diagnostics room for detailed investigation, and filter by service, duration, or error status.
 
 **Response style:** Answer conversationally in flowing sentences, not bullet lists. Keep explanations concise but natural.";
         }

@@ -21,7 +21,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
 
 A trace represents a single request's journey through a distributed system. Each trace contains spans, which are individual operations like HTTP calls or database queries. The TraceId links all spans together, and ParentSpanId connects child spans to their parents, forming a tree structure.
 
-Traces have properties like duration (total time from start to finish), span count, service count, and status (success, error, or timeout). The trace block colors indicate status: green for successful traces, red for errors (one or more spans failed), and yellow for slow traces that exceeded the duration threshold.
+Traces have properties like duration (total time from start to finish), span count, service count, and status (in flight, processed, failed, or lost). The trace block colors indicate status: light blue for traces still in flight, green for processed traces, red for errors (one or more spans failed), and amber for traces lost before they finished.
 
 When users ask 'what am I seeing', explain that each trace block represents a request and clicking it enters the Diagnostics room to reveal the full span tree.";
         }

@@ -1,4 +1,4 @@
-using Scenes.Grid.Scripts;
+using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.Assistant.Scripts;
 using IF.Unity.Engine.Scripts;
 using System.Text;
@@ -27,7 +27,7 @@ namespace Scenes.Grid.Scenes.Scripts
             base.OnEnable();
             // The receiver lookup uses the default call, unlike in the diagnostics manager;
             // listeners are only attached when it is found.
-            _receiver = this.GetSingleInstanceComponent<global::Scenes.Grid.Scripts.DiagnosticsReceiverControl>();
+            _receiver = this.GetSingleInstanceComponent<DiagnosticsReceiverControl>();
             if (_receiver != null)
             {
                 _receiver.OnConnected.AddListener(OnConnected);

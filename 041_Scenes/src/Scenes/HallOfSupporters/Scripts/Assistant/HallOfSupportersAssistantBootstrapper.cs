@@ -1,6 +1,6 @@
 namespace Scenes.HallOfSupporters.Scripts.Assistant
 {
-    using IF.Assistant.Abstractions;
+    using IF.AI.Assistant.Abstractions;
     using IF.Unity.Assistant.Scripts;
     using Microsoft.Extensions.DependencyInjection;
     using Scenes.HallOfSupporters.Scripts.Assistant.Tools;

@@ -91,14 +91,14 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Companion
                 _centerByFacility[key] = go.transform.position;
 
                 _sampleBuffer.Add(new FacilitySample(
-                    FacilityId: key,
-                    WorldPosition: ApproachPoint(go, fc),
-                    IsFailed: fc.IsInErrorState,
-                    ErrorRate: (float)snap.ErrorRate,
-                    P99: (float)snap.P99,
-                    SpansPerSecond: (float)snap.SpansPerSecond,
-                    SecondsSinceLastFailure: fc.SecondsSinceLastError,
-                    IsInstrumented: fc.IsInstrumented));
+                    facilityId: key,
+                    worldPosition: ApproachPoint(go, fc),
+                    isError: fc.IsInErrorState,
+                    errorRate: (float)snap.ErrorRate,
+                    p99Ms: (float)snap.P99,
+                    spansPerSecond: (float)snap.SpansPerSecond,
+                    secondsSinceError: fc.SecondsSinceLastError,
+                    isInstrumented: fc.IsInstrumented));
             }
 
             IReadOnlyList<PointOfInterest> ranked = Scorer.Rank(_sampleBuffer);

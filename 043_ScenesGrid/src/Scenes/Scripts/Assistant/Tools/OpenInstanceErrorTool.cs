@@ -157,7 +157,7 @@ namespace Scenes.Grid.Scenes.Scripts.Assistant.Tools
             return new AssistantAction
             {
                 Description = result.IsSuccess ? $"Opened the newest error of {target}" : $"Could not open an error of {target}",
-                Category = ActionCategory.Navigation,
+                Category = ActionCategory.Navigate,
                 Success = result.IsSuccess,
             };
         }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IF.APM.App.Http.Api.Client;
-using IF.Assistant.Abstractions;
 using IF.Unity.APM.API.Scripts;
 using IF.Unity.APM.App;
 using IF.Unity.Engine.Scripts;
@@ -28,7 +28,7 @@ namespace Scenes.Grid.Scenes.Filter.Scripts
         private readonly YieldInstruction _waitEndOfFrame = new WaitForEndOfFrame();
 
         private ApiClientProviderControl _apiClientProvider;
-        private global::Scenes.Grid.Scripts.PreferencesManagerControl _preferencesManager;
+        private IF.Unity.Preferences.Scripts.PreferencesManagerControl _preferencesManager;
         private FilterManagerControl _filtersManager;
 
         protected override void OnEnable()
@@ -39,7 +39,7 @@ namespace Scenes.Grid.Scenes.Filter.Scripts
             // the instance itself is not kept.
             _ = this.GetSingleInstanceComponent<UIThreadRunner>();
             _apiClientProvider = this.GetSingleInstanceComponent<ApiClientProviderControl>();
-            _preferencesManager = this.GetSingleInstanceComponent<global::Scenes.Grid.Scripts.PreferencesManagerControl>();
+            _preferencesManager = this.GetSingleInstanceComponent<IF.Unity.Preferences.Scripts.PreferencesManagerControl>();
             _filtersManager = this.GetSingleInstanceComponent<FilterManagerControl>();
         }
 
@@ -53,7 +53,7 @@ namespace Scenes.Grid.Scenes.Filter.Scripts
             // The request always covers the last hour. CancellationToken.None goes to the client,
             // so cancelling only stops Task.Run from starting and makes the result be thrown away;
             // a request already sent runs to its end.
-            Task<TraceFilterListViewModel> task = Task.Run(async () => await _apiClientProvider.GetApmClient().GetTraceFiltersAsync(config.GridSecondaryId.Value, DateTimeOffset.UtcNow - TimeSpan.FromHours(1), DateTimeOffset.UtcNow, CancellationToken.None).ConfigureAwait(false), cts.Token);
+            Task<TraceFilterListViewModel> task = Task.Run(async () => await _apiClientProvider.GetApmClient().GetTraceFiltersAsync(config.GridSecondaryId.Value, DateTime.UtcNow - TimeSpan.FromHours(1), DateTime.UtcNow, CancellationToken.None).ConfigureAwait(false), cts.Token);
 
             // Polls every half second instead of awaiting, so a completed task may be noticed up
             // to 0.5 s late.
@@ -71,12 +71,12 @@ namespace Scenes.Grid.Scenes.Filter.Scripts
 
             // Relies on the second screen of the ring holding the ConsumableFilterControl for
             // services; a change in screen order breaks this index.
-            var cont = Screens[1].GetComponent<ConsumableFilterControl>(); // services
+            var cont = Screens.ElementAt(1).GetComponent<ConsumableFilterControl>(); // services
             cont.Prepare(task.Result);
             // Options are prepared first and then cleared, and the saved trace filters are
             // reapplied last so the stored choices show as active.
             cont.ClearFiltersOptions();
-            cont.SetActiveFilters(_preferencesManager.Value.TraceFilters);
+            cont.SetActiveFilters(_filtersManager.Filters.TraceFilters);
         }
 
         public void RefreshFilterOptions()

@@ -2,7 +2,7 @@ namespace Scenes.HallOfSupporters.Scripts.Assistant.Tools
 {
     using System.Threading;
     using System.Threading.Tasks;
-    using IF.Assistant.Abstractions;
+    using IF.AI.Assistant.Abstractions;
 
     /// <summary>
     /// Takes no parameters and returns a fixed text; the cancellation token is not observed.

@@ -2,7 +2,7 @@ namespace Scenes.HallOfSupporters.Scripts.Assistant.Tools
 {
     using System.Threading;
     using System.Threading.Tasks;
-    using IF.Assistant.Abstractions;
+    using IF.AI.Assistant.Abstractions;
 
     public sealed class GetHallSummaryTool : ITool
     {

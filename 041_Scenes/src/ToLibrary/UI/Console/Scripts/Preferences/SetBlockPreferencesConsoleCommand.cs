@@ -1,7 +1,7 @@
 using System;
 using IF.Unity.UI.Console.Scripts;
 using McMaster.Extensions.CommandLineUtils;
-using Scenes.Grid.Scripts;
+using IF.Unity.Preferences.Scripts;
 using UnityEngine;
 namespace ToLibrary.UI.Console.Scripts.Preferences
 {
@@ -17,7 +17,7 @@ namespace ToLibrary.UI.Console.Scripts.Preferences
             {
                 cmd.ChildCommand("sticky-error-blocks", sebcmd =>
                 {
-                    var booleanString = sebcmd.Argument("[true/false]", "Minimum duration in seconds").IsRequired();
+                    var booleanString = sebcmd.Argument("[true/false]", "Whether errored blocks stick").IsRequired();
                     sebcmd.Description = "Sets whether blocks will stick to the grid when they are errored out.";
                     sebcmd.OnExecute(() =>
                     {
@@ -32,7 +32,7 @@ namespace ToLibrary.UI.Console.Scripts.Preferences
                         PreferencesManager.Save();
                         sebcmd.Out.WriteLine(v
                             ? "Error blocks will stick to the grid."
-                            : "Error blocks will no not stick to the grid.");
+                            : "Error blocks will not stick to the grid.");
                     });
                 });
                 cmd.ChildCommand("min-stack-duration", msdscmd =>

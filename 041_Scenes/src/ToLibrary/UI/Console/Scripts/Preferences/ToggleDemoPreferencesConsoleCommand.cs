@@ -2,7 +2,7 @@ using IF.Unity.Engine.Scripts;
 using IF.Unity.SceneManager.Scripts;
 using IF.Unity.UI.Console.Scripts;
 using McMaster.Extensions.CommandLineUtils;
-using Scenes.Grid.Scripts;
+using IF.Unity.Preferences.Scripts;
 using UnityEngine;
 namespace ToLibrary.UI.Console.Scripts.Preferences
 {

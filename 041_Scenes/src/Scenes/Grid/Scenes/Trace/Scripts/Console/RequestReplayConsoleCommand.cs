@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using IF.APM.Analytics.Messages.DataPersistence;
+using IF.APM.Analytics.Messages;
 using IF.APM.Client.Direct;
 using IF.Unity.APM.API.Scripts;
 using IF.Unity.APM.ResourceAffinity.Scripts;
@@ -11,7 +11,7 @@ using IF.Unity.Engine.Scripts.Logging;
 using IF.Unity.UI.Console.Scripts;
 using McMaster.Extensions.CommandLineUtils;
 using RabbitMQ.Client;
-using Scenes.Grid.Scripts;
+using IF.Unity.Diagnostics.Scripts;
 
 namespace Scenes.Grid.Scenes.Trace.Scripts.Console
 {
