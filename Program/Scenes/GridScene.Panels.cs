@@ -17,6 +17,7 @@ using Scenes.Grid.Scripts.Table;
 using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 
@@ -33,6 +34,12 @@ namespace Program.Scenes
         {
             var panels = Child(grid.Root.transform, "Panels", typeof(GenAiPricingProviderControl), typeof(FacilityFireBudgetControl),
                 typeof(TraceStageCountingControl), typeof(DemoScreenDataControl), typeof(MouseToolTipManagerControl));
+
+            // The mouse tooltips on the canvas; Ctrl+C copies the one shown.
+            var tooltips = panels.GetComponent<MouseToolTipManagerControl>();
+            tooltips.SimpleMouseToolTip = Tooltip(grid.Canvas.transform, "SimpleTooltip");
+            tooltips.DetailedMouseToolTip = Tooltip(grid.Canvas.transform, "DetailedTooltip");
+            tooltips.CopyAction = InputActionReference.Create(new InputAction("Copy", InputActionType.Button, "<Keyboard>/c"));
 
             var screens = Child(panels.transform, "Screens");
             Table<ServiceTableDataProvider>(screens.transform, "Services", "Service", "Alias", "Status", "Ops", "Idle", "Edges");
@@ -172,6 +179,14 @@ namespace Program.Scenes
             => Child(parent, name, typeof(RectTransform), typeof(Button)).GetComponent<Button>().onClick.AddListener(onClick);
 
         private static Button RowButton(Transform parent, string name) => Child(parent, name, typeof(RectTransform), typeof(Button)).GetComponent<Button>();
+
+        private static MouseToolTipControl Tooltip(Transform canvas, string name)
+        {
+            var tip = Child(canvas, name, typeof(RectTransform), typeof(TextMeshProUGUI), typeof(MouseToolTipControl)).GetComponent<MouseToolTipControl>();
+            tip.TooltipValue = tip.GetComponent<TMP_Text>();
+            tip.UseMousePosition = true;
+            return tip;
+        }
 
         private static TMP_Text Label(Transform parent, string name) => Child(parent, name, typeof(TextMeshPro)).GetComponent<TextMeshPro>();
     }
