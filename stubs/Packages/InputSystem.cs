@@ -374,6 +374,7 @@ namespace UnityEngine.InputSystem.Controls
 
         public void Release()
         {
+            if (!isPressed) return;
             isPressed = false;
             _releaseFrame = Time.frameCount;
             InputSystem.Dispatch(this, 0f, false);

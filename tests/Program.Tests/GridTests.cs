@@ -283,7 +283,7 @@ namespace Program.Tests
             block.Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
             block.Message = orders[0];
             var console = Object.FindAnyObjectByType<ConsumableBlockFocusControl>();
-            Engine.Run(2);
+            Engine.Run(60);   // the avatar carrying the console sensor has landed
             var start = console.transform.position;
             publisher.transform.position = start;
             Engine.Run(2);

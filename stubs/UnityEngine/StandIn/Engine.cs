@@ -115,6 +115,7 @@ namespace UnityEngine.StandIn
             MainThread = Thread.CurrentThread;
             Time.Reset();
             UnityEngine.InputSystem.InputSystem.ResetDevices();
+            BeforeFrame = null;
         }
 
         // ---- lifecycle ---------------------------------------------------------------------------------------
