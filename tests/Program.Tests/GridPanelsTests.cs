@@ -106,6 +106,15 @@ namespace Program.Tests
             Assert.Equal(new[] { "new failure", "old failure" }, Column(errors, 3));
             Assert.Equal("Service", ConsoleInput.Find("Screens/RecentErrors/Header").transform.GetChild(0).name);
             Assert.Contains("clicked", ConsoleInput.Execute("click Screens/RecentErrors/Row 1/Cell 0"));
+
+            // A tap past the service columns opens the row's trace (held in local storage) in the diagnostics room.
+            var stored = S("orders", "stored failure", true);
+            Feed(stored);
+            _receiver.RecentErrorSpans.Enqueue(stored);
+            Engine.Run(24);
+            var room = Object.FindAnyObjectByType<global::Scenes.Grid.Scenes.RalviTor.DiagnosticsRalviTorControl>();
+            Assert.Contains("clicked", ConsoleInput.Execute("click Screens/RecentErrors/Row 1/Cell 3"));
+            Assert.True(Engine.RunUntil(() => room.TraceDataService.Spans.Count > 0, 120));
         }
 
         [Fact]
