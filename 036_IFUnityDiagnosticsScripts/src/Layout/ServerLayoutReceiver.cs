@@ -68,7 +68,8 @@ namespace IF.Unity.Diagnostics.Scripts.Layout
                 CloseQueue(LayoutQueueState.Idle);
                 return;
             }
-            if (_queue == null)
+            // The open sets _queue on the bus thread, so a finished open is settled here (state Open) even when it already has.
+            if (_queue == null || _opening != null)
             {
                 if (_opening == null && _backoff.CanAttempt(_mono.NowMs)) _opening = OpenQueueAsync(grid, _cts.Token);
                 if (_opening == null || !_opening.IsCompleted) return;
