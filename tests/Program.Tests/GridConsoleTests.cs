@@ -35,19 +35,7 @@ namespace Program.Tests
         /// <summary>A signed-in session with the Checkout grid picked, then Scenes/Grid loaded.</summary>
         private void Open()
         {
-            var services = new GameObject("Services");
-            Object.DontDestroyOnLoad(services);
-            _preferences = services.AddComponent<PreferencesManagerControl>();
-            services.AddComponent<TokenStorageControl>().AccessToken =
-                StandIns.SignIn.MintAccessToken(StandIns.Alice, StandIns.Client, "openid api", TimeSpan.FromMinutes(30));
-            services.AddComponent<TokenManagerControl>().CloudDetails = new CloudDetails { Name = "stand-in", ApiUrl = StandIns.Api.Address };
-            var affinity = services.AddComponent<ResourceAffinityProviderControl>();
-            services.AddComponent<ApiClientProviderControl>();
-            services.AddComponent<DesktopConfigurationProviderControl>();
-            Engine.Run(2);
-            affinity.SetAllIds(new Guid("4a6b0c2e-1111-4e5f-8a9b-000000000001"), new Guid("9c3e1f20-2222-4d6a-b7c8-000000000001"));
-            SceneCatalog.RegisterAll();
-            Engine.LoadFirstScene("Scenes/Grid");
+            _preferences = GridSession.Open(new Guid("9c3e1f20-2222-4d6a-b7c8-000000000001"));
             Engine.Run(2);
         }
 

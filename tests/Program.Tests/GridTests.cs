@@ -33,19 +33,7 @@ namespace Program.Tests
         /// <summary>A signed-in session with the Checkout grid picked, then Scenes/Grid loaded.</summary>
         private void Open(float warming = 0f)
         {
-            var services = new GameObject("Services");
-            Object.DontDestroyOnLoad(services);
-            _preferences = services.AddComponent<PreferencesManagerControl>();
-            services.AddComponent<TokenStorageControl>().AccessToken =
-                StandIns.SignIn.MintAccessToken(StandIns.Alice, StandIns.Client, "openid api", TimeSpan.FromMinutes(30));
-            services.AddComponent<TokenManagerControl>().CloudDetails = new CloudDetails { Name = "stand-in", ApiUrl = StandIns.Api.Address };
-            var affinity = services.AddComponent<ResourceAffinityProviderControl>();
-            services.AddComponent<ApiClientProviderControl>();
-            services.AddComponent<DesktopConfigurationProviderControl>();
-            Engine.Run(2);
-            affinity.SetAllIds(new Guid("4a6b0c2e-1111-4e5f-8a9b-000000000001"), Checkout);
-            SceneCatalog.RegisterAll();
-            Engine.LoadFirstScene("Scenes/Grid");
+            _preferences = GridSession.Open(Checkout);
             _receiver = Object.FindAnyObjectByType<DiagnosticsReceiverControl>();
             _map = Object.FindAnyObjectByType<ServiceDiagnosticsManagerControl>();
             _map.WarmingPeriodSeconds = warming;
