@@ -12,6 +12,7 @@ using IF.Unity.Preferences.Scripts;
 using Scenes.Grid.Scenes.Log.Scripts;
 using Scenes.Grid.Scenes.Process.Scripts;
 using Scenes.Grid.Scenes.Process.Scripts.Graph;
+using Scenes.Grid.Scenes.Process.Scripts.Phantom;
 using Scenes.Grid.Scenes.Scripts;
 using Scenes.Grid.Scenes.Scripts.Cohort;
 using Scenes.Grid.Scenes.Trace.Scripts;
@@ -55,7 +56,7 @@ namespace Program.Tests
         private static string Id() => Guid.NewGuid().ToString("N")[..16];
 
         /// <summary>web (server) → orders (server) → orders calls db.example:5432 (client), one trace.</summary>
-        private static Span[] Chain(string trace = null, bool failed = false)
+        private Span[] Chain(string trace = null, bool failed = false)
         {
             trace ??= Guid.NewGuid().ToString("N");
             var (web, orders) = (Id(), Id());
@@ -67,10 +68,13 @@ namespace Program.Tests
             };
         }
 
-        private static Span S(string service, int kind, string trace, string id, string parent, string name, bool failed, params (string, object)[] attributes) => new Span
+        /// <summary>How far the spans are stamped ahead of the wall clock, as the phantom detector's clock is moved on.</summary>
+        private TimeSpan _ahead;
+
+        private Span S(string service, int kind, string trace, string id, string parent, string name, bool failed, params (string, object)[] attributes) => new Span
         {
             ServiceName = service, SpanKind = kind, TraceId = trace, SpanId = id, ParentSpanId = parent, SpanName = name,
-            StatusCode = failed ? 2 : 1, StartTime = DateTime.UtcNow, EndTime = DateTime.UtcNow.AddMilliseconds(40), DurationMs = 40,
+            StatusCode = failed ? 2 : 1, StartTime = DateTime.UtcNow + _ahead, EndTime = DateTime.UtcNow + _ahead.Add(TimeSpan.FromMilliseconds(40)), DurationMs = 40,
             ResourceAttributes = new Dictionary<string, object> { ["service.name"] = service, ["service.instance.id"] = service + "-1", ["host.name"] = service + ".example" },
             Attributes = attributes.ToDictionary(a => a.Item1, a => a.Item2), Events = new List<SpanEvent>()
         };
@@ -287,6 +291,50 @@ namespace Program.Tests
             Assert.True(Vector3.Distance(console.transform.position, target.transform.position) < 10f, console.transform.position + " " + target.transform.position);
             Press("B");
             Assert.True(Vector3.Distance(start, console.transform.position) < 0.5f, start + " " + console.transform.position);
+        }
+
+        [Fact]
+        public void PhantomDetector_ShowsACalledHostThatNeverAnswers_AndClearsItOnceItAnswers()
+        {
+            Open();
+            var detector = Object.FindAnyObjectByType<PhantomDetectorControl>();
+            Feed(S("web", 2, Guid.NewGuid().ToString("N"), Id(), "", "GET /pay", false));   // the watch starts
+            Engine.Run(60);
+            Ahead(65);
+            Feed(Call(answered: false));
+            Engine.Run(60);
+            Assert.Empty(detector.Findings());
+            Ahead(65);   // past the threshold with no answer
+
+            Assert.True(Engine.RunUntil(() => detector.Findings().Count > 0, 600));
+            var finding = Assert.Single(detector.Findings());
+            Assert.Equal(("dependency:billing.local", "NeverAnswered"), (finding.NodeId, finding.Reason));
+            Assert.True(Node(finding.NodeId).GetComponent<GenericFacilityControl>().ShowsAsPhantom);
+
+            Feed(Call(answered: true));
+            Engine.Run(60);
+            Ahead(6);   // the next build
+            Assert.True(Engine.RunUntil(() => detector.Findings().Count == 0, 600));
+            Assert.False(Node(finding.NodeId) is { } node && node.GetComponent<GenericFacilityControl>().ShowsAsPhantom);
+        }
+
+        /// <summary>The detector's evaluation clock (a stopwatch on an anchor) is moved on instead of waiting out its window.</summary>
+        private void Ahead(int seconds)
+        {
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var detector = Object.FindAnyObjectByType<PhantomDetectorControl>();
+            var clock = typeof(PhantomDetectorControl).GetField("_clock", Private).GetValue(detector);
+            var anchor = clock.GetType().GetField("_anchor", Private);
+            anchor.SetValue(clock, (DateTimeOffset)anchor.GetValue(clock) + TimeSpan.FromSeconds(seconds));
+            _ahead += TimeSpan.FromSeconds(seconds);
+        }
+
+        /// <summary>web calls billing.local (client span); when answered, billing's server span answers the call.</summary>
+        private Span[] Call(bool answered)
+        {
+            var (trace, call) = (Guid.NewGuid().ToString("N"), Id());
+            var web = S("web", 3, trace, call, "", "GET /pay", false, ("server.address", "billing.local"), ("peer.service", "billing"));
+            return answered ? new[] { web, S("billing", 2, trace, Id(), call, "GET /pay", false) } : new[] { web };
         }
 
         /// <summary>A key pressed for a frame and released on the next, as the console's `key` line does.</summary>

@@ -237,7 +237,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Phantom
         /// </summary>
         private DateTimeOffset _lastBuild = DateTimeOffset.MinValue;
         /// <summary>
-        /// Queues whose phantom state has been seen on the wire, so the presentation can
+        /// Queues, and the nodes added for a host's absence, whose phantom state has been seen on the wire, so the presentation can
         /// also learn the clear: a resolved queue is folded out of the graph, so absence
         /// from a build means nothing — the evaluation's own resolution is the only thing
         /// that says the mark is no longer true.
@@ -483,9 +483,9 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Phantom
             foreach (var mark in marks)
             {
                 seen.Add(mark.NodeId);
-                // Only generated consumer keys that carry a phantom reason are tracked for a later
-                // clear.
-                if (mark.Reason.HasValue && PhantomPresentation.IsConsumerKey(mark.NodeId))
+                // Generated consumer keys and the nodes added for a host's absence that carry a
+                // phantom reason are tracked for a later clear; both leave the graph once resolved.
+                if (mark.Reason.HasValue && (mark.IsAdded || PhantomPresentation.IsConsumerKey(mark.NodeId)))
                     _markedQueues.Add(mark.NodeId);
             }
 
@@ -493,13 +493,18 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Phantom
             foreach (var queue in new List<string>(_markedQueues))
             {
                 if (seen.Contains(queue)) continue;
-                if (!_state.TryGet(queue, out var current) || current.IsAbsence) continue;
+                if (!_state.TryGet(SubjectOf(queue), out var current) || current.IsAbsence) continue;
                 _markedQueues.Remove(queue);
                 // Added with no reason, so this entry is the clear; the queue is removed from the
                 // set so the clear is sent once.
                 marks.Add(new PhantomMark(queue, queue, true, null, null));
             }
         }
+
+        /// <summary>The state subject a tracked node stands for: a host's dependency node stands for its host.</summary>
+        private static string SubjectOf(string nodeId)
+            => nodeId.StartsWith(NodeIds.DependencyPrefix, StringComparison.Ordinal)
+                ? SubjectIds.ForHost(nodeId.Substring(NodeIds.DependencyPrefix.Length)) : nodeId;
 
         /// <summary>
         /// Whether the window holds what actually happened.
