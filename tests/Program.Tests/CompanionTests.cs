@@ -252,7 +252,7 @@ namespace Program.Tests
 
                 ConsoleInput.Execute("click RadialMenu/cat:fallback");
                 Assert.False(menu.IsOpen);
-                Assert.True(Engine.RunUntil(() => heard.Any(m => m.Contains("[You]: What am I looking at right now?")), 3000), string.Join("\n", heard));
+                Assert.True(Engine.RunUntil(() => heard.Any(m => m.Contains("[You]: What am I looking at right now?")) && chat.Bridge != null, 3000), string.Join("\n", heard));
                 Assert.NotNull(chat.Bridge);
             }
             finally { Application.logMessageReceived -= capture; }
