@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reactive.Subjects;
 using IF.APM.Dto.Adx.Data;
-using IF.Unity.APM.API.Scripts;
-using IF.Unity.APM.ResourceAffinity.Scripts;
 using IF.Unity.Assistant.Scripts;
 using IF.Unity.Authentication.Scripts;
 using IF.Unity.Avatar.Scripts;
 using IF.Unity.Companion.Scripts;
-using IF.Unity.Diagnostics.Scripts;
-using IF.Unity.Preferences.Scripts;
 using IF.Unity.UI.Canvas.Scripts;
 using Program.Scenes.Shared;
 using Scenes.Grid.Scenes.Process.Scripts;
@@ -128,17 +123,7 @@ namespace Program.Tests
         /// <summary>Signed in with a grid picked, then Scenes/Grid loaded; its companion.</summary>
         private static CompanionController Grid()
         {
-            var services = new GameObject("Services", typeof(PreferencesManagerControl), typeof(TokenStorageControl), typeof(TokenManagerControl));
-            Object.DontDestroyOnLoad(services);
-            services.GetComponent<TokenStorageControl>().AccessToken = StandIns.SignIn.MintAccessToken(StandIns.Alice, StandIns.Client, "openid api", TimeSpan.FromMinutes(30));
-            services.GetComponent<TokenManagerControl>().CloudDetails = new CloudDetails { Name = "stand-in", ApiUrl = StandIns.Api.Address };
-            var affinity = services.AddComponent<ResourceAffinityProviderControl>();
-            services.AddComponent<ApiClientProviderControl>();
-            services.AddComponent<DesktopConfigurationProviderControl>();
-            Engine.Run(2);
-            affinity.SetAllIds(new Guid("4a6b0c2e-1111-4e5f-8a9b-000000000001"), new Guid("9c3e1f20-2222-4d6a-b7c8-000000000001"));
-            SceneCatalog.RegisterAll();
-            Engine.LoadFirstScene("Scenes/Grid");
+            GridSession.Open(new Guid("9c3e1f20-2222-4d6a-b7c8-000000000001"));
             Object.FindFirstObjectByType<ServiceDiagnosticsManagerControl>().WarmingPeriodSeconds = 0f;
             return Object.FindFirstObjectByType<CompanionController>();
         }
@@ -288,9 +273,7 @@ namespace Program.Tests
             Assert.False(autopilot.IsActive);
             Assert.Same(gameplay, brain.ActiveVirtualCamera);
 
-            var spans = (Subject<Span>)typeof(DiagnosticsReceiverControl).GetField("_spanReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(Object.FindFirstObjectByType<DiagnosticsReceiverControl>());
-            spans.OnNext(Failing("payments"));
+            GridSession.Feed(Failing("payments"));
             var pois = Object.FindFirstObjectByType<LiveFacilityPointOfInterestProvider>();
             Assert.True(Engine.RunUntil(() => pois.GetRankedPois().Count == 1 && pois.GetRankedPois()[0].Reason == PoiReason.Failing, 300));
 

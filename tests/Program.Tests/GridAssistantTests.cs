@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reactive.Subjects;
 using System.Threading;
 using IF.Api.Http.Abstractions;
 using IF.APM.App.Http.Api.Client;
@@ -62,12 +61,7 @@ namespace Program.Tests
             if (assistant) Assert.True(Engine.RunUntil(() => _controller.Shell != null, 3000), "the assistant did not start");
         }
 
-        private static void Feed(params Span[] spans)
-        {
-            var subject = (Subject<Span>)typeof(DiagnosticsReceiverControl).GetField("_spanReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(Object.FindAnyObjectByType<DiagnosticsReceiverControl>());
-            foreach (var span in spans) subject.OnNext(span);
-        }
+        private static void Feed(params Span[] spans) => GridSession.Feed(spans);
 
         private static string Id() => Guid.NewGuid().ToString("N")[..16];
 

@@ -11,19 +11,13 @@ using IF.APM.Client.Direct.Receiver;
 using IF.APM.Identity;
 using IF.APM.Layout;
 using IF.APM.Layout.Messages;
-using IF.Unity.APM.API.Scripts;
-using IF.Unity.APM.ResourceAffinity.Scripts;
-using IF.Unity.Assistant.Scripts;
-using IF.Unity.Authentication.Scripts;
 using IF.Unity.Diagnostics.Scripts;
-using IF.Unity.Preferences.Scripts;
 using Microsoft.Extensions.Logging.Abstractions;
 using RabbitMQ.Client;
 using Scenes.Grid.Scenes.Process.Scripts;
 using Servers;
 using Servers.Api;
 using Servers.Bus;
-using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 using static Program.Tests.Apm;
@@ -99,19 +93,7 @@ namespace Program.Tests
             var responder = new LayoutResponder(server);
             await responder.StartAsync(CheckoutStaging);
 
-            var services = new GameObject("Services");
-            Object.DontDestroyOnLoad(services);
-            services.AddComponent<PreferencesManagerControl>();
-            services.AddComponent<TokenStorageControl>().AccessToken =
-                StandIns.SignIn.MintAccessToken(StandIns.Alice, StandIns.Client, "openid api", TimeSpan.FromMinutes(30));
-            services.AddComponent<TokenManagerControl>().CloudDetails = new CloudDetails { Name = "stand-in", ApiUrl = api.Address };
-            var affinity = services.AddComponent<ResourceAffinityProviderControl>();
-            services.AddComponent<ApiClientProviderControl>();
-            services.AddComponent<DesktopConfigurationProviderControl>();
-            Engine.Run(2);
-            affinity.SetAllIds(Staging, CheckoutStaging);
-            SceneCatalog.RegisterAll();
-            Engine.LoadFirstScene("Scenes/Grid");
+            GridSession.Open(CheckoutStaging, Staging, api.Address);
             var map = Object.FindAnyObjectByType<ServiceDiagnosticsManagerControl>();
 
             var until = DateTime.UtcNow.AddSeconds(30);

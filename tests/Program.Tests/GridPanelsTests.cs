@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reactive.Subjects;
 using ChartAndGraph;
 using IF.APM.Dto.Abstractions;
 using IF.APM.Dto.Adx.Data;
@@ -53,12 +52,7 @@ namespace Program.Tests
             Engine.FrameDelta = 0.25f;
         }
 
-        private void Feed(params Span[] spans)
-        {
-            var subject = (Subject<Span>)typeof(DiagnosticsReceiverControl).GetField("_spanReceived",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_receiver);
-            foreach (var span in spans) subject.OnNext(span);
-        }
+        private static void Feed(params Span[] spans) => GridSession.Feed(spans);
 
         private static Span S(string service, string name, bool failed = false, int kind = 2, string host = null, long ms = 40, DateTime? end = null,
             params (string, object)[] attributes) => new Span

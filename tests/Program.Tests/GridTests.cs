@@ -41,11 +41,7 @@ namespace Program.Tests
             Engine.Run(2);
         }
 
-        private void Feed(params Span[] spans)
-        {
-            var subject = (Subject<Span>)typeof(DiagnosticsReceiverControl).GetField("_spanReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_receiver);
-            foreach (var span in spans) subject.OnNext(span);
-        }
+        private static void Feed(params Span[] spans) => GridSession.Feed(spans);
 
         private void Feed(params Log[] logs)
         {
