@@ -1,5 +1,6 @@
 // Stand-in for the input devices and the screen: lines on standard input drive the program
-// (key <name>, click <object path>, tap <object path>, type <object path> <text>, show, quit).
+// (key <name>, click <object path>, tap <object path>, type <object path> <text> (a field's text, a dropdown's option,
+// a slider's value), show, quit).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -125,11 +126,32 @@ namespace UnityEngine.StandIn
                 return "typed into " + Engine.PathOf(tmp.gameObject);
             }
             var field = go.GetComponentInChildren<InputField>();
-            if (field == null) return "no input field at " + path;
+            if (field == null) return Choose(go, path, text);
             field.ActivateInputField();
             field.text = text;
             field.OnSubmit(new BaseEventData(EventSystem.current));
             return "typed into " + Engine.PathOf(field.gameObject);
+        }
+
+        /// <summary>A dropdown's option picked by its text, or a slider dragged to a value: the change event fires as the user's does.</summary>
+        private static string Choose(GameObject go, string path, string text)
+        {
+            var tmp = go.GetComponentInChildren<TMP_Dropdown>();
+            var dropdown = go.GetComponentInChildren<Dropdown>();
+            var options = tmp != null ? tmp.options.Select(o => o.text).ToList() : dropdown?.options.Select(o => o.text).ToList();
+            if (options != null)
+            {
+                var index = options.FindIndex(o => string.Equals(o, text, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return "no option " + text + " (options: " + string.Join(", ", options) + ")";
+                if (tmp != null) tmp.value = index; else dropdown.value = index;
+                return "chose " + options[index] + " in " + Engine.PathOf(tmp != null ? tmp.gameObject : dropdown.gameObject);
+            }
+            var slider = go.GetComponentInChildren<Slider>();
+            if (slider == null) return "no input field, dropdown or slider at " + path;
+            if (!float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
+                return "not a number: " + text;
+            slider.value = value;
+            return $"set {Engine.PathOf(slider.gameObject)} to {slider.value:0.##}";
         }
 
         /// <summary>The active objects of the loaded scenes with what they show: the stand-in for looking at the screen.</summary>
@@ -146,7 +168,9 @@ namespace UnityEngine.StandIn
 
         private static void Describe(GameObject go, int depth, StringBuilder sb)
         {
-            if (!go.activeInHierarchy) return;
+            // An inactive object, or one scaled to nothing, shows nothing.
+            var scale = go.transform.localScale;
+            if (!go.activeInHierarchy || Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z)) < 0.01f) return;
             var seen = new List<string>();
             foreach (var c in go.Components)
             {
