@@ -1,13 +1,16 @@
 // Stand-in for the script of the chat page (StreamingAssets/ChatUI/index.html) inside the stand-in web view: when a
 // web view loads that page and the file is there, the page says Ready, a console line "chat <text>" is what the user
 // types into its composer ("/name args" is a command), and what the host posts is written into the page's transcript
-// (a Text under the web view, seen with "show"; finished replies also go to standard output).
+// (a Text under the web view, seen with "show"; finished replies also go to standard output). The http(s) addresses in
+// a reply are links: "link <part of the address>" clicks the newest one that holds it ("link": the newest), and the page
+// asks the host to open it (OpenUrl).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -17,6 +20,7 @@ namespace Vuplex.WebView
     internal static class ChatPage
     {
         private const string Entry = "ChatUI/index.html";
+        private static readonly Regex Link = new Regex(@"https?://[^\s<>()""']*[^\s<>()""'.,;:!?]");
 
         public static void Open(CanvasWebViewPrefab.StandInWebView view, string url)
         {
@@ -24,6 +28,7 @@ namespace Vuplex.WebView
                 || !uri.LocalPath.Replace('\\', '/').EndsWith(Entry, StringComparison.OrdinalIgnoreCase) || !File.Exists(uri.LocalPath))
                 return;
             var lines = new List<string>();
+            var links = new List<string>();
             var current = "";
             var text = new GameObject("ChatPage", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
             text.transform.SetParent(view.Prefab.transform, false);
@@ -41,6 +46,7 @@ namespace Vuplex.WebView
                     case "StreamingEnd":
                         var reply = Field("fullText") ?? current;
                         lines.Add(reply);
+                        links.AddRange(Link.Matches(reply).Select(m => m.Value));
                         current = "";
                         Console.WriteLine("[Chat] " + reply);
                         break;
@@ -67,6 +73,14 @@ namespace Vuplex.WebView
                     view.Emit(Message("UserInput", new { text = typed }));
                 }
                 return "sent to the chat";
+            };
+            ConsoleInput.Commands["link"] = part =>
+            {
+                if (view.Prefab == null) return "the chat page is closed";
+                var url = links.LastOrDefault(l => l.Contains(part, StringComparison.OrdinalIgnoreCase));
+                if (url == null) return "no link" + (part.Length > 0 ? " with " + part : "") + " on the chat page";
+                view.Emit(Message("OpenUrl", new { url }));
+                return "clicked " + url;
             };
             view.Emit(Message("Ready", null));
         }

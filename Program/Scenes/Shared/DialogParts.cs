@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using IF.Unity.UI.Dialog.Scripts;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -39,6 +40,17 @@ namespace Program.Scenes.Shared
             panel.SetActive(false);
             title = Child(panel.transform, "Title", typeof(Text)).GetComponent<Text>();
             return panel;
+        }
+
+        /// <summary>A modal dialog on <paramref name="canvas"/>: its control, title and panel (closed); its rows go under <paramref name="panel"/>.</summary>
+        public static T Dialog<T>(Transform canvas, string name, string title, out Transform panel) where T : ModalDialogControl
+        {
+            var dialog = Child(canvas, name, typeof(T)).GetComponent<T>();
+            dialog.DefaultTitle = title;
+            dialog.DialogPanel = Panel(dialog.transform, out var titleText);
+            dialog.Title = titleText;
+            panel = dialog.DialogPanel.transform;
+            return dialog;
         }
 
         /// <summary>A vertical scroll view; rows go under <paramref name="content"/>.</summary>
