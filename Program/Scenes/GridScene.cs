@@ -40,6 +40,7 @@ namespace Program.Scenes
             BuildAssistant(grid);
             BuildCompanion(grid);
             BuildConsoleAndLocations(grid);
+            BuildPreferences(grid);
         }
 
         /// <summary>What the other parts of the scene hang from.</summary>
@@ -249,5 +250,8 @@ namespace Program.Scenes
 
         /// <summary>The companion (GridScene.Companion.cs).</summary>
         static partial void BuildCompanion(Parts grid);
+
+        /// <summary>The sky, the quality prompt and the pro tip (GridScene.Preferences.cs).</summary>
+        static partial void BuildPreferences(Parts grid);
     }
 }

@@ -26,6 +26,7 @@ namespace Program.Scenes
             new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule));
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
             var tokenManager = LoginScene.TokenManager();
+            SkyBuilder.Build();
             var preferences = PreferencesWindowBuilder.Build(canvas);
 
             var cutscene = new GameObject("CutsceneCamera", typeof(CinemachineMixingCamera));

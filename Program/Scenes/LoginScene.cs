@@ -1,18 +1,21 @@
 using IF.Unity.Authentication.Scripts;
 using IF.Unity.Authentication.WebView;
 using IF.Unity.UI.Dialog.Scripts;
+using IF.Unity.XR.Scripts;
 using Program.Scenes.Shared;
 using Scenes.Login.Scripts;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 
 namespace Program.Scenes
 {
     /// <summary>
     /// Scenes/Login: the licence gate first; once accepted, the login modal (system or embedded browser sign-in,
-    /// resuming a stored session), with the embedded browser's dialog and the preferences window. The token manager
-    /// lives on across scenes.
+    /// resuming a stored session), with the embedded browser's dialog, the preferences window and the sky. The token
+    /// manager and the headset watch live on across scenes.
     /// </summary>
     public static class LoginScene
     {
@@ -22,6 +25,8 @@ namespace Program.Scenes
             new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule));
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
             TokenManager();
+            XrToggle();
+            SkyBuilder.Build();
             var preferences = PreferencesWindowBuilder.Build(canvas);
 
             // The embedded browser: a dialog whose panel holds the host the sign-in web view is put in.
@@ -62,6 +67,16 @@ namespace Program.Scenes
             var go = new GameObject("TokenManager", typeof(TokenStorageControl), typeof(TokenManagerControl));
             Object.DontDestroyOnLoad(go);
             return go.GetComponent<TokenManagerControl>();
+        }
+
+        /// <summary>The headset watch (made once; it keeps itself across scenes): no headset is attached here, so it reports none.</summary>
+        private static void XrToggle()
+        {
+            if (Object.FindFirstObjectByType<XrToggleControl>(FindObjectsInactive.Include) != null) return;
+            using var wiring = Engine.Deferred();
+            var xr = new GameObject("XrToggle", typeof(XrToggleControl)).GetComponent<XrToggleControl>();
+            xr.HmdPositionChanged = InputActionReference.Create(new InputAction("HMD position", binding: "<XRHMD>/centerEyePosition"));
+            xr.HmdRotationChanged = InputActionReference.Create(new InputAction("HMD rotation", binding: "<XRHMD>/centerEyeRotation"));
         }
     }
 }
