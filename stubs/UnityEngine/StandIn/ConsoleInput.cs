@@ -143,7 +143,7 @@ namespace UnityEngine.StandIn
             {
                 var index = options.FindIndex(o => string.Equals(o, text, StringComparison.OrdinalIgnoreCase));
                 if (index < 0) return "no option " + text + " (options: " + string.Join(", ", options) + ")";
-                if (tmp != null) tmp.value = index; else dropdown.value = index;
+                if (tmp != null) { tmp.value = index; tmp.Hide(); } else dropdown.value = index;
                 return "chose " + options[index] + " in " + Engine.PathOf(tmp != null ? tmp.gameObject : dropdown.gameObject);
             }
             var slider = go.GetComponentInChildren<Slider>();
@@ -182,7 +182,7 @@ namespace UnityEngine.StandIn
                     case Text t when t.isActiveAndEnabled && t.text.Length > 0: seen.Add($"\"{t.text}\""); break;
                     case Toggle t: seen.Add(t.isOn ? "[x]" : "[ ]"); break;
                     case Slider s: seen.Add($"[slider {s.value:0.##}]"); break;
-                    case TMP_Dropdown d: seen.Add($"[dropdown {(d.options.Count > d.value ? d.options[d.value].text : "")}]"); break;
+                    case TMP_Dropdown d: seen.Add($"[dropdown {(d.options.Count > d.value ? d.options[d.value].text : "")}{(d.IsExpanded ? ": " + string.Join(" | ", d.options.Select(o => o.text)) : "")}]"); break;
                     case Button b: seen.Add(b.IsInteractable() ? "[button]" : "[button disabled]"); break;
                 }
             }
