@@ -138,6 +138,10 @@ namespace UnityEngine.StandIn
         {
             var tmp = go.GetComponentInChildren<TMP_Dropdown>();
             var dropdown = go.GetComponentInChildren<Dropdown>();
+            var slider = go.GetComponentInChildren<Slider>();
+            var control = (Selectable)tmp ?? (Selectable)dropdown ?? slider;
+            if (control == null) return "no input field, dropdown or slider at " + path;
+            if (!control.IsInteractable()) return Engine.PathOf(control.gameObject) + " is disabled";
             var options = tmp != null ? tmp.options.Select(o => o.text).ToList() : dropdown?.options.Select(o => o.text).ToList();
             if (options != null)
             {
@@ -146,8 +150,6 @@ namespace UnityEngine.StandIn
                 if (tmp != null) { tmp.value = index; tmp.Hide(); } else dropdown.value = index;
                 return "chose " + options[index] + " in " + Engine.PathOf(tmp != null ? tmp.gameObject : dropdown.gameObject);
             }
-            var slider = go.GetComponentInChildren<Slider>();
-            if (slider == null) return "no input field, dropdown or slider at " + path;
             if (!float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 return "not a number: " + text;
             slider.value = value;
