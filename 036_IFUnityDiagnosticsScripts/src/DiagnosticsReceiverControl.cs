@@ -223,6 +223,12 @@ namespace IF.Unity.Diagnostics.Scripts
                 // Later loads arrive through the OnLoaded listener.
                 OnInstanceConfigLoaded(_desktopConfigProvider.Value);
             }
+
+            if (_preferencesManager.IsConfigured)
+            {
+                // Preferences loaded before this component was enabled (at sign-in) are read here.
+                OnPreferencesLoaded(_preferencesManager.Value);
+            }
         }
 
         protected override void OnDisable()
