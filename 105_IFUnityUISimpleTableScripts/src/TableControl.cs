@@ -41,6 +41,8 @@ namespace IF.Unity.UI.SimpleTable.Scripts
 
         public bool Tappable { get; set; }
 
+        /// <summary>Kept with the table, so a copy of a table draws no second header row.</summary>
+        [SerializeField]
         private GameObject _header;
         private readonly List<GameObject> _rows = new List<GameObject>();
 

@@ -120,6 +120,7 @@ namespace Program.Scenes
             using var wiring = Engine.Deferred();
             var ring = Child(grid.Root.transform, "ChartRing", typeof(ScreenRingControl), typeof(ChartScreenRingContentManagerControl));
             ring.transform.position = new Vector3(0f, 20f, -40f);
+            RingKeys(ring.GetComponent<ScreenRingControl>());
             var charts = ring.GetComponent<ChartScreenRingContentManagerControl>();
             charts.Width = 1280;
             charts.Height = 720;

@@ -49,7 +49,7 @@ namespace Program.Scenes
             Table<ConsumableTableDataProvider>(screens.transform, "Consumables", "Type", "Machine", "Time");
             Table<ConsumerTableDataProvider>(screens.transform, "Consumers", "Consumer", "Machine", "Time");
             Table<CorrelationTableDataProvider>(screens.transform, "Correlations", "Correlation", "Seen", "Done", "Type");
-            Table<MachineTableDataProvider>(screens.transform, "Machines", "Machine", "Instance", "CPU", "RAM", "Time");
+            Table<MachineTableDataProvider>(screens.transform, "Machines", "Environment", "Machine", "Instance", "CPU", "RAM", "Time");
             Table<ShardKeyTableDataProvider>(screens.transform, "ShardKeys", "Shard key", "Share %", "Machine", "Time");
             Table<SystemGenAiCostTableDataProvider>(screens.transform, "GenAiCost", "System", "Cost", "Burn", "Tokens", "In/Out");
 
@@ -70,6 +70,7 @@ namespace Program.Scenes
             // The timeline: a playhead that sweeps the grid once a minute.
             var timeline = Child(panels.transform, "Timeline", typeof(TimelineClockControl)).GetComponent<TimelineClockControl>();
             timeline.Realtime = Child(timeline.transform, "Playhead");
+            timeline.RealtimeValue = Label(timeline.Realtime.transform, "Clock");
 
             // Trace stages counted into the meter and plotted once a second.
             var chart = Child(panels.transform, "StageChart", typeof(GraphChart), typeof(TraceStageStreamControl));
@@ -89,6 +90,7 @@ namespace Program.Scenes
             // The trace filter ring: every screen offers the facets of the last hour; the chosen ones are saved per grid.
             var ring = Child(panels.transform, "FilterRing", typeof(ScreenRingControl), typeof(ConsumableFilterRingContentManagerControl))
                 .GetComponent<ConsumableFilterRingContentManagerControl>();
+            RingKeys(ring.GetComponent<ScreenRingControl>());
             using (Engine.Assets())
                 ring.ContentScreen = FilterScreen(grid.Root.GetComponentInChildren<FilterManagerControl>(true));
             Button(grid.Canvas.transform, "Filters", () =>
@@ -108,6 +110,7 @@ namespace Program.Scenes
         {
             var control = facility.GetComponent<GenericFacilityControl>();
             facility.AddComponent<ServiceFacilityToolTipProvider>().Parent = control;
+            control.HasTooltip = true;
             var card = Child(facility.transform, "Card");
             Table<FacilityErrorTableDataProvider>(card.transform, "Errors", "Time", "Operation", "Duration");
             Table<FacilityLogTableDataProvider>(card.transform, "Logs", "Time", "Message", "Severity");
@@ -167,6 +170,13 @@ namespace Program.Scenes
             option.RemoveButton.Parent = option;
             control.FilterOption = option.gameObject;
             return screen;
+        }
+
+        /// <summary>A ring turns back and forth on Shift+comma and Shift+period (its alternate keys).</summary>
+        private static void RingKeys(ScreenRingControl ring)
+        {
+            ring.PreviousAction = InputActionReference.Create(new InputAction("Ring previous", binding: "<Keyboard>/comma"));
+            ring.NextAction = InputActionReference.Create(new InputAction("Ring next", binding: "<Keyboard>/period"));
         }
 
         private static ViewPortControlsControl.ViewPort View(Transform parent, string name, int layers, OutputChannels channels)

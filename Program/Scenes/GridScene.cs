@@ -20,7 +20,9 @@ using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 
 namespace Program.Scenes
 {
@@ -71,6 +73,19 @@ namespace Program.Scenes
             var writer = telemetry.GetComponent<DiagnosticsStorageWriterControl>();
             writer.Receiver = telemetry.GetComponent<DiagnosticsReceiverControl>();
             writer.StorageProvider = telemetry.GetComponent<TemporaryStorageProviderControl>();
+            // Play and pause (also P) stop and restart time on the grid.
+            var player = telemetry.GetComponent<PlayerControlsControl>();
+            player.PlayButton = DialogParts.Button(canvas.transform, "Play", "Play").gameObject;
+            player.PauseButton = DialogParts.Button(canvas.transform, "Pause", "Pause").gameObject;
+            player.PauseAction = InputActionReference.Create(new InputAction("Pause", InputActionType.Button, "<Keyboard>/p"));
+
+            // The status label: connecting (with the loading indicator), the grid's name once connected, or disconnected.
+            var status = DialogParts.Child(canvas.transform, "Status", typeof(DiagnosticsLabelControl)).GetComponent<DiagnosticsLabelControl>();
+            status.TitleValue = DialogParts.Label(status.transform, "Grid").gameObject;
+            status.Connecting = DialogParts.Label(status.transform, "Connecting", "Connecting…").gameObject;
+            status.LoadingIndicator = DialogParts.Child(status.transform, "LoadingIndicator", typeof(Image));
+            status.Disconnected = DialogParts.Label(status.transform, "Disconnected", "Disconnected").gameObject;
+            foreach (Transform state in status.transform) state.gameObject.SetActive(false);
 
             // Camera targets: services framed by the grid camera, blocks by the block group; the map the blocks take.
             var services = Child(root, "ServiceTargets", typeof(CinemachineTargetGroup), typeof(ServiceCameraTargetGroupProvider), typeof(CohortServiceCameraTargetGroupProvider));

@@ -62,6 +62,12 @@ namespace Scenes.Grid.Scripts
 			// Only x changes; the playhead keeps its y and z.
 			localPos.x = this.CurrentX;
 			this.Realtime.transform.localPosition    = localPos;
+
+			// The hand's label reads the time it marks.
+			if (this.RealtimeValue != null)
+			{
+				this.RealtimeValue.text = DateTime.Now.ToLongTimeString();
+			}
 		}
 
 		[Header("Debug")]
