@@ -35,11 +35,11 @@ namespace Program.Scenes
             var panels = Child(grid.Root.transform, "Panels", typeof(GenAiPricingProviderControl), typeof(FacilityFireBudgetControl),
                 typeof(TraceStageCountingControl), typeof(DemoScreenDataControl), typeof(MouseToolTipManagerControl));
 
-            // The mouse tooltips on the canvas; Ctrl+C copies the one shown.
+            // The mouse tooltips on the canvas; F6 copies the one shown (as the tooltips say).
             var tooltips = panels.GetComponent<MouseToolTipManagerControl>();
             tooltips.SimpleMouseToolTip = Tooltip(grid.Canvas.transform, "SimpleTooltip");
             tooltips.DetailedMouseToolTip = Tooltip(grid.Canvas.transform, "DetailedTooltip");
-            tooltips.CopyAction = InputActionReference.Create(new InputAction("Copy", InputActionType.Button, "<Keyboard>/c"));
+            tooltips.CopyAction = InputActionReference.Create(new InputAction("Copy", InputActionType.Button, "<Keyboard>/f6"));
 
             var screens = Child(panels.transform, "Screens");
             Table<ServiceTableDataProvider>(screens.transform, "Services", "Service", "Alias", "Status", "Ops", "Idle", "Edges");

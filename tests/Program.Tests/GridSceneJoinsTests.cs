@@ -48,7 +48,7 @@ namespace Program.Tests
         private GameObject Node(string service) => _map.TryGetFacility("service:" + service, out var node) ? node : null;
 
         [Fact]
-        public void HoveringAFacility_ShowsItsTooltip_WithTheServiceVersions()
+        public void HoveringAFacility_ShowsItsTooltip_WithTheServiceVersions_AndF6CopiesIt()
         {
             Open();
             GridSession.Feed(S("web", "GET /"));
@@ -59,6 +59,9 @@ namespace Program.Tests
             Node("web").GetComponent<GenericFacilityControl>().FireHover();
             Assert.True(tips.DetailedMouseToolTip.gameObject.activeSelf);
             Assert.True(Engine.RunUntil(() => tips.DetailedMouseToolTip.Tooltip.Contains("2.4.1"), 600), tips.DetailedMouseToolTip.Tooltip);
+            // F6 copies it, as the tooltip says.
+            ConsoleInput.Execute("key f6");
+            Assert.Contains("2.4.1", GUIUtility.systemCopyBuffer);
         }
 
         [Fact]
