@@ -32,7 +32,9 @@ namespace Program.Scenes
         static partial void BuildAssistant(Parts grid)
         {
             var canvas = grid.Canvas.transform;
-            DiagnosticsRoom(grid, SceneContext(grid));
+            var gridLocation = SceneContext(grid);
+            DiagnosticsRoom(grid, gridLocation);
+            Rooms(grid, gridLocation);
             Charts(grid, canvas);
 
             AssistantController controller;
