@@ -66,6 +66,15 @@ namespace Program.Scenes.Shared
             controls.QueueCountValue = DialogParts.Label(controls.transform, "Queue");
             controls.StopAction = InputActionReference.Create(new InputAction("Stop assistant", binding: "<Keyboard>/escape"));
             controls.MuteAction = InputActionReference.Create(new InputAction("Mute assistant", binding: "<Keyboard>/f8"));
+
+            // Where am I: the toggle shows or hides the current location's name, read from the scene's context applicator.
+            var where = DialogParts.Child(controls.transform, "WhereAmI", typeof(Toggle), typeof(WhereAmIControl)).GetComponent<WhereAmIControl>();
+            DialogParts.Label(where.transform, "Label", "Where am I?");
+            var popup = DialogParts.Child(where.transform, "Location");
+            popup.SetActive(false);
+            CompanionBuilder.Wire(where, "_container", popup);
+            CompanionBuilder.Wire(where, "_locationText", DialogParts.Label(popup.transform, "Name"));
+            where.GetComponent<Toggle>().onValueChanged.AddListener(where.OnToggled);
         }
 
         private static T Dialog<T>(Transform canvas, string name, string title, out Transform panel) where T : ModalDialogControl
