@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using IF.Unity.Avatar.Scripts.Platform;
 using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.IO.Scripts;
 using IF.Unity.Pulse.Scripts;
@@ -172,8 +173,13 @@ namespace Program.Scenes
         {
             var go = Child(parent, name, typeof(BoxCollider), typeof(DirectedGraphEdgeManagerControl), typeof(PulseManagerControl));
             facility = go.AddComponent<T>();
-            var platform = Child(go.transform, "Platform", typeof(BoxCollider));
+            var platform = Child(go.transform, "Platform", typeof(BoxCollider), typeof(Rigidbody), typeof(PlatformControl));
             platform.transform.localScale = new Vector3(20f, 1f, 20f);
+            // Its deck (a trigger over the platform): the avatar standing on it rides the facility.
+            var deck = platform.AddComponent<BoxCollider>();
+            (deck.isTrigger, deck.center) = (true, Vector3.up);
+            platform.GetComponent<Rigidbody>().isKinematic = true;
+            platform.GetComponent<PlatformControl>().RigidBody = platform.GetComponent<Rigidbody>();
             var occupied = Child(platform.transform, "Occupied", typeof(FacilityOccupancyNotifierControl), typeof(FacilityFreezeNotifierControl));
             occupied.SetActive(false);
             facility.ObjectsToEnableOnSelect.Add(occupied);

@@ -95,10 +95,7 @@ namespace JohnStairs.RCC.Character.Motor
         public bool IsMovingWithMovingGround() => MoveWithMovingGround;
         public bool IsGroundAffectingJumping() => GroundAffectsJumping;
 
-        public void OnExternalMovement(Vector3 movement, Quaternion rotation)
-        {
-            transform.position += movement;
-            transform.rotation = rotation * transform.rotation;
-        }
+        /// <summary>Told of a move something else already made (the character stands where it was put): the fall restarts from there.</summary>
+        public void OnExternalMovement(Vector3 movement, Quaternion rotation) => _fallSpeed = 0f;
     }
 }

@@ -268,7 +268,8 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
         public Vector3 ClosestPoint(Vector3 position) => ColliderShape.ClosestPoint(this, position);
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        /// <summary>The body it moves with: its own or a parent's; a character controller is a body of its own (one it rides on does not take it in).</summary>
+        public Rigidbody attachedRigidbody => this is CharacterController ? GetComponent<Rigidbody>() : GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
