@@ -1,7 +1,8 @@
 // APM API stand-in, assistant area: chat (whole or streamed) through a stand-in model, speech to text and back, the
 // voice catalog and the user's global preferences. The stand-in model answers a turn from the request alone: a
-// prompt naming one of the client's tools gets a call of that tool (arguments: the first {...} in the prompt); once
-// the history ends with that tool's result, the reply reports it; anything else is answered in a plain sentence.
+// prompt naming one of the client's tools gets a call of that tool (the longest name that occurs; arguments: the
+// first {...} in the prompt); once the history ends with that tool's result, the reply reports it; anything else is
+// answered in a plain sentence.
 // Every chat answer carries the instance's energy (X-Energy-State/Level/Resets-At); spent energy answers 429.
 using System.Collections.Concurrent;
 using System.Text;
@@ -16,7 +17,8 @@ namespace Servers.Api;
 public sealed class AssistantArea : IApiArea
 {
     public const string Model = "standin-model";
-    private readonly ConcurrentDictionary<Guid, (int Level, DateTimeOffset? ResetsAt)> _energy = new();
+    /// <summary>Per instance, the energy left since its first chat (the enter-instance answer reports it too).</summary>
+    public static readonly ConcurrentDictionary<Guid, (int Level, DateTimeOffset? ResetsAt)> LiveEnergy = new();
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> _preferences = new();
 
     public void Map(RouteGroupBuilder api, StandInData data)
@@ -37,7 +39,7 @@ public sealed class AssistantArea : IApiArea
         {
             if (Instance(instance, ApiCaller.Of(http).Subject) is not { Tiers: not null } found)
                 return ApiServer.Problem(403, "This instance has no assistant for you.");
-            var (level, resetsAt) = _energy.AddOrUpdate(instance, _ => (found.Energy?.Level ?? 100, null), (_, e) =>
+            var (level, resetsAt) = LiveEnergy.AddOrUpdate(instance, _ => (found.Energy?.Level ?? 100, null), (_, e) =>
                 e.ResetsAt is { } at && at <= DateTimeOffset.UtcNow ? (100, null) : e);
             if (level <= 0)
             {
@@ -46,7 +48,7 @@ public sealed class AssistantArea : IApiArea
             }
             level = Math.Max(0, level - perChat);
             resetsAt = level == 0 ? DateTimeOffset.UtcNow.AddMinutes(resetMinutes) : resetsAt;
-            _energy[instance] = (level, resetsAt);
+            LiveEnergy[instance] = (level, resetsAt);
             Energy(http, level, resetsAt);
 
             var request = await JsonNode.ParseAsync(http.Request.Body) as JsonObject ?? new JsonObject();
@@ -100,9 +102,19 @@ public sealed class AssistantArea : IApiArea
         });
     }
 
+    /// <summary>The instance's energy now: the level its chats left (until it replenishes), else the configured one.</summary>
+    public static EnergyData Live(Guid instance, EnergyData configured)
+    {
+        if (!LiveEnergy.TryGetValue(instance, out var e)) return configured;
+        var level = e.ResetsAt <= DateTimeOffset.UtcNow ? 100 : e.Level;
+        return new EnergyData { State = State(level), Level = level };
+    }
+
+    private static string State(int level) => level <= 0 ? "Exhausted" : level > 50 ? "Rested" : "Normal";
+
     private static void Energy(HttpContext http, int level, DateTimeOffset? resetsAt)
     {
-        http.Response.Headers["X-Energy-State"] = level <= 0 ? "Exhausted" : level > 50 ? "Rested" : "Normal";
+        http.Response.Headers["X-Energy-State"] = State(level);
         http.Response.Headers["X-Energy-Level"] = level.ToString();
         if (resetsAt is { } at) http.Response.Headers["X-Energy-Resets-At"] = at.ToString("O");
     }
@@ -121,8 +133,8 @@ public sealed class AssistantArea : IApiArea
             return ($"{called} says: {last["content"]}", new List<object>());
         }
         var named = request["toolChoice"]?.ToString() == "None" ? null
-            : tools.FirstOrDefault(t => prompt.Contains(t, StringComparison.OrdinalIgnoreCase))
-              ?? tools.FirstOrDefault(t => t.Contains('-') && prompt.Contains(t[(t.LastIndexOf('-') + 1)..], StringComparison.OrdinalIgnoreCase));
+            : tools.Where(t => prompt.Contains(t, StringComparison.OrdinalIgnoreCase)).MaxBy(t => t.Length)
+              ?? tools.Where(t => t.Contains('-') && prompt.Contains(t[(t.LastIndexOf('-') + 1)..], StringComparison.OrdinalIgnoreCase)).MaxBy(t => t.Length - t.LastIndexOf('-'));
         if (named != null)
         {
             int open = prompt.IndexOf('{'), close = prompt.LastIndexOf('}');
