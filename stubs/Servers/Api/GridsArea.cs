@@ -1,4 +1,5 @@
-// APM API stand-in, grids area: the grid picker, one grid, the spaces, and entering an instance (grid or space).
+// APM API stand-in, grids area: the grid picker, one grid, the spaces, and entering an instance (grid or space; its
+// energy as the assistant's chats left it).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -32,10 +33,10 @@ public sealed class GridsArea : IApiArea
             if (body?.TargetSecondaryId is not { } target) return ApiServer.Problem(400, "targetSecondaryId is required.");
             if (store.Find(target) is { } grid)
                 return store.MayAccess(ApiCaller.Of(http).Subject, grid)
-                    ? Results.Json(Instance(grid.InstanceId ?? grid.SecondaryId, grid.Name, grid.Scope, grid.Assistant, grid.Energy, data.Read<BusData>("bus")), StandInData.Json)
+                    ? Results.Json(Instance(grid.InstanceId ?? grid.SecondaryId, grid.Name, grid.Scope, grid.Assistant, AssistantArea.Live(grid.InstanceId ?? grid.SecondaryId, grid.Energy), data.Read<BusData>("bus")), StandInData.Json)
                     : ApiServer.Problem(403, "This grid is not shared with you.");
             if (store.Spaces.FirstOrDefault(s => s.SecondaryId == target) is { } space)
-                return Results.Json(Instance(space.InstanceId ?? space.SecondaryId, space.Name, "Global", space.Assistant, space.Energy), StandInData.Json);
+                return Results.Json(Instance(space.InstanceId ?? space.SecondaryId, space.Name, "Global", space.Assistant, AssistantArea.Live(space.InstanceId ?? space.SecondaryId, space.Energy)), StandInData.Json);
             return ApiServer.Problem(404, "No grid or space has that id.");
         });
     }

@@ -104,17 +104,20 @@ public class ApmProxyChatTransport : IProxyChatTransport
     /// <summary>
     /// Status codes outside 100..599 cannot form a valid HTTP status, so they fall back to 500; for
     /// example a code of 0 becomes 500. The body prefers the raw server response text and uses the
-    /// exception message only when the response is null.
+    /// exception message only when the response is null. The response's headers (the energy ones among them) are kept.
     /// </summary>
     private static HttpResponseMessage ApiExceptionToResponse(ApiException ex)
     {
-        return new HttpResponseMessage
+        var response = new HttpResponseMessage
         {
             StatusCode = (System.Net.HttpStatusCode)(ex.StatusCode >= 100 && ex.StatusCode <= 599
                 ? ex.StatusCode
                 : 500),
             Content = new StringContent(ex.Response ?? ex.Message)
         };
+        foreach (var header in ex.Headers ?? new Dictionary<string, IEnumerable<string>>())
+            response.Headers.TryAddWithoutValidation(header.Key, header.Value);
+        return response;
     }
 
     /// <summary>
