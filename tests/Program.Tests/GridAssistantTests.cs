@@ -187,7 +187,7 @@ namespace Program.Tests
                 ["GetAlertSummary"] = ("{}", "error rate"), ["GetIncidentTimeline"] = ("{}", "failed: GET /checkout"), ["GetDeploymentCorrelation"] = ("{}", "Changes"),
                 ["GetComparison"] = ("{}", "Baseline"), ["GetSlowestEndpoints"] = ("{}", "POST /orders"), ["GetLogs"] = (Range(), "handled the order"),
                 ["GetLog"] = ($"{{\"SpanId\":\"{span}\"}}", "orders handled"), ["GetGridInfo"] = ("{}", "Checkout"), ["GetRangeData"] = (Range("\"ChartId\":\"6f1c2a8e-3b1d-4c55-9a0e-1d2f3a4b5c01\","), "Requests per minute"),
-                ["GetDashboard"] = ("{\"DashboardSecondaryId\":\"00000000-0000-0000-0000-000000000000\"}", "Latency p95"), ["GetTraceFilterFacets"] = (Range(), "GET /checkout"),
+                ["GetDashboard"] = ("{\"DashboardSecondaryId\":\"00000000-0000-0000-0000-000000000000\"}", "Latency p95"), ["GetTraceFilterFacets"] = (Range(), "web.example"),
                 ["GetLogFilterFacets"] = (Range(), "severity"), ["GetTrace"] = ($"{{\"SpanId\":\"{span}\"}}", trace), ["GetTraceSpans"] = ($"{{\"TraceId\":\"{trace}\"}}", "SELECT orders"),
                 ["GetTraceSpanTags"] = ($"{{\"SpanId\":\"{span}\"}}", "service.instance.id"), ["GetTraceSpanEvents"] = ($"{{\"SpanId\":\"{span}\"}}", "events"),
                 ["GetTraceErrors"] = ($"{{\"TraceId\":\"{trace}\"}}", "POST /orders"), ["GetTraceLogs"] = ($"{{\"TraceId\":\"{trace}\"}}", "web handled the order")

@@ -306,7 +306,9 @@ public sealed class TelemetryArea : IApiArea
         g.MapGet("/traces/filters", (Guid grid, string rangeStart, string rangeEnd) =>
         {
             var spans = InRange(grid, rangeStart, rangeEnd);
-            return Json(new { Facets = new[] { Facet("service.name", spans.Select(s => s.Service)), Facet("operation", spans.Select(s => s.Name)), Facet("status", spans.Select(s => s.Error ? "error" : "ok")) } });
+            // Under the keys the program filters spans on: the host (resource host.name), then each span tag.
+            return Json(new { Facets = new[] { Facet("host.name", spans.Select(s => s.Resource.GetValueOrDefault("host.name"))) }
+                .Concat(spans.SelectMany(s => s.Tags.Keys).Distinct().OrderBy(k => k, StringComparer.Ordinal).Select(k => Facet(k, spans.Select(s => s.Tags.GetValueOrDefault(k))))) });
         });
         g.MapGet("/logs/filters", (Guid grid, string rangeStart, string rangeEnd) =>
         {
