@@ -97,6 +97,7 @@ namespace Scenes.Grid.Scenes.Scripts.Assistant
             // Span tools build on the same APM context, adding temporary storage.
             var spanToolContext = new SpanToolContext(_storageProvider, apmToolContext);
 
+            services.AddSingleton<ITool>(new GetAvailableChartsTool(_toolLogger));
             services.AddSingleton<ITool>(new GetRangeDataTool(apmToolContext));
             services.AddSingleton<ITool>(new GetDashboardTool(apmToolContext));
             services.AddSingleton<ITool>(new GetTraceFilterFacetsTool(apmToolContext));
