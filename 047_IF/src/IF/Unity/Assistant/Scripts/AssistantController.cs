@@ -951,6 +951,10 @@ namespace IF.Unity.Assistant.Scripts
         /// </summary>
         private System.Collections.IEnumerator ProcessQueueCoroutine()
         {
+            // One frame first, so StartCoroutine returns (and _queueCoroutine is set) before a turn can finish and
+            // clear it; otherwise a finished coroutine would be kept and later prompts never started.
+            yield return null;
+
             // Multimodal turns take precedence over queued text prompts.
             while (true)
             {
