@@ -186,7 +186,7 @@ namespace IF.AI.Assistant.Core
             ToolResult result;
             object parameters = null;
             var watch = Stopwatch.StartNew();
-            if (_approval != null && !await _approval.IsAllowedAsync(tool.Name, argumentsJson, DisplayName, cancellationToken).ConfigureAwait(false))
+            if (_approval != null && !await _approval.IsAllowedAsync(tool.Name, argumentsJson, agentContext: null, cancellationToken).ConfigureAwait(false))
             {
                 result = ToolResult.Failure($"The user did not allow {tool.Name} to run. Do not call it again for this request.");
             }
