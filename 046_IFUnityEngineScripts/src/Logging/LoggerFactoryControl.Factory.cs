@@ -38,7 +38,8 @@ namespace IF.Unity.Engine.Scripts.Logging
             {
                 builder.AddConfiguration(_configuration.GetSection("Logging"));
                 builder.AddUnityConsole();
-                builder.AddSerilog(Log.Logger);
+                // The provider alone: AddSerilog would add a pass-all filter, so the file would ignore the levels.
+                builder.AddProvider(new Serilog.Extensions.Logging.SerilogLoggerProvider(Log.Logger));
             });
         }
     }
