@@ -55,6 +55,11 @@ namespace Program
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
                 Application.dataPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Data");
             SceneCatalog.RegisterAll();
+            if (!Application.CanStreamedLevelBeLoaded(scene))
+            {
+                Console.Error.WriteLine($"no scene '{scene}'; the scenes: {string.Join(", ", Engine.ScenePaths)}");
+                return 2;
+            }
             var assemblies = new[] { typeof(Start).Assembly };
             Engine.RunInitializers(assemblies, RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunInitializers(assemblies, RuntimeInitializeLoadType.AfterAssembliesLoaded);

@@ -53,6 +53,7 @@ namespace UnityEngine
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static string absoluteURL => "";
+        public static bool CanStreamedLevelBeLoaded(string levelName) => Engine.HasScene(levelName);
 
         /// <summary>What OpenURL was asked to open, in order (nothing is launched).</summary>
         public static readonly List<string> OpenedUrls = new List<string>();
