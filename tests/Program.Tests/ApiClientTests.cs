@@ -58,6 +58,7 @@ namespace Program.Tests
         [Fact]
         public async Task EnteringAGridGivesTheInstanceItsAssistantTiersAndEnergy()
         {
+            Servers.Api.AssistantArea.LiveEnergy.TryRemove(new Guid("5e8d2a10-3333-4b7c-9d0e-000000000001"), out _);   // no chat has spent any yet
             var entered = await new GeneralClient(As(StandIns.Alice), Http).EnterInstanceAsync(new EnterInstanceInputModel(Checkout));
             Assert.Equal((new Guid("5e8d2a10-3333-4b7c-9d0e-000000000001"), "Checkout", Scope.Environment),
                 (entered.Instance.Id.Value, entered.Instance.Name, entered.Instance.Scope.Value));

@@ -156,7 +156,7 @@ namespace Program.Tests
             var tool = new GetAvailableChartsTool();
             var result = await tool.ExecuteAsync(new IF.AI.Assistant.Abstractions.EmptyParameters());
             var charts = JsonDocument.Parse(result.Value.ToString()).RootElement.EnumerateArray().ToList();
-            Assert.Contains(charts, c => c.GetProperty("Title").GetString().StartsWith("Apdex") && c.GetProperty("Query").GetString().Contains("traces_span_metrics"));
+            Assert.Contains(charts, c => c.GetProperty("Title").GetString() == "Requests per minute" && c.GetProperty("Query").GetString().Contains("traces_span_metrics"));
             Assert.All(charts, c => Assert.Contains(c.GetProperty("Type").GetString(), new[] { "sparkline", "scalar", "gauge", "donut", "area", "flat-bar", "table" }));
             Assert.Equal(charts.Count, charts.Select(c => c.GetProperty("Id").GetGuid()).Distinct().Count());
             Assert.Equal("Listed available charts", tool.GetActionSummary(null, result).Description);
