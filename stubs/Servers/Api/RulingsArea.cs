@@ -12,12 +12,19 @@ public sealed class RulingsArea : IApiArea
     private readonly object _gate = new();
     private readonly Dictionary<string, object> _decided = new();
 
+    /// <summary>Per server's data, a grid's renames in force (recorded, not separated again): what its layout server folds in.</summary>
+    public static readonly System.Runtime.CompilerServices.ConditionalWeakTable<StandInData, Func<Guid, List<(string From, string To)>>> InForce = new();
+
     public void Map(RouteGroupBuilder api, StandInData data)
     {
         var now = DateTimeOffset.UtcNow;
         var versions = (data.Read<List<VersionData>>("serviceVersions") ?? new()).Select(v => v.Copy()).ToList();
         var proposals = (data.Read<List<ProposalData>>("renameProposals") ?? new()).Select(p => p.Copy()).ToList();
         var history = (data.Read<List<HistoryData>>("renameHistory") ?? new()).Select(h => h.Copy()).ToList();
+        InForce.AddOrUpdate(data, grid =>
+        {
+            lock (_gate) return history.Where(h => h.Grid == grid && h.HistoryKind == "recorded" && h.CanSeparateAgain).Select(h => (h.FromNodeId, h.ToNodeId)).ToList();
+        });
 
         api.MapGet("/grids/{grid:guid}/service-versions", (HttpRequest request, Guid grid, string rangeStart, string rangeEnd,
             string nodeId, string version, string sort, string cursor, int? pageSize) =>

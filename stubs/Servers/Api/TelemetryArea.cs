@@ -43,7 +43,7 @@ public sealed class TelemetryStore
     private readonly ConcurrentQueue<SpanRecord> _spans = new();
     private readonly ConcurrentQueue<LogRecordEntry> _logs = new();
 
-    public IEnumerable<SpanRecord> Spans(Guid grid) => _spans.Where(s => s.Grid == grid);
+    public IEnumerable<SpanRecord> Spans(Guid? grid) => _spans.Where(s => grid == null || s.Grid == grid);
     public IEnumerable<LogRecordEntry> Logs(Guid grid) => _logs.Where(l => l.Grid == grid);
 
     /// <summary>Files one bus message by its routing key (message type, then the grid).</summary>
@@ -140,6 +140,10 @@ public sealed class TelemetryArea : IApiArea
         bound.Task.Wait(TimeSpan.FromSeconds(3));   // a broker on this machine binds at once; without one the API starts anyway
         var dashboards = data.Read<List<DashboardData>>("dashboards") ?? new();
         var grids = new GridStore(data);
+        var exchange = data.Read<BusData>("bus")?.Exchange ?? "apm.telemetry";
+        _ = Bus.LayoutServer.RunAsync(new Bus.BusProxyOptions(), exchange, store, grids.Grids.Where(x => x.LayoutSource == "server").Select(x => x.SecondaryId).ToList(),
+            grid => RulingsArea.InForce.TryGetValue(data, out var renames) ? renames(grid) : new(), lifetime.ApplicationStopping);
+        _ = Bus.ReplayServer.RunAsync(new Bus.BusProxyOptions(), exchange, store, lifetime.ApplicationStopping);
 
         var g = api.MapGroup("/grids/{grid:guid}/telemetry").AddEndpointFilter(async (context, next) =>
         {

@@ -1,6 +1,7 @@
 // Stand-in for the instrumented services and their collector: publishes OTLP trace and log export messages for a grid
 // to the broker's telemetry exchange, routed as the collector does ("<message type>.<grid:N>", protobuf body, 5 min
-// expiry). One trace is the call chain web → orders (server) → orders calls db.example:5432 (client), with a log per
+// expiry). One trace is the call chain web → orders (server) → orders calls db.example:5432 (client) and publishes an
+// OrderPlaced message to the "shipments" queue (producer), which orders-worker consumes (consumer), with a log per
 // service. `--publish-demo` on the servers publishes one such trace a second for every grid in the data.
 using Google.Protobuf;
 using OpenTelemetry.Proto.Collector.Logs.V1;
@@ -16,17 +17,19 @@ namespace Servers.Bus;
 
 public static class TelemetryPublisher
 {
-    /// <summary>Publishes one trace (three spans; failed: the two server spans fail) and its two logs for <paramref name="grid"/>.</summary>
+    /// <summary>Publishes one trace (five spans; failed: the two server spans fail) and its two logs for <paramref name="grid"/>.</summary>
     public static async Task PublishAsync(IConnection connection, string exchange, Guid grid, string traceId = null, bool failed = false)
     {
         var trace = ByteString.CopyFrom(Convert.FromHexString(traceId ?? Guid.NewGuid().ToString("N")));
         var now = DateTime.UtcNow;
-        var (root, server) = (Id(), Id());
+        var (root, server, publish) = (Id(), Id(), Id());
         var traces = new ExportTraceServiceRequest();
         traces.ResourceSpans.Add(SpansOf("web", Make(trace, root, ByteString.Empty, "GET /checkout", OtlpSpan.Types.SpanKind.Server, now, failed)));
         traces.ResourceSpans.Add(SpansOf("orders",
             Make(trace, server, root, "POST /orders", OtlpSpan.Types.SpanKind.Server, now, failed),
-            Make(trace, Id(), server, "SELECT orders", OtlpSpan.Types.SpanKind.Client, now, false, ("server.address", "db.example"), ("server.port", "5432"), ("db.system", "postgresql"))));
+            Make(trace, Id(), server, "SELECT orders", OtlpSpan.Types.SpanKind.Client, now, false, ("server.address", "db.example"), ("server.port", "5432"), ("db.system", "postgresql")),
+            Make(trace, publish, server, "shipments publish", OtlpSpan.Types.SpanKind.Producer, now, false, Message("publish"))));
+        traces.ResourceSpans.Add(SpansOf("orders-worker", Make(trace, Id(), publish, "shipments process", OtlpSpan.Types.SpanKind.Consumer, now.AddMilliseconds(40), false, Message("process"))));
         var logs = new ExportLogsServiceRequest();
         foreach (var service in new[] { "web", "orders" })
         {
@@ -58,6 +61,13 @@ public static class TelemetryPublisher
             try { await Task.Delay(TimeSpan.FromSeconds(1), stop); } catch (OperationCanceledException) { }
         }
     }
+
+    /// <summary>The messaging attributes of the publish and its consume: the queue, and the consumable's type the grid tracks.</summary>
+    private static (string, string)[] Message(string operation) => new[]
+    {
+        ("messaging.system", "rabbitmq"), ("messaging.destination.name", "shipments"), ("messaging.operation", operation),
+        ("immersive.tracked-consumable-type", "OrderPlaced")
+    };
 
     private static ByteString Id() => ByteString.CopyFrom(Guid.NewGuid().ToByteArray().AsSpan(0, 8));
 
