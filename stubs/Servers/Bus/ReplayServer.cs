@@ -1,6 +1,6 @@
 // Stand-in for the analytics worker's replay on the telemetry bus: answers each ReplayRequestMessage by publishing the
-// spans the API's telemetry area holds for the requested window again, as one OTLP trace export marked "if.replay",
-// to the request's reply key. The grid is the one the request's gsid header names; a request without one (the
+// spans the API's telemetry area holds for the requested window again, an OTLP trace export a trace, marked
+// "if.replay", to the request's reply key. The grid is the one the request's gsid header names; a request without one (the
 // developer console's) is answered with every grid's spans of the window.
 using Google.Protobuf;
 using IF.APM.Analytics.Messages;
@@ -33,14 +33,15 @@ public static class ReplayServer
             var spans = store.Spans(named).Where(s => s.Start >= begin && s.Start <= end).ToList();
             if (spans.Count == 0) return;
             await using var channel = await connection.CreateChannelAsync(cancellationToken: cancellationToken);
-            await channel.BasicPublishAsync(exchange, request.ReplyToRoutingKey, false, new BasicProperties { Expiration = "300000" },
-                Export(spans).ToByteArray(), cancellationToken);
+            foreach (var trace in spans.GroupBy(s => s.TraceId))
+                await channel.BasicPublishAsync(exchange, request.ReplyToRoutingKey, false, new BasicProperties { Expiration = "300000" },
+                    Export(trace).ToByteArray(), cancellationToken);
         };
         await requests.StartAsync(stop);
         try { await Task.Delay(Timeout.Infinite, stop); } catch (OperationCanceledException) { }
     }
 
-    /// <summary>The spans as one trace export, a resource (marked as a replay) per service.</summary>
+    /// <summary>The spans as a trace export, a resource (marked as a replay) per service.</summary>
     private static ExportTraceServiceRequest Export(IEnumerable<SpanRecord> spans)
     {
         var export = new ExportTraceServiceRequest();
