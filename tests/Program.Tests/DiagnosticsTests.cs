@@ -88,9 +88,9 @@ namespace Program.Tests
 
             await Servers.Bus.TelemetryPublisher.PublishAsync(publisher, "apm.telemetry", Checkout);
             await Servers.Bus.TelemetryPublisher.PublishAsync(publisher, "apm.telemetry", Guid.NewGuid());
-            Assert.True(Within(() => spans.Count >= 3 && logs.Count >= 2), "spans and logs");
+            Assert.True(Within(() => spans.Count >= 5 && logs.Count >= 2), "spans and logs");
             Engine.Run(2);
-            Assert.Equal(new[] { "GET /checkout", "POST /orders", "SELECT orders" }, spans.Select(s => s.SpanName).OrderBy(n => n));
+            Assert.Equal(new[] { "GET /checkout", "POST /orders", "SELECT orders", "shipments process", "shipments publish" }, spans.Select(s => s.SpanName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(new[] { "orders", "web" }, logs.Select(l => l.ServiceName).OrderBy(n => n));
 
             receiver.Disconnect();

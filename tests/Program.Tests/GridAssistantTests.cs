@@ -113,7 +113,7 @@ namespace Program.Tests
             Engine.Run(30);
             ConsoleInput.Execute("chat How is the system? GetSystemHealth");
             Assert.True(Engine.RunUntil(() => Page().Contains("GetSystemHealth says:"), 3000), Page());
-            Assert.Contains("\"TotalServices\":2", Page());
+            Assert.Contains("\"TotalServices\":3", Page());
             ConsoleInput.Execute("chat Tell me about orders: GetServiceDetail {\"ServiceName\":\"orders\"}");
             Assert.True(Engine.RunUntil(() => Page().Contains("GetServiceDetail says:"), 3000), Page());
             Assert.Contains("db.example", Page());
