@@ -1,5 +1,5 @@
-// Stand-in for the "RPG Character Controller" asset by John Stairs (namespaces JohnStairs.RCC...): the controller,
-// camera and view-frustum components (inert here), the MMO motor (gravity onto the ground below through the
+// Stand-in for the "RPG Character Controller" asset by John Stairs (namespaces JohnStairs.RCC...): the controller
+// (walking from the movement axes), the camera and view-frustum components (inert here), the MMO motor (gravity onto the ground below through the
 // CharacterController, grounded within GroundedTolerance, swimming while inside a Water volume, riding moving ground
 // through ITransportable) and Water (surface at the top of its collider).
 using System.Linq;
@@ -17,7 +17,20 @@ namespace JohnStairs.RCC
         }
     }
 
-    public class RPGController : MonoBehaviour { }
+    /// <summary>Moves the character from the movement axes (W/S forward and back along its facing, A/D sideways) through
+    /// its CharacterController, at walking speed or, with Shift held, at running speed.</summary>
+    public class RPGController : MonoBehaviour
+    {
+        private const float WalkSpeed = 5f, RunSpeed = 10f;
+
+        private void Update()
+        {
+            var input = Vector3.ClampMagnitude(new Vector3(Input.GetAxis("Horizontal"), 0f, Input.GetAxis("Vertical")), 1f);
+            if (input == Vector3.zero) return;
+            var speed = Input.GetKey("left shift") || Input.GetKey("right shift") ? RunSpeed : WalkSpeed;
+            GetComponent<CharacterController>().Move(transform.rotation * input * (speed * Time.deltaTime));
+        }
+    }
 }
 
 namespace JohnStairs.RCC.Character

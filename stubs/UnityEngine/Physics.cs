@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: the physics queries (Raycast, OverlapSphere, OverlapBox) answered by plain geometry
 // against the box, sphere, capsule, character-controller and mesh-bounds colliders that exist in the scene; trigger
-// messages (OnTriggerEnter/Exit) from overlaps once per frame; Rigidbody and CharacterController holding their values
-// (no simulation, no gravity); Animator as a small state machine of named states and triggers; AnimationCurve; Gizmos
+// messages (OnTriggerEnter/Exit) from overlaps once per frame; Rigidbody holding its values (no simulation, no gravity);
+// CharacterController moved by Move (stepping onto low colliders, stopped by higher ones); Animator as a small state machine of named states and triggers; AnimationCurve; Gizmos
 // (draws nothing).
 using System;
 using System.Collections.Generic;
@@ -303,7 +303,9 @@ namespace UnityEngine
 
     public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-    /// <summary>A capsule collider moved by Move (no gravity); velocity is the last move over its frame time.</summary>
+    /// <summary>A capsule collider moved by Move (no gravity): a solid collider the body above stepOffset comes to touch
+    /// stops the move's horizontal part, ground under its centre up to stepOffset above the feet is stepped onto;
+    /// velocity is the last move over its frame time.</summary>
     public class CharacterController : Collider
     {
         public float radius { get; set; } = 0.5f;
@@ -316,12 +318,31 @@ namespace UnityEngine
 
         public CollisionFlags Move(Vector3 motion)
         {
+            var from = transform.position;
+            var step = Vector3.up * (stepOffset + skinWidth);
+            var solids = Engine.FindAll(typeof(Collider), false).Cast<Collider>().Where(c => c.enabled && !c.isTrigger && !c.transform.IsChildOf(transform)
+                && !Physics.GetIgnoreLayerCollision(gameObject.layer, c.gameObject.layer)).ToList();
+            // What the body above the step height touches; what it touched before the move does not hold it.
+            List<Collider> Above()
+            {
+                transform.position += step;
+                var touching = solids.Where(c => ColliderShape.Overlaps(this, c)).ToList();
+                transform.position -= step;
+                return touching;
+            }
+            var before = Above();
             transform.position += motion;
-            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
+            var sides = Above().Except(before).Any();
+            if (sides) transform.position = from + Vector3.up * motion.y;
+            var bottom = transform.TransformPoint(center) - Vector3.up * (height * 0.5f);
+            var ledge = Physics.RaycastAll(new Ray(bottom + step, Vector3.down), step.y, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+                .Where(h => solids.Contains(h.collider)).Select(h => h.point.y).DefaultIfEmpty(bottom.y).Max();
+            if (ledge > bottom.y) transform.position += Vector3.up * (ledge - bottom.y);
+            velocity = Time.deltaTime > 0f ? (transform.position - from) / Time.deltaTime : Vector3.zero;
             var feet = transform.TransformPoint(center) + Vector3.up * 0.01f - transform.up * (height * 0.5f);
             isGrounded = Physics.RaycastAll(new Ray(feet + Vector3.up * radius, Vector3.down), radius + skinWidth + 0.02f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 .Any(h => !h.collider.transform.IsChildOf(transform));
-            return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
+            return (isGrounded ? CollisionFlags.Below : CollisionFlags.None) | (sides ? CollisionFlags.Sides : CollisionFlags.None);
         }
 
         public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return isGrounded; }

@@ -25,7 +25,9 @@ namespace Program.Scenes.Shared
             using (Engine.Assets())
             {
                 var armature = new GameObject(name, typeof(CharacterController), typeof(ThreeDArmatureControl), typeof(AvatarPlayer));
-                armature.GetComponent<CharacterController>().center = Vector3.up;
+                // The step clears the facility platforms, which stand half a unit above the ground.
+                var body = armature.GetComponent<CharacterController>();
+                (body.center, body.stepOffset) = (Vector3.up, 0.5f);
                 armature.GetComponent<RPGMotorMMO>().GroundedTolerance = 0.5f;
                 var model = new GameObject("Model", typeof(Animator));
                 model.transform.SetParent(armature.transform, false);
