@@ -105,11 +105,12 @@ namespace Program.Scenes
         private static GameObject SceneContext(Parts grid)
         {
             Child(grid.Root.transform, "SceneContext", typeof(PhantomContextProvider), typeof(TraceTopicContextProvider), typeof(LogTopicContextProvider));
-            // A facility tells about its service while the avatar stands on it (the facility is selected then).
+            // A facility tells about its service while the avatar stands on it (or it is selected).
             var facility = grid.Services.Facility.GetComponent<GenericFacilityControl>();
             var service = grid.Services.Facility.AddComponent<ServiceDataContextProvider>();
             service.enabled = false;
             facility.ScriptsToEnableOnSelect.Add(service);
+            grid.Services.Facility.GetComponentInChildren<ProximityZoneToggleControl>(true).ScriptsToToggleForProximityZone.Add(service);
             return Child(grid.Root.transform, "GridLocation", typeof(ServiceGraphLocationContextProvider), typeof(TraceLocationContextProvider),
                 typeof(LogLocationContextProvider));
         }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using IF.Unity.Diagnostics.Scripts;
 using IF.Unity.IO.Scripts;
 using IF.Unity.Pulse.Scripts;
+using IF.Unity.Spatial.Scripts;
 using IF.Unity.UI;
 using IF.Unity.UI.PlayerControls.Scripts;
 using IF.Unity.UX.Scripts;
@@ -117,7 +118,7 @@ namespace Program.Scenes
 
             // The player's console sensor: entering a Publisher/Consumer block arms T (teleport), B (back), F (follow)
             // and H (highlight its consumable type).
-            var console = Child(root, "Console", typeof(SphereCollider), typeof(Rigidbody), typeof(ConsumableBlockFocusControl), typeof(ConsumableBlockHighlightingControl));
+            var console = Child(root, Sensor, typeof(SphereCollider), typeof(Rigidbody), typeof(ConsumableBlockFocusControl), typeof(ConsumableBlockHighlightingControl));
             console.GetComponent<SphereCollider>().isTrigger = true;
             console.GetComponent<Rigidbody>().isKinematic = true;
             var focus = console.GetComponent<ConsumableBlockFocusControl>();
@@ -133,6 +134,9 @@ namespace Program.Scenes
             (grid.Root, grid.Camera, grid.Canvas) = (root.gameObject, camera.GetComponent<Camera>(), canvas.GetComponent<Canvas>());
             (grid.Receiver, grid.Services, grid.Traces, grid.Logs, grid.Console) = (telemetry.GetComponent<DiagnosticsReceiverControl>(), manager, traces, logs, console);
         }
+
+        /// <summary>The name of the player's console sensor, which the proximity zones answer to.</summary>
+        private const string Sensor = "Console";
 
         private static GameObject Child(Transform parent, string name, params System.Type[] components)
         {
@@ -177,6 +181,12 @@ namespace Program.Scenes
             var occupied = Child(platform.transform, "Occupied", typeof(FacilityOccupancyNotifierControl), typeof(FacilityFreezeNotifierControl));
             occupied.SetActive(false);
             facility.ObjectsToEnableOnSelect.Add(occupied);
+            // The player's console sensor in the space above the platform (the avatar standing on it) marks it occupied too.
+            var standing = Child(platform.transform, "StandingZone", typeof(BoxCollider), typeof(ProximityZoneToggleControl));
+            var space = standing.GetComponent<BoxCollider>();
+            (space.isTrigger, space.center, space.size) = (true, new Vector3(0f, 2.5f, 0f), new Vector3(1f, 4f, 1f));
+            var toggle = standing.GetComponent<ProximityZoneToggleControl>();
+            (toggle.ProximityZoneName, toggle.ObjectsToToggleForProximityZone) = (Sensor, new List<GameObject> { occupied });
             facility.EntryTeleportTarget = Child(platform.transform, "ResolutionPoint").transform;
             facility.EntryTeleportTarget.localPosition = Vector3.up;
             facility.TagValues = new List<TMP_TextForwarder> { Text(go.transform, "Name"), Text(go.transform, "Kind") };
