@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using IF.Unity.Avatar.Scripts;
 using IF.Unity.Networking.Scripts;
 using IF.Unity.Interpolation.Scripts;
 using IF.Unity.UI.Console.Scripts;
@@ -14,13 +16,15 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Program.Scenes
 {
     /// <summary>
     /// Scenes/HallOfSupporters (entered from the lobby): the hall's assistant with its tools and the hall's location
     /// and artifact contexts, the chat window, the avatar with its footsteps, the supporter artifacts on their
-    /// pedestals, the developer console ("port artifacts"), the start tips, the cursor and the way back to the lobby.
+    /// pedestals, the developer console ("port artifacts"), the start tips, the cursor and the way back to the lobby, on
+    /// the hall's floor.
     /// </summary>
     public static class HallOfSupportersScene
     {
@@ -57,9 +61,18 @@ namespace Program.Scenes
             var controller = AssistantBuilder.Build<HallOfSupportersAssistantBootstrapper>(canvas, LayoutId);
             ChatWindowBuilder.Build(canvas, controller);
 
+            var floor = new GameObject("Floor", typeof(BoxCollider)).GetComponent<BoxCollider>();
+            (floor.center, floor.size) = (new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
             var artifacts = ArtifactsArea();
             var console = DeveloperConsoleBuilder.Build(canvas);
             AvatarBuilder.Build(Entrance, Quaternion.identity);
+            // The camera rig rides on the spawned avatar at eye height, so a port's transition flies to where it lands.
+            Object.FindFirstObjectByType<AvatarHierarchyProvider>().ActiveArmature.Subscribe(armature =>
+            {
+                if (armature == null) return;
+                rig.transform.SetParent(armature.transform, false);
+                rig.transform.localPosition = entrance.position - Entrance;
+            });
             AvatarBuilder.Picking(canvas);
             foreach (var armature in Object.FindFirstObjectByType<ArmatureProviderControl>().ArmatureVariants)
             {
