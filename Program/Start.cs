@@ -65,13 +65,19 @@ namespace Program
             ConsoleInput.Attach(Console.In);
 
             var clock = Stopwatch.StartNew();
+            var period = Engine.FrameDelta;
+            var previous = clock.Elapsed;
             for (var frame = 0; frame < frames && clock.Elapsed.TotalSeconds < seconds && !Engine.QuitRequested; frame++)
             {
                 var started = clock.Elapsed;
+                // Game time advances by the real time the last frame took, capped as the engine caps it.
+                if (frame > 0) Engine.FrameDelta = (float)Math.Min((started - previous).TotalSeconds, Time.maximumDeltaTime);
+                previous = started;
                 Engine.Frame();
-                var rest = TimeSpan.FromSeconds(Engine.FrameDelta) - (clock.Elapsed - started);
+                var rest = TimeSpan.FromSeconds(period) - (clock.Elapsed - started);
                 if (rest > TimeSpan.Zero) Thread.Sleep(rest);
             }
+            Engine.FrameDelta = period;
 
             Engine.Shutdown();
             return Application.ExitCode;
