@@ -306,11 +306,12 @@ namespace UnityEngine.InputSystem
         public static IEnumerable<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current };
         public static void Update() { }
 
-        /// <summary>Every key and button up again, as when the engine starts.</summary>
+        /// <summary>Every key and button up again and the wheel still, as when the engine starts.</summary>
         internal static void ResetDevices()
         {
             foreach (var key in Keyboard.current.allKeys) key.Clear();
             foreach (var button in new[] { Mouse.current.leftButton, Mouse.current.rightButton, Mouse.current.middleButton, Mouse.current.press }) button.Clear();
+            Mouse.current.scroll.ChangedFrame = -1;
         }
 
         /// <summary>Plugs in a device (the stand-in knows gamepads), which becomes the current one.</summary>
