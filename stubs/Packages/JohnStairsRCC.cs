@@ -1,7 +1,7 @@
 // Stand-in for the "RPG Character Controller" asset by John Stairs (namespaces JohnStairs.RCC...): the controller
-// (walking from the movement axes), the camera and view-frustum components (inert here), the MMO motor (gravity onto the ground below through the
-// CharacterController, grounded within GroundedTolerance, swimming while inside a Water volume, riding moving ground
-// through ITransportable) and Water (surface at the top of its collider).
+// (walking from the movement axes), the camera and view-frustum components (inert here), the MMO motor (gravity onto
+// the ground below through the CharacterController, grounded within GroundedTolerance, swimming while inside a Water
+// volume, riding moving ground through ITransportable) and Water (surface at the top of its collider).
 using System.Linq;
 using JohnStairs.RCC.Character;
 using UnityEngine;

@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine: the physics queries (Raycast, OverlapSphere, OverlapBox) answered by plain geometry
 // against the box, sphere, capsule, character-controller and mesh-bounds colliders that exist in the scene; trigger
 // messages (OnTriggerEnter/Exit) from overlaps once per frame; Rigidbody holding its values (no simulation, no gravity);
-// CharacterController moved by Move (stepping onto low colliders, stopped by higher ones); Animator as a small state machine of named states and triggers; AnimationCurve; Gizmos
-// (draws nothing).
+// CharacterController moved by Move (stepping onto low colliders, stopped by higher ones); Animator as a small state
+// machine of named states and triggers; AnimationCurve; Gizmos (draws nothing).
 using System;
 using System.Collections.Generic;
 using System.Linq;
