@@ -19,7 +19,8 @@ namespace UnityEngine.StandIn
     public static class ConsoleInput
     {
         private static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
-        private static readonly List<ButtonControl> Held = new List<ButtonControl>();
+        /// <summary>The pressed buttons and how many more frames each stays down.</summary>
+        private static readonly Dictionary<ButtonControl, int> Held = new Dictionary<ButtonControl, int>();
 
         /// <summary>Commands other stand-ins add (e.g. "chat" by the chat page): name → run(rest of the line) → what it printed.</summary>
         public static readonly Dictionary<string, Func<string, string>> Commands = new Dictionary<string, Func<string, string>>(StringComparer.OrdinalIgnoreCase);
@@ -38,8 +39,9 @@ namespace UnityEngine.StandIn
 
         private static void Pump()
         {
-            foreach (var key in Held.ToList()) key.Release();
-            Held.Clear();
+            foreach (var (key, frames) in Held.ToList())
+                if (frames > 1) Held[key] = frames - 1;
+                else { key.Release(); Held.Remove(key); }
             while (Lines.TryDequeue(out var line)) Console.WriteLine(Execute(line));
         }
 
@@ -59,7 +61,7 @@ namespace UnityEngine.StandIn
                     var key = Keyboard.current.FindKey(parts[1]);
                     if (key == null) return "no key " + parts[1];
                     key.Press();
-                    Held.Add(key);
+                    Held[key] = parts.Length > 2 && int.TryParse(parts[2], out var frames) ? frames : 1;
                     return "pressed " + key.name;
                 case "click" when parts.Length > 1:
                     return Click(string.Join(" ", parts.Skip(1)));
@@ -70,7 +72,7 @@ namespace UnityEngine.StandIn
                 case var name when Commands.TryGetValue(name, out var run):
                     return run(line.Trim().Substring(name.Length).Trim());
                 default:
-                    return "commands: key <name> | click <object path> | tap <object path> | type <object path> <text> | show | quit";
+                    return "commands: key <name> [frames] | click <object path> | tap <object path> | type <object path> <text> | show | quit";
             }
         }
 
@@ -109,7 +111,7 @@ namespace UnityEngine.StandIn
             if (screen.z <= 0f || Mouse.current == null) return "not in view " + path;
             Mouse.current.position.Set(screen);
             Mouse.current.leftButton.Press();
-            Held.Add(Mouse.current.leftButton);
+            Held[Mouse.current.leftButton] = 1;
             return "tapped " + Engine.PathOf(go);
         }
 
