@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using IF.Unity.Engine.Scripts;
 using IF.Unity.Spatial.Scripts.Map;
 using IF.Unity.UI.Binding.Scripts;
@@ -40,7 +41,8 @@ namespace IF.Unity.UI.ScreenRing.Scripts
 
         private IMapProvider _screenMapProvider;
 
-        public IEnumerable<GameObject> Screens => _screens.Values;
+        /// <summary>In the order they were added (their order under the ring), which the dictionary does not keep.</summary>
+        public IEnumerable<GameObject> Screens => _screens.Values.OrderBy(s => s.transform.GetSiblingIndex());
 
         protected override void OnEnable()
         {

@@ -110,8 +110,11 @@ namespace Program.Scenes
             var service = grid.Services.Facility.AddComponent<ServiceDataContextProvider>();
             service.enabled = false;
             facility.ScriptsToEnableOnSelect.Add(service);
-            return Child(grid.Root.transform, "GridLocation", typeof(ServiceGraphLocationContextProvider), typeof(TraceLocationContextProvider),
-                typeof(LogLocationContextProvider));
+            // Standing on a facility is being in the service map.
+            var map = grid.Services.Facility.AddComponent<ServiceGraphLocationContextProvider>();
+            map.enabled = false;
+            facility.ScriptsToEnableOnSelect.Add(map);
+            return Child(grid.Root.transform, "GridLocation");
         }
 
         /// <summary>The dashboard's charts on a ring of screens, loaded by the Charts button.</summary>

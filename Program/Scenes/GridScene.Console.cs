@@ -5,7 +5,10 @@ using IF.Unity.Engine.Scripts;
 using IF.Unity.Preferences.Scripts;
 using IF.Unity.Spatial.Scripts;
 using Program.Scenes.Shared;
+using Scenes.Grid.Scenes.Filter.Scripts;
+using Scenes.Grid.Scenes.Log.Scripts;
 using Scenes.Grid.Scenes.Scripts;
+using Scenes.Grid.Scenes.Trace.Scripts;
 using Scenes.Grid.Scenes.Trace.Scripts.Console;
 using ToLibrary.UI.Console.Scripts.Preferences;
 using UnityEngine;
@@ -14,6 +17,9 @@ namespace Program.Scenes
 {
     public static partial class GridScene
     {
+        /// <summary>Where the trace and log blocks land (a column a second along x, rows along z).</summary>
+        public static readonly Bounds BlockFeed = new Bounds(new Vector3(60f, 2f, 30f), new Vector3(120f, 4f, 60f));
+
         /// <summary>The core's portal room: inside it the Portal Room context takes over from the Grid's.</summary>
         public static readonly Bounds PortalHub = new Bounds(new Vector3(0f, 2f, 0f), new Vector3(16f, 4f, 16f));
 
@@ -23,9 +29,13 @@ namespace Program.Scenes
         /// </summary>
         private static void BuildConsoleAndLocations(Parts grid)
         {
-            // The grid's location goes with the service map's, so a room's zone switches both off (one location at a time).
+            // The grid's location: a place's zone (the diagnostics room, the block feeds, the filter ring) switches it off (one location at a time).
             var location = grid.Root.transform.Find("GridLocation")?.gameObject ?? Child(grid.Root.transform, "GridLocation");
             location.AddComponent<GridLocationContextProvider>();
+            // The block feeds and the filter ring are places of their own: inside, their location takes over from the grid's.
+            Place(grid, grid.Root.transform, "BlockFeedZone", BlockFeed, location, typeof(TraceLocationContextProvider), typeof(LogLocationContextProvider));
+            var ring = grid.Root.GetComponentInChildren<ConsumableFilterRingContentManagerControl>(true).transform;
+            Place(grid, ring, "FilterZone", new Bounds(ring.position + Vector3.up * 2f, new Vector3(14f, 4f, 14f)), location, typeof(FilterLocationContextProvider));
             Child(grid.Root.transform, "GridStatus", typeof(GridStatusDataContextProvider));
             var hub = Child(grid.Root.transform, "PortalHubZone", typeof(BoxCollider), typeof(PortalHubLocationContextProvider), typeof(ProximityZoneToggleControl));
             var zone = hub.GetComponent<BoxCollider>();
@@ -51,6 +61,24 @@ namespace Program.Scenes
             skybox.Materials = new List<Material>();
             foreach (var name in new[] { "Skybox Night", "Skybox Dusk", "Skybox Day" })
                 skybox.Materials.Add(new Material(Shader.Find("Skybox/Procedural")) { name = name });
+        }
+
+        /// <summary>A place's zone: while the player's sensor is inside, its location providers are on and the grid's location is off.</summary>
+        private static void Place(Parts grid, Transform parent, string name, Bounds bounds, GameObject gridLocation, params System.Type[] providers)
+        {
+            var place = Child(parent, name, typeof(BoxCollider), typeof(ProximityZoneToggleControl));
+            place.transform.position = bounds.center;
+            var zone = place.GetComponent<BoxCollider>();
+            (zone.isTrigger, zone.size) = (true, bounds.size);
+            var toggle = place.GetComponent<ProximityZoneToggleControl>();
+            toggle.ProximityZoneName = grid.Console.name;
+            toggle.ObjectsToToggleForProximityZone.Add(gridLocation);
+            foreach (var type in providers)
+            {
+                var provider = (MonoBehaviour)place.AddComponent(type);
+                provider.enabled = false;
+                toggle.ScriptsToToggleForProximityZone.Add(provider);
+            }
         }
     }
 }

@@ -25,6 +25,9 @@ namespace Program.Scenes
 {
     public static partial class GridScene
     {
+        /// <summary>Where the filter ring stands, beside the avatar's way in and clear of the core's portal room.</summary>
+        public static readonly Vector3 FilterRingAt = new Vector3(-20f, 0f, -12f);
+
         /// <summary>
         /// The panels: the live tables on the screens around the grid, each facility's card (tables, tooltip, renames),
         /// the demo screens, the trace filter ring, the timeline playhead, the view buttons, the stage chart, GenAI
@@ -87,10 +90,12 @@ namespace Program.Scenes
             };
 
             // The trace filter ring: every screen offers the facets of the last hour; the chosen ones are saved per grid.
-            var ring = Child(panels.transform, "FilterRing", typeof(ScreenRingControl), typeof(ConsumableFilterRingContentManagerControl))
-                .GetComponent<ConsumableFilterRingContentManagerControl>();
+            var ring = Child(panels.transform, "FilterRing", typeof(ScreenRingControl), typeof(ConsumableFilterRingContentManagerControl),
+                typeof(ConsumableFilterMonitorControl)).GetComponent<ConsumableFilterRingContentManagerControl>();
+            ring.transform.position = FilterRingAt;
+            var filters = grid.Root.GetComponentInChildren<FilterManagerControl>(true);
             using (Engine.Assets())
-                ring.ContentScreen = FilterScreen(grid.Root.GetComponentInChildren<FilterManagerControl>(true));
+                ring.ContentScreen = FilterScreen(filters);
             Button(grid.Canvas.transform, "Filters", () =>
             {
                 // The ring lays its screens out once it is enabled, so they are added on first use.
@@ -102,6 +107,10 @@ namespace Program.Scenes
                 ring.RefreshFilterOptions();
             });
             Button(grid.Canvas.transform, "ClearFilters", ring.ClearActiveFilters);
+            // ClearFilters is shown while any trace or log filter is set.
+            var monitor = ring.GetComponent<ConsumableFilterMonitorControl>();
+            monitor.FiltersManager = filters;
+            monitor.ObjectsToChangeStateOn.Add(grid.Canvas.transform.Find("ClearFilters").gameObject);
         }
 
         private static void FacilityCard(GameObject facility)
@@ -165,6 +174,8 @@ namespace Program.Scenes
             option.IncludeButton.Parent = option;
             option.RemoveButton = Child(option.transform, "Remove", typeof(ConsumableFilterOptionRemoveControl)).GetComponent<ConsumableFilterOptionRemoveControl>();
             option.RemoveButton.Parent = option;
+            // A press on Include or Remove selects it (the pointer events of 019's interactables).
+            option.IncludeButton.EnablePointerEvents = option.RemoveButton.EnablePointerEvents = true;
             control.FilterOption = option.gameObject;
             return screen;
         }

@@ -87,7 +87,8 @@ namespace UnityEngine.StandIn
             var go = Find(path);
             if (go == null) return "no active object " + path;
             var target = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go)
-                         ?? go.GetComponentsInChildren<Selectable>().Select(s => s.gameObject).FirstOrDefault();
+                         ?? go.GetComponentsInChildren<Selectable>().Select(s => s.gameObject).FirstOrDefault()
+                         ?? ExecuteEvents.GetEventHandler<IPointerDownHandler>(go);
             if (target == null) return "nothing to click at " + path;
             var data = new PointerEventData(EventSystem.current) { pointerPress = target, pointerClick = target, pointerEnter = target };
             if (EventSystem.current != null) EventSystem.current.PointerOver = target;
