@@ -90,12 +90,10 @@ namespace Program.Scenes
             };
 
             // The trace filter ring: every screen offers the facets of the last hour; the chosen ones are saved per grid.
-            var ring = Child(panels.transform, "FilterRing", typeof(ScreenRingControl), typeof(ConsumableFilterRingContentManagerControl),
-                typeof(ConsumableFilterMonitorControl)).GetComponent<ConsumableFilterRingContentManagerControl>();
-            ring.transform.position = FilterRingAt;
-            var filters = grid.Root.GetComponentInChildren<FilterManagerControl>(true);
+            var ring = Child(panels.transform, "FilterRing", typeof(ScreenRingControl), typeof(ConsumableFilterRingContentManagerControl))
+                .GetComponent<ConsumableFilterRingContentManagerControl>();
             using (Engine.Assets())
-                ring.ContentScreen = FilterScreen(filters);
+                ring.ContentScreen = FilterScreen(grid.Root.GetComponentInChildren<FilterManagerControl>(true));
             Button(grid.Canvas.transform, "Filters", () =>
             {
                 // The ring lays its screens out once it is enabled, so they are added on first use.
@@ -107,9 +105,10 @@ namespace Program.Scenes
                 ring.RefreshFilterOptions();
             });
             Button(grid.Canvas.transform, "ClearFilters", ring.ClearActiveFilters);
+            ring.transform.position = FilterRingAt;
             // ClearFilters is shown while any trace or log filter is set.
-            var monitor = ring.GetComponent<ConsumableFilterMonitorControl>();
-            monitor.FiltersManager = filters;
+            var monitor = ring.gameObject.AddComponent<ConsumableFilterMonitorControl>();
+            monitor.FiltersManager = grid.Root.GetComponentInChildren<FilterManagerControl>(true);
             monitor.ObjectsToChangeStateOn.Add(grid.Canvas.transform.Find("ClearFilters").gameObject);
         }
 
