@@ -22,13 +22,15 @@ namespace Program.Tests
     public class GridFilterTests : EngineTest
     {
         private static readonly Guid Checkout = new("9c3e1f20-2222-4d6a-b7c8-000000000001");
+        /// <summary>The grid the filter test publishes a trace to, so the other tests' Checkout telemetry stays as they sent it.</summary>
+        private static readonly Guid Search = new("9c3e1f20-2222-4d6a-b7c8-000000000002");
 
         [Fact]
         public void FilterRing_TheFacetsLandOnServices_IncludeAndRemoveChangeTheBlocks_AndClearFiltersShowsWhileOneIsSet()
         {
-            GridSession.Open(Checkout);
+            GridSession.Open(Search);
             using (var connection = ConnectionFactory.GetConnectionAsync(BusClientTests.Info()).Result)
-                Servers.Bus.TelemetryPublisher.PublishAsync(connection, "apm.telemetry", Checkout).Wait();
+                Servers.Bus.TelemetryPublisher.PublishAsync(connection, "apm.telemetry", Search).Wait();
             Object.FindAnyObjectByType<ServiceDiagnosticsManagerControl>().WarmingPeriodSeconds = 0f;
             Engine.Run(2);
             var filters = Object.FindAnyObjectByType<FilterManagerControl>();
