@@ -113,8 +113,11 @@ namespace Program.Scenes
             service.enabled = false;
             facility.ScriptsToEnableOnSelect.Add(service);
             grid.Services.Facility.GetComponentInChildren<ProximityZoneToggleControl>(true).ScriptsToToggleForProximityZone.Add(service);
-            return Child(grid.Root.transform, "GridLocation", typeof(ServiceGraphLocationContextProvider), typeof(TraceLocationContextProvider),
-                typeof(LogLocationContextProvider));
+            // A selected facility is being in the service map.
+            var map = grid.Services.Facility.AddComponent<ServiceGraphLocationContextProvider>();
+            map.enabled = false;
+            facility.ScriptsToEnableOnSelect.Add(map);
+            return Child(grid.Root.transform, "GridLocation");
         }
 
         /// <summary>The dashboard's charts on a ring of screens, loaded by the Charts button.</summary>

@@ -25,6 +25,9 @@ namespace Program.Scenes
 {
     public static partial class GridScene
     {
+        /// <summary>Where the filter ring stands, beside the avatar's way in and clear of the core's portal room.</summary>
+        public static readonly Vector3 FilterRingAt = new Vector3(-20f, 0f, -12f);
+
         /// <summary>
         /// The panels: the live tables on the screens around the grid, each facility's card (tables, tooltip, renames),
         /// the demo screens, the trace filter ring, the timeline playhead, the view buttons, the stage chart, GenAI
@@ -104,6 +107,11 @@ namespace Program.Scenes
                 ring.RefreshFilterOptions();
             });
             Button(grid.Canvas.transform, "ClearFilters", ring.ClearActiveFilters);
+            ring.transform.position = FilterRingAt;
+            // ClearFilters is shown while any trace or log filter is set.
+            var monitor = ring.gameObject.AddComponent<ConsumableFilterMonitorControl>();
+            monitor.FiltersManager = grid.Root.GetComponentInChildren<FilterManagerControl>(true);
+            monitor.ObjectsToChangeStateOn.Add(grid.Canvas.transform.Find("ClearFilters").gameObject);
         }
 
         private static void FacilityCard(GameObject facility)
@@ -168,6 +176,8 @@ namespace Program.Scenes
             option.IncludeButton.Parent = option;
             option.RemoveButton = Child(option.transform, "Remove", typeof(ConsumableFilterOptionRemoveControl)).GetComponent<ConsumableFilterOptionRemoveControl>();
             option.RemoveButton.Parent = option;
+            // A press on Include or Remove selects it (the pointer events of 019's interactables).
+            option.IncludeButton.EnablePointerEvents = option.RemoveButton.EnablePointerEvents = true;
             control.FilterOption = option.gameObject;
             return screen;
         }
