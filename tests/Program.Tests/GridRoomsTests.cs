@@ -65,7 +65,7 @@ namespace Program.Tests
             Assert.Null(shown);
             Assert.StartsWith("clicked", ConsoleInput.Execute("click Canvas/AssistantControls/WhereAmI"));
             var name = ConsoleInput.Find("Canvas/AssistantControls/WhereAmI/Location/Name").GetComponent<TMP_Text>();
-            Assert.True(Engine.RunUntil(() => name.text == "Service Map", 600), name.text);
+            Assert.True(Engine.RunUntil(() => name.text == "The Grid", 600), name.text);
             Walk(new Vector3(0f, 0.5f, -2f));
             Assert.True(Engine.RunUntil(() => name.text == "Portal Room", 600), name.text);
             ConsoleInput.Execute("click Canvas/AssistantControls/WhereAmI");

@@ -75,14 +75,16 @@ namespace Program.Tests
         {
             var (proxy, spans) = await Connected();
             await using var _ = proxy;
-            await Publish();
+            var trace = Guid.NewGuid().ToString("N");
+            await Publish(trace);
             var map = Object.FindAnyObjectByType<ServiceDiagnosticsManagerControl>();
             Assert.True(Until(() => map.TryGetFacility("destination:shipments", out var _) && map.TryGetFacility("service:orders-worker", out var _)),
                 string.Join(", ", map.FacilitiesSnapshot().Select(map.GetFacilityKey)));
             // The publish and its consume carry the consumable's type the Publisher/Consumer blocks and the console sensor read.
-            var messaging = spans.Where(s => s.IsProducer() || s.SpanKind == 5).ToList();
+            var messaging = spans.Where(s => s.TraceId == trace && (s.IsProducer() || s.SpanKind == 5));
+            Assert.True(Until(() => messaging.Count() == 2), "publish and consume");
             Assert.Equal(new[] { ("orders", "OrderPlaced"), ("orders-worker", "OrderPlaced") },
-                messaging.Select(s => (s.ServiceName, s.Attributes["immersive.tracked-consumable-type"]?.ToString())).OrderBy(m => m.ServiceName).Take(2));
+                messaging.Select(s => (s.ServiceName, s.Attributes["immersive.tracked-consumable-type"]?.ToString())).OrderBy(m => m.ServiceName));
             Object.FindAnyObjectByType<DiagnosticsReceiverControl>().Disconnect();
         }
     }
