@@ -21,7 +21,7 @@ using Object = UnityEngine.Object;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 17 (4-7) and 18 (6-8): the model stand-in's tool choice, energy, facets, charts; who asked, log levels, the start.</summary>
+    /// <summary>Issue 17 (4-7) and 18 (5-8): the model stand-in's tool choice, energy, facets, charts; a turn that finished at once, who asked, log levels, the start.</summary>
     public class AssistantAndServerSlipsTests : EngineTest
     {
         private static readonly Guid Checkout = new("9c3e1f20-2222-4d6a-b7c8-000000000001");
@@ -146,6 +146,28 @@ namespace Program.Tests
             var text = File.ReadAllText(Directory.GetFiles(LoggerFactoryControl.LogDirectory, "dc2*.log").Single());
             Assert.Contains("loud warning", text);
             Assert.DoesNotContain("quiet", text);
+        }
+
+        /// <summary>Runs continuations where they are queued, so a finished turn completes inside the call that started it.</summary>
+        private sealed class InlineScheduler : System.Threading.Tasks.TaskScheduler
+        {
+            protected override void QueueTask(System.Threading.Tasks.Task task) => TryExecuteTask(task);
+            protected override bool TryExecuteTaskInline(System.Threading.Tasks.Task task, bool queued) => TryExecuteTask(task);
+            protected override IEnumerable<System.Threading.Tasks.Task> GetScheduledTasks() => Array.Empty<System.Threading.Tasks.Task>();
+        }
+
+        [Fact]
+        public void ALineAfterATurnThatFinishedAtOnceIsStillAnswered()
+        {
+            var controller = new GameObject("Assistant", typeof(AssistantController)).GetComponent<AssistantController>();
+            var queued = -1;
+            controller.OnQueueChanged.AddListener(count => queued = count);
+            // The first turn's task is done before its coroutine looks (no shell yet answers at once).
+            System.Threading.Tasks.Task.Factory.StartNew(() => controller.Process(""), System.Threading.CancellationToken.None,
+                System.Threading.Tasks.TaskCreationOptions.None, new InlineScheduler()).Wait();
+            Engine.Run(3);
+            controller.Process("next");
+            Assert.True(Engine.RunUntil(() => queued == 0, 300), "the next line stays queued");
         }
 
         [Fact]
