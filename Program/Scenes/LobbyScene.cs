@@ -67,11 +67,7 @@ namespace Program.Scenes
 
         private static T Dialog<T>(Transform canvas, string name, string title, out Transform panel) where T : ModalDialogControl
         {
-            var dialog = DialogParts.Child(canvas, name, typeof(T)).GetComponent<T>();
-            dialog.DefaultTitle = title;
-            dialog.DialogPanel = DialogParts.Panel(dialog.transform, out var titleText);
-            dialog.Title = titleText;
-            panel = dialog.DialogPanel.transform;
+            var dialog = DialogParts.Dialog<T>(canvas, name, title, out panel);
             dialog.LoadingIndicator = DialogParts.Label(panel, "Loading", "Loading...").gameObject;
             dialog.LoadingIndicator.SetActive(false);
             return dialog;

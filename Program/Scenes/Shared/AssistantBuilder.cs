@@ -77,19 +77,9 @@ namespace Program.Scenes.Shared
             where.GetComponent<Toggle>().onValueChanged.AddListener(where.OnToggled);
         }
 
-        private static T Dialog<T>(Transform canvas, string name, string title, out Transform panel) where T : ModalDialogControl
-        {
-            var dialog = DialogParts.Child(canvas, name, typeof(T)).GetComponent<T>();
-            dialog.DefaultTitle = title;
-            dialog.DialogPanel = DialogParts.Panel(dialog.transform, out var titleText);
-            dialog.Title = titleText;
-            panel = dialog.DialogPanel.transform;
-            return dialog;
-        }
-
         private static void Approval(Transform canvas)
         {
-            var dialog = Dialog<ToolApprovalModalControl>(canvas, "ToolApproval", "May Tessa do this?", out var panel);
+            var dialog = DialogParts.Dialog<ToolApprovalModalControl>(canvas, "ToolApproval", "May Tessa do this?", out var panel);
             dialog.PurposeLabel = DialogParts.Label(panel, "Purpose");
             dialog.PayloadLabel = DialogParts.Label(panel, "Payload");
             dialog.AllowButton = DialogParts.Button(panel, "Allow", "Allow", () => { dialog.OnAllow(); dialog.Close(); });
@@ -98,7 +88,7 @@ namespace Program.Scenes.Shared
 
         private static void Consent(Transform canvas)
         {
-            var dialog = Dialog<PersonaConsentModalControl>(canvas, "PersonaConsent", "May Tessa send this?", out var panel);
+            var dialog = DialogParts.Dialog<PersonaConsentModalControl>(canvas, "PersonaConsent", "May Tessa send this?", out var panel);
             dialog.PurposeLabel = DialogParts.Label(panel, "Purpose");
             dialog.PayloadLabel = DialogParts.Label(panel, "Payload");
             DialogParts.Button(panel, "Allow", "Allow", dialog.OnAllow);
