@@ -41,10 +41,21 @@ namespace UnityEngine
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => IgnoredLayerPairs.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
 
+        // Every collider made, in the order made (that of their instance IDs), so that a query need not walk every object.
+        private static readonly List<Collider> Made = new List<Collider>();
+        internal static void Add(Collider c) => Made.Add(c);
+
+        /// <summary>The colliders of active objects in the loaded scenes, in instance-ID order, as FindObjectsByType gives them.</summary>
+        internal static List<Collider> Live()
+        {
+            Made.RemoveAll(c => c.Destroyed);
+            return Made.Where(c => c.gameObject != null && c.gameObject.activeInHierarchy && Engine.IsLoaded(c.gameObject.SceneData)).ToList();
+        }
+
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             var triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            return Engine.FindAll(typeof(Collider), false).Cast<Collider>()
+            return Live()
                 .Where(c => c.enabled && ((1 << c.gameObject.layer) & layerMask) != 0 && (triggers || !c.isTrigger));
         }
 
@@ -108,13 +119,16 @@ namespace UnityEngine
         internal static void SyncTriggers()
         {
             Touching.RemoveWhere(p => p.trigger == null || p.other == null);
-            var all = Engine.FindAll(typeof(Collider), false).Cast<Collider>().Where(c => c.enabled).ToList();
+            // Each collider's body, layer and world extent are read once a frame; only pairs whose extents meet get the exact test.
+            var all = Live().Where(c => c.enabled)
+                .Select(c => (collider: c, body: c.attachedRigidbody, layer: c.gameObject.layer, extent: ColliderShape.Extent(c))).ToList();
             var now = new HashSet<(Collider, Collider)>();
-            foreach (var t in all.Where(c => c.isTrigger))
+            foreach (var t in all.Where(c => c.collider.isTrigger))
                 foreach (var o in all)
-                    if (o != t && !now.Contains((o, t)) && o.attachedRigidbody is var rb && (rb != null || t.attachedRigidbody != null || o is CharacterController || t is CharacterController)
-                        && (rb == null || rb != t.attachedRigidbody) && !GetIgnoreLayerCollision(t.gameObject.layer, o.gameObject.layer) && ColliderShape.Overlaps(t, o))
-                        now.Add((t, o));
+                    if (o.collider != t.collider && !now.Contains((o.collider, t.collider)) && (o.body != null || t.body != null || o.collider is CharacterController || t.collider is CharacterController)
+                        && (o.body == null || o.body != t.body) && !GetIgnoreLayerCollision(t.layer, o.layer) && t.extent.Intersects(o.extent)
+                        && ColliderShape.Overlaps(t.collider, o.collider))
+                        now.Add((t.collider, o.collider));
             foreach (var p in Touching.Where(p => !now.Contains(p)).ToList()) { Touching.Remove(p); Notify(p.trigger, p.other, "OnTriggerExit"); }
             foreach (var p in now.Where(p => !Touching.Contains(p)).ToList()) { Touching.Add(p); Notify(p.Item1, p.Item2, "OnTriggerEnter"); }
         }
@@ -256,6 +270,33 @@ namespace UnityEngine
             return false;
         }
 
+        /// <summary>A world box holding all that Overlaps can find of the collider (its bounds and its oriented shape), with a margin for rounding.</summary>
+        public static Bounds Extent(Collider c)
+        {
+            Bounds extent;
+            if (Box(c, out var center, out var size))
+            {
+                var m = c.transform.localToWorldMatrix;
+                var h = size * 0.5f;
+                var reach = new Vector3(
+                    Math.Abs(m.m00 * h.x) + Math.Abs(m.m01 * h.y) + Math.Abs(m.m02 * h.z),
+                    Math.Abs(m.m10 * h.x) + Math.Abs(m.m11 * h.y) + Math.Abs(m.m12 * h.z),
+                    Math.Abs(m.m20 * h.x) + Math.Abs(m.m21 * h.y) + Math.Abs(m.m22 * h.z));
+                extent = new Bounds(m.MultiplyPoint3x4(center), reach * 2f);
+                var bounds = c.bounds;
+                extent.Encapsulate(Vector3.Min(bounds.min, bounds.max));
+                extent.Encapsulate(Vector3.Max(bounds.min, bounds.max));
+            }
+            else
+            {
+                Capsule(c, out var a, out var b, out var r);
+                extent = new Bounds((a + b) * 0.5f, Vector3.zero);
+                extent.SetMinMax(Vector3.Min(a, b) - Vector3.one * r, Vector3.Max(a, b) + Vector3.one * r);
+            }
+            extent.Expand(0.02f);
+            return extent;
+        }
+
         public static bool Overlaps(Collider x, Collider y)
         {
             if (Box(x, out _, out _) && Box(y, out _, out _)) return x.bounds.Intersects(y.bounds);
@@ -320,13 +361,15 @@ namespace UnityEngine
         {
             var from = transform.position;
             var step = Vector3.up * (stepOffset + skinWidth);
-            var solids = Engine.FindAll(typeof(Collider), false).Cast<Collider>().Where(c => c.enabled && !c.isTrigger && !c.transform.IsChildOf(transform)
+            var solids = Physics.Live().Where(c => c.enabled && !c.isTrigger && !c.transform.IsChildOf(transform)
                 && !Physics.GetIgnoreLayerCollision(gameObject.layer, c.gameObject.layer)).ToList();
+            var extents = solids.Select(ColliderShape.Extent).ToList();
             // What the body above the step height touches; what it touched before the move does not hold it.
             List<Collider> Above()
             {
                 transform.position += step;
-                var touching = solids.Where(c => ColliderShape.Overlaps(this, c)).ToList();
+                var reach = ColliderShape.Extent(this);
+                var touching = solids.Where((c, i) => reach.Intersects(extents[i]) && ColliderShape.Overlaps(this, c)).ToList();
                 transform.position -= step;
                 return touching;
             }

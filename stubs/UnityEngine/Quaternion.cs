@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Quaternion and Matrix4x4 (real maths, Unity's left-handed conventions:
 // Euler angles applied Z, then X, then Y).
 using System;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -199,23 +200,13 @@ namespace UnityEngine
             set => Set(row + column * 4, value);
         }
 
-        private float Get(int i) => i switch
-        {
-            0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
-            8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
-            _ => throw new IndexOutOfRangeException()
-        };
+        // The fields lie in column order, so element i is the i-th float from m00.
+        private float Get(int i) => (uint)i < 16 ? Unsafe.Add(ref m00, i) : throw new IndexOutOfRangeException();
 
         private void Set(int i, float v)
         {
-            switch (i)
-            {
-                case 0: m00 = v; break; case 1: m10 = v; break; case 2: m20 = v; break; case 3: m30 = v; break;
-                case 4: m01 = v; break; case 5: m11 = v; break; case 6: m21 = v; break; case 7: m31 = v; break;
-                case 8: m02 = v; break; case 9: m12 = v; break; case 10: m22 = v; break; case 11: m32 = v; break;
-                case 12: m03 = v; break; case 13: m13 = v; break; case 14: m23 = v; break; case 15: m33 = v; break;
-                default: throw new IndexOutOfRangeException();
-            }
+            if ((uint)i >= 16) throw new IndexOutOfRangeException();
+            Unsafe.Add(ref m00, i) = v;
         }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
@@ -281,29 +272,30 @@ namespace UnityEngine
         {
             get
             {
-                var a = new double[4, 8];
+                // Gauss-Jordan on [M | I], row r at a[r * 8 ...], on the stack.
+                Span<double> a = stackalloc double[32];
                 for (var r = 0; r < 4; r++)
                 {
-                    for (var c = 0; c < 4; c++) a[r, c] = this[r, c];
-                    a[r, r + 4] = 1;
+                    for (var c = 0; c < 4; c++) a[r * 8 + c] = this[r, c];
+                    a[r * 8 + r + 4] = 1;
                 }
                 for (var col = 0; col < 4; col++)
                 {
                     var pivot = col;
-                    for (var r = col + 1; r < 4; r++) if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                    if (Math.Abs(a[pivot, col]) < 1e-12) return zero;
-                    for (var c = 0; c < 8; c++) { var t = a[col, c]; a[col, c] = a[pivot, c]; a[pivot, c] = t; }
-                    var p = a[col, col];
-                    for (var c = 0; c < 8; c++) a[col, c] /= p;
+                    for (var r = col + 1; r < 4; r++) if (Math.Abs(a[r * 8 + col]) > Math.Abs(a[pivot * 8 + col])) pivot = r;
+                    if (Math.Abs(a[pivot * 8 + col]) < 1e-12) return zero;
+                    for (var c = 0; c < 8; c++) { var t = a[col * 8 + c]; a[col * 8 + c] = a[pivot * 8 + c]; a[pivot * 8 + c] = t; }
+                    var p = a[col * 8 + col];
+                    for (var c = 0; c < 8; c++) a[col * 8 + c] /= p;
                     for (var r = 0; r < 4; r++)
                     {
                         if (r == col) continue;
-                        var f = a[r, col];
-                        for (var c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
+                        var f = a[r * 8 + col];
+                        for (var c = 0; c < 8; c++) a[r * 8 + c] -= f * a[col * 8 + c];
                     }
                 }
                 var m = new Matrix4x4();
-                for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) m[r, c] = (float)a[r, c + 4];
+                for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) m[r, c] = (float)a[r * 8 + c + 4];
                 return m;
             }
         }

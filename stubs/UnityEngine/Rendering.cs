@@ -264,6 +264,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        public Collider() { Physics.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);

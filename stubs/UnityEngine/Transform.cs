@@ -12,9 +12,14 @@ namespace UnityEngine
     {
         private readonly List<Transform> _children = new List<Transform>();
         private Transform _parent;
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        private Vector3 _localPosition;
+        private Quaternion _localRotation = Quaternion.identity;
+        private Vector3 _localScale = Vector3.one;
+        // The world matrix and its inverse, kept until this transform or a parent moves; a transform without one has none below it.
+        private Matrix4x4? _world, _worldInverse;
+        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; Moved(); } }
+        public Quaternion localRotation { get => _localRotation; set { _localRotation = value; Moved(); } }
+        public Vector3 localScale { get => _localScale; set { _localScale = value; Moved(); } }
         public bool hasChanged { get; set; }
 
         public Transform parent
@@ -25,6 +30,7 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => _children.Count;
+        internal IReadOnlyList<Transform> Children => _children;
         public Transform GetChild(int index) => _children[index];
         public int GetSiblingIndex() => _parent == null ? gameObject.SceneData?.Roots.IndexOf(gameObject) ?? 0 : _parent._children.IndexOf(this);
         public void SetSiblingIndex(int index)
@@ -55,7 +61,14 @@ namespace UnityEngine
             return false;
         }
 
-        internal void Detach() { _parent?._children.Remove(this); _parent = null; }
+        internal void Detach() { _parent?._children.Remove(this); _parent = null; Moved(); }
+
+        private void Moved()
+        {
+            if (_world == null) return;
+            _world = _worldInverse = null;
+            foreach (var c in _children) c.Moved();
+        }
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -67,6 +80,7 @@ namespace UnityEngine
             if (_parent != null) _parent._children.Remove(this);
             else gameObject.SceneData?.Roots.Remove(gameObject);
             _parent = p;
+            Moved();
             if (p != null)
             {
                 p._children.Add(this);
@@ -86,8 +100,8 @@ namespace UnityEngine
         private static float Div(float a, float b) => b == 0 ? a : a / b;
 
         public Matrix4x4 localToWorldMatrix
-            => (_parent == null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.TRS(localPosition, localRotation, localScale);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+            => _world ??= (_parent == null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.TRS(localPosition, localRotation, localScale);
+        public Matrix4x4 worldToLocalMatrix => _worldInverse ??= localToWorldMatrix.inverse;
 
         public Vector3 position
         {

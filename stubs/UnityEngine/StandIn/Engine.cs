@@ -236,19 +236,36 @@ namespace UnityEngine.StandIn
 
         internal static IEnumerable<GameObject> AllGameObjects(bool includeInactive)
         {
+            var found = new List<GameObject>();
+            Visit(includeInactive, found.Add);
+            return found;
+        }
+
+        /// <summary>The objects of the loaded scenes in hierarchy order; below an inactive object nothing is active, so that
+        /// part is skipped when only active ones are asked for.</summary>
+        private static void Visit(bool includeInactive, Action<GameObject> visit)
+        {
+            void Walk(GameObject go, bool parentActive)
+            {
+                var active = parentActive && !go.Destroyed && go.activeSelf && go.SceneData != null;
+                if (!includeInactive && !active) return;
+                if (!go.Destroyed) visit(go);
+                var children = go.transform.Children;
+                for (var i = 0; i < children.Count; i++) Walk(children[i].gameObject, active);
+            }
             foreach (var scene in Loaded.Append(DontDestroyScene).ToList())
                 foreach (var root in scene.Roots.ToList())
-                    foreach (var go in Subtree(root))
-                        if (!go.Destroyed && (includeInactive || go.activeInHierarchy)) yield return go;
+                    Walk(root, true);
         }
+
+        internal static bool IsLoaded(SceneData scene) => scene == DontDestroyScene || Loaded.Contains(scene);
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
             if (type == typeof(GameObject)) return AllGameObjects(includeInactive);
-            return AllGameObjects(includeInactive)
-                .SelectMany(g => g.Components)
-                .Where(c => !c.Destroyed && type.IsInstanceOfType(c))
-                .OrderBy(c => c.GetInstanceID());
+            var found = new List<Object>();
+            Visit(includeInactive, g => { foreach (var c in g.Components) if (!c.Destroyed && type.IsInstanceOfType(c)) found.Add(c); });
+            return found.OrderBy(c => c.GetInstanceID());
         }
 
         public static string PathOf(GameObject go)
@@ -385,8 +402,10 @@ namespace UnityEngine.StandIn
 
         private static void Broadcast(string message)
         {
-            foreach (var c in AllGameObjects(false).SelectMany(g => g.Components).ToList())
-                if (c is Behaviour b && c.StartCalled && b.isActiveAndEnabled && Messages.Has(c.GetType(), message))
+            var receivers = new List<Component>();
+            Visit(false, g => { foreach (var c in g.Components) if (c is Behaviour && Messages.Has(c.GetType(), message)) receivers.Add(c); });
+            foreach (var c in receivers)
+                if (c is Behaviour b && c.StartCalled && b.isActiveAndEnabled)
                     Messages.Send(c, message);
         }
 
