@@ -62,6 +62,13 @@ namespace Program.Tests
             Assert.True(Engine.RunUntil(Landed, 60));
             Assert.True(Avatar.position.z > start.z + 3f);
             Assert.Equal(0.5f, Avatar.position.y, 2);
+            // The companion settles close behind the avatar; it does not stop it walking back out.
+            var frames = 0;
+            Walk("w", () => ++frames > 30);
+            Engine.Run(240);
+            Assert.True(Walk("s", () => Avatar.position.z < start.z), $"{Avatar.position}");
+            Assert.False(portalRoom.enabled);
+            Assert.True(Walk("w", () => portalRoom.enabled), $"{Avatar.position}");
 
             var room = Object.FindAnyObjectByType<DiagnosticsRalviTorControl>();
             Assert.True(room.TryEnterTrace(trace, null));

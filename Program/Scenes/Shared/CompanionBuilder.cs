@@ -26,6 +26,8 @@ namespace Program.Scenes.Shared
             "Dance0", "Dance1", "Thumb", "Pointing", "Battle", "Block",
         };
 
+        private const int CompanionLayer = 9;
+
         private static readonly Color[] BodyColors =
         {
             Color.white, Color.yellow, Color.blue, Color.gray, Color.cyan, Color.black, Color.green, Color.magenta,
@@ -38,9 +40,13 @@ namespace Program.Scenes.Shared
         {
             using var wiring = Engine.Deferred();
             var menu = new GameObject("RadialMenu", typeof(RectTransform), typeof(RadialMenuControl)).GetComponent<RadialMenuControl>();
-            var companion = new GameObject("Companion", typeof(SphereCollider), typeof(CompanionController), typeof(CompanionFollowAvatar), typeof(CompanionAutopilotControl));
+            var companion = new GameObject("Companion", typeof(SphereCollider), typeof(CompanionController), typeof(CompanionFollowAvatar), typeof(CompanionAutopilotControl),
+                typeof(ToLibrary.Scripts.LayerCollisionControl)) { layer = CompanionLayer };
             companion.transform.position = position;
+            // The collider is there to be tapped (the menu); the companion flies close to the avatar and must not stop it.
             companion.GetComponent<SphereCollider>().radius = 0.4f;
+            var layers = companion.GetComponent<ToLibrary.Scripts.LayerCollisionControl>();
+            (layers.Note, layers.Layer1, layers.Layer2) = ("The companion does not stop the avatar", CompanionLayer, 0);
             var controller = companion.GetComponent<CompanionController>();
             Model(companion.transform, controller);
             Wire(controller, "_menuComponent", menu);
