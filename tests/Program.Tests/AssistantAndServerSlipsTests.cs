@@ -186,5 +186,27 @@ namespace Program.Tests
             }
             Assert.Contains("no scene 'Nowhere'", error.ToString());
         }
+
+        [Fact]
+        public void TheApisStoreKeepsTheLastHour_SoItsCountsStillMovePastTwentyThousandSpans()
+        {
+            var store = new TelemetryStore();
+            var grid = Guid.NewGuid();
+            void Receive(DateTime at, int count)
+            {
+                var spans = new OpenTelemetry.Proto.Trace.V1.ScopeSpans();
+                var nanos = (ulong)(at - DateTime.UnixEpoch).Ticks * 100;
+                for (var i = 0; i < count; i++)
+                    spans.Spans.Add(new OpenTelemetry.Proto.Trace.V1.Span { Name = "GET /", StartTimeUnixNano = nanos, EndTimeUnixNano = nanos + 1_000_000 });
+                var request = new OpenTelemetry.Proto.Collector.Trace.V1.ExportTraceServiceRequest();
+                request.ResourceSpans.Add(new OpenTelemetry.Proto.Trace.V1.ResourceSpans { ScopeSpans = { spans } });
+                store.Add($"{TelemetryStore.TraceMessage}.{grid:N}", Google.Protobuf.MessageExtensions.ToByteArray(request));
+            }
+            Receive(DateTime.UtcNow.AddMinutes(-61), 1);
+            Receive(DateTime.UtcNow, 20000);
+            Assert.Equal(20000, store.Spans(grid).Count());
+            Receive(DateTime.UtcNow, 5);
+            Assert.Equal(20005, store.Spans(grid).Count());
+        }
     }
 }

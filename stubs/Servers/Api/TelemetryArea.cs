@@ -34,10 +34,10 @@ public sealed record SpanEventRecord(string Name, DateTime Time, Dictionary<stri
 
 public sealed record LogRecordEntry(Guid Grid, string TraceId, string SpanId, DateTime Time, int Severity, string SeverityText, string Body, string Service);
 
-/// <summary>The spans and logs received, newest last, at most <see cref="Keep"/> of each.</summary>
+/// <summary>The spans and logs received, newest last: those of the last <see cref="Keep"/>, the longest window the API answers.</summary>
 public sealed class TelemetryStore
 {
-    public const int Keep = 20000;
+    public static readonly TimeSpan Keep = TimeSpan.FromHours(1);
     public const string TraceMessage = "OpenTelemetry.Proto.Collector.Trace.V1.ExportTraceServiceRequest";
     public const string LogMessage = "OpenTelemetry.Proto.Collector.Logs.V1.ExportLogsServiceRequest";
     private readonly ConcurrentQueue<SpanRecord> _spans = new();
@@ -55,7 +55,7 @@ public sealed class TelemetryStore
             {
                 var resource = Map(rs.Resource?.Attributes);
                 foreach (var span in rs.ScopeSpans.SelectMany(s => s.Spans))
-                    Enqueue(_spans, new SpanRecord(grid, Hex(span.TraceId), Hex(span.SpanId), Hex(span.ParentSpanId), span.Name,
+                    Enqueue(_spans, s => s.Start, new SpanRecord(grid, Hex(span.TraceId), Hex(span.SpanId), Hex(span.ParentSpanId), span.Name,
                         resource.GetValueOrDefault("service.name", "unknown"), (int)span.Kind, Time(span.StartTimeUnixNano), Time(span.EndTimeUnixNano),
                         span.Status?.Code == OpenTelemetry.Proto.Trace.V1.Status.Types.StatusCode.Error, span.Status?.Message, Map(span.Attributes), resource,
                         span.Events.Select(e => new SpanEventRecord(e.Name, Time(e.TimeUnixNano), Map(e.Attributes))).ToList()));
@@ -65,15 +65,16 @@ public sealed class TelemetryStore
             {
                 var service = Map(rl.Resource?.Attributes).GetValueOrDefault("service.name", "unknown");
                 foreach (var log in rl.ScopeLogs.SelectMany(s => s.LogRecords))
-                    Enqueue(_logs, new LogRecordEntry(grid, Hex(log.TraceId), Hex(log.SpanId), Time(log.TimeUnixNano), (int)log.SeverityNumber,
+                    Enqueue(_logs, l => l.Time, new LogRecordEntry(grid, Hex(log.TraceId), Hex(log.SpanId), Time(log.TimeUnixNano), (int)log.SeverityNumber,
                         log.SeverityText, Text(log.Body), service));
             }
     }
 
-    private static void Enqueue<T>(ConcurrentQueue<T> queue, T item)
+    private static void Enqueue<T>(ConcurrentQueue<T> queue, Func<T, DateTime> at, T item)
     {
         queue.Enqueue(item);
-        while (queue.Count > Keep) queue.TryDequeue(out _);
+        var oldest = DateTime.UtcNow - Keep;
+        while (queue.TryPeek(out var first) && at(first) < oldest) queue.TryDequeue(out _);
     }
 
     private static string Hex(ByteString bytes) => bytes == null || bytes.IsEmpty ? "" : Convert.ToHexStringLower(bytes.Span);
