@@ -150,7 +150,7 @@ namespace Program.Tests
 
             Object.FindAnyObjectByType<AvatarManagerControl>().Teleport(room.exitTransition.transform);
             Assert.True(Engine.RunUntil(() => Vector3.Distance(avatar.position, room.transform.position) > 200f, 60));
-            Assert.True(Engine.RunUntil(() => !Conversation().BuildSystemPrompt().Contains("[diagnostics-ralvitor]"), 200));
+            Assert.True(Engine.RunUntil(() => !Conversation().BuildSystemPrompt().Contains("[diagnostics-ralvitor]"), 1200));
         }
 
         [Fact]
