@@ -290,7 +290,7 @@ namespace UnityEngine
             else
             {
                 Capsule(c, out var a, out var b, out var r);
-                extent = new Bounds((a + b) * 0.5f, Vector3.zero);
+                extent = default;
                 extent.SetMinMax(Vector3.Min(a, b) - Vector3.one * r, Vector3.Max(a, b) + Vector3.one * r);
             }
             extent.Expand(0.02f);
