@@ -479,6 +479,12 @@ public class CompanionController : InteractableControl, ILateUpdateBehaviour
             return;
         }
 
+        // A one-shot clip still playing is legitimate; let it finish.
+        if (!current.loop && current.normalizedTime < 1f)
+        {
+            return;
+        }
+
         ResetAnimation();
     }
 
@@ -785,6 +791,11 @@ public class CompanionController : InteractableControl, ILateUpdateBehaviour
         List<(MenuOptionDescriptor option, string providerKey)> deepBucket,
         HashSet<string> seenKeys)
     {
+        if (_contextApplicator == null)
+        {
+            return;
+        }
+
         // Providers that return no menu options drop out here.
         var providers = _contextApplicator.GetActiveProviders(category);
 

@@ -405,6 +405,8 @@ namespace UnityEngine
     {
         public int shortNameHash { get; internal set; }
         public float length { get; internal set; }
+        public bool loop { get; internal set; }
+        public float normalizedTime { get; internal set; }
         public bool IsName(string name) => shortNameHash == Animator.StringToHash(name);
     }
 
@@ -462,7 +464,13 @@ namespace UnityEngine
 
         public void ResetTrigger(string name) => _triggers.Remove(name);
         public void CrossFade(string stateName, float normalizedTransitionDuration) { _state = stateName; _stateUntil = float.PositiveInfinity; }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { shortNameHash = StringToHash(State), length = runtimeAnimatorController?.clipLength ?? 0f };
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            var length = runtimeAnimatorController?.clipLength ?? 0f;
+            var state = State;
+            var loop = float.IsPositiveInfinity(_stateUntil);
+            return new AnimatorStateInfo { shortNameHash = StringToHash(state), length = length, loop = loop, normalizedTime = loop || length <= 0f ? 0f : 1f - (_stateUntil - Time.time) / length };
+        }
         public bool IsInTransition(int layerIndex) => false;
         public Transform GetBoneTransform(HumanBodyBones bone)
             => isHuman ? transform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == bone.ToString()) : null;
