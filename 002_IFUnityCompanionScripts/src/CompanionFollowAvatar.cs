@@ -442,9 +442,8 @@ namespace IF.Unity.Companion.Scripts
             bool avatarStill = avatarSpeed <= _idleMotionEpsilon;
             if (!avatarStill)
             {
-                // Any avatar motion cancels a running skit. A Wander skit is ended even during its
-                // rest phase, which also resets animation, face and props.
-                if (!_restPhase || _activeSkit == SkitKind.Wander)
+                // Any avatar motion cancels a running skit.
+                if (!_restPhase)
                 {
                     EndActiveSkit();
                 }
@@ -550,6 +549,7 @@ namespace IF.Unity.Companion.Scripts
             {
                 EndActiveSkit();
                 _restPhase = true;
+                _activeSkit = SkitKind.SingleClip;
                 _phaseEndTime = Time.time + UnityEngine.Random.Range(_boredomRestDurationMin, _boredomRestDurationMax);
                 return;
             }
