@@ -238,7 +238,15 @@ namespace IF.Unity.Authentication.Scripts
                }
 
                _logger.LogDebug("Token expiration at {ValidTo} ({TimeRemaining})", _tokenStorage.ValidTo, _tokenStorage.ValidTo - DateTime.UtcNow);
-               yield return WaitConstants.WaitFiveMinutes;
+               double secondsUntilRenewal = (_tokenStorage.ValidTo.Value - DateTime.UtcNow).TotalSeconds - MaxRemainingTokenValiditySeconds;
+               if (secondsUntilRenewal < TimeSpan.FromMinutes(5).TotalSeconds)
+               {
+                  yield return new WaitForSecondsRealtime((float)Math.Max(0, secondsUntilRenewal));
+               }
+               else
+               {
+                  yield return WaitConstants.WaitFiveMinutes;
+               }
                continue;
             }
 
@@ -545,6 +553,7 @@ namespace IF.Unity.Authentication.Scripts
          // SignedOut is set first so that any silent renewal still running sees it and discards
          // its result.
          SignedOut = true;
+         CancelPendingAuthentication();
          StopMonitoringTokenValidity();
          InvalidateToken();
 

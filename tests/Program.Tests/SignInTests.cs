@@ -168,6 +168,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MonitorRenewsATokenJustOutsideTheMarginWhenItEntersTheMargin()
+        {
+            UseIssuer(Application.dataPath, ShortLived.Value.Address);
+            StartAtLogin();
+            TokenManager.MaxRemainingTokenValiditySeconds = 28; // the 30 s token starts just outside the margin
+            Assert.StartsWith("clicked", Click("LoginMenu/Start"));
+            Assert.True(Engine.RunUntil(() => ActiveScene == "world", 5000), "did not reach the lobby");
+            var first = Tokens.AccessToken;
+            TokenManager.InvalidateTokenAcquireFailCount(); // no pause after the sign-in
+            Assert.True(Engine.RunUntil(() => Tokens.IsValid && Tokens.AccessToken != first, 3000), "not renewed");
+        }
+
+        [Fact]
         public void UnattendedLaunchRenewsOnlySilentlyAndNeverOpensASignInPage()
         {
             Assert.True(new UnattendedLaunch(new[] { "Program", "--unattended" }).IsUnattended);
