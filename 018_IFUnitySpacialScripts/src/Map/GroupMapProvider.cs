@@ -59,7 +59,7 @@ namespace IF.Unity.Spacial.Scripts.Map
                 Vector3 origin = key - _origin;
                 Vector3 normalizedKey = new Vector3(origin.x, 0, origin.z);
                 // SingleOrDefault throws if two groups hold the same position.
-                GroupPositionUsage value = _groups.Where(g => g.Value.Position.Equals(normalizedKey))
+                GroupPositionUsage value = _groups.Where(g => g.Value.Position == normalizedKey)
                     .Select(g => g.Value).SingleOrDefault();
                 if (value == null)
                     return;
@@ -68,7 +68,7 @@ namespace IF.Unity.Spacial.Scripts.Map
                 value.Count--;
                 if (value.Count == 0)
                 {
-                    _groups.TryRemove(_groups.Where(g => g.Value.Position.Equals(normalizedKey)).Select(g => g.Key)
+                    _groups.TryRemove(_groups.Where(g => g.Value.Position == normalizedKey).Select(g => g.Key)
                         .SingleOrDefault(), out GroupPositionUsage _);
                     RawProvider.ReleasePosition(normalizedKey);
                 }
