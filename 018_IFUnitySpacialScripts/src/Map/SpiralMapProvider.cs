@@ -187,17 +187,17 @@ namespace IF.Unity.Spacial.Scripts.Map
                     // Ring 0 yields the center twice because both edges start at the same point; a
                     // later claim check rejects the repeat.
                     int z = startZ - i;
-                    // With the Y axis on, the ring's z offset goes into Y and Z is fixed at
-                    // startZ, so the spiral lies in the X-Y plane and startY is ignored.
+                    // With the Y axis on, the ring's z offset goes into Y around startY and Z is
+                    // fixed at startZ, so the spiral lies in the X-Y plane.
                     yield return useYAxis
-                        ? new Position3D(x, z, startZ)
+                        ? new Position3D(x, z - startZ + startY, startZ)
                         : new Position3D(x, startY, z);
 
                     // Right edge of square
                     x = startX + distance - i;
                     z = startZ + i;
                     yield return useYAxis
-                        ? new Position3D(x, z, startZ)
+                        ? new Position3D(x, z - startZ + startY, startZ)
                         : new Position3D(x, startY, z);
                 }
 
@@ -210,14 +210,14 @@ namespace IF.Unity.Spacial.Scripts.Map
                     // and right edge points.
                     int z = startZ + distance - i;
                     yield return useYAxis
-                        ? new Position3D(x, z, startZ)
+                        ? new Position3D(x, z - startZ + startY, startZ)
                         : new Position3D(x, startY, z);
 
                     // Bottom edge
                     x = startX + distance - i;
                     z = startZ - i;
                     yield return useYAxis
-                        ? new Position3D(x, z, startZ)
+                        ? new Position3D(x, z - startZ + startY, startZ)
                         : new Position3D(x, startY, z);
                 }
             }
