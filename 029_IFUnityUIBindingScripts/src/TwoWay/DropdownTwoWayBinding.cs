@@ -8,12 +8,13 @@ namespace IF.Unity.UI.Binding.Scripts.TwoWay
     /// <summary>
     /// Two-way binding for an active TMP_Dropdown. Pushes a selected index out and raises
     /// the new index back in on user selection. The options list is pushed with
-    /// <see cref="SetOptions"/>; refreshing the shown value on a push covers the case
+    /// <see cref="SetOptions"/>; the last pushed index is re-applied there, which covers the case
     /// where value is set before the options are populated.
     /// </summary>
     public class DropdownTwoWayBinding : TwoWayBinding<int, TMP_Dropdown>
     {
         private TMP_Dropdown _dropdown;
+        private int _pushedIndex;
 
         public override TMP_Dropdown Target => _dropdown;
 
@@ -43,10 +44,13 @@ namespace IF.Unity.UI.Binding.Scripts.TwoWay
 
             // ClearOptions and AddOptions can change the value and fire onValueChanged, which must
             // not reach Changed.
+            int index = _dropdown.options.Count > 0 ? _dropdown.value : _pushedIndex;
             WithoutEcho(() =>
             {
                 _dropdown.ClearOptions();
                 _dropdown.AddOptions(labels);
+                _dropdown.value = index;
+                _dropdown.RefreshShownValue();
             });
         }
 
@@ -60,6 +64,7 @@ namespace IF.Unity.UI.Binding.Scripts.TwoWay
             }
 
             // An index outside the options list is clamped by TMP_Dropdown rather than rejected.
+            _pushedIndex = content;
             _dropdown.value = content;
             _dropdown.RefreshShownValue();
         }
