@@ -156,6 +156,7 @@ namespace Program.Tests
         [InlineData("expired", "invalid_token: the ID token has expired.")]
         [InlineData("notYet", "invalid_token: the ID token is not valid yet.")]
         [InlineData("issuer", "invalid_token: wrong issuer.")]
+        [InlineData("slash", null)]                          // pinned with a path, issued with a trailing slash
         [InlineData("audience", "invalid_token: wrong audience.")]
         [InlineData("nonce", "invalid_nonce: the ID token's nonce does not match the sign-in request.")]
         [InlineData("hmac", "invalid_signature")]            // a shared-secret signature never passes
@@ -165,7 +166,7 @@ namespace Program.Tests
             var expires = variant switch { "expired" => now.AddMinutes(-6), "expiredWithinSkew" => now.AddMinutes(-4), _ => now.AddMinutes(10) };
             var token = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
             {
-                Issuer = variant == "issuer" ? "https://other.example" : Issuer.TrimEnd('/'),
+                Issuer = variant == "issuer" ? "https://other.example" : variant == "slash" ? Issuer + "tenant/" : Issuer.TrimEnd('/'),
                 Audience = variant == "audience" ? "other-client" : "client",
                 IssuedAt = now.AddMinutes(-20),
                 NotBefore = variant == "notYet" ? now.AddMinutes(6) : now.AddMinutes(-20),
@@ -175,7 +176,7 @@ namespace Program.Tests
                     : new SigningCredentials(variant == "rotated" ? NewKey : OldKey, SecurityAlgorithms.RsaSha256)
             });
             var type = typeof(BrokerClientOptions).Assembly.GetType("IF.Auth.Provider.Broker.Validation.JwksIdentityTokenValidator");
-            var validator = (IIdentityTokenValidator)Activator.CreateInstance(type, new Keys(), new Uri(Issuer), "client", "n1",
+            var validator = (IIdentityTokenValidator)Activator.CreateInstance(type, new Keys(), new Uri(variant == "slash" ? Issuer + "tenant" : Issuer), "client", "n1",
                 (Func<DateTimeOffset>)(() => DateTimeOffset.UtcNow), TimeSpan.FromMinutes(5));
 
             var result = await validator.ValidateAsync(token, new OidcClientOptions { ClientId = "client" });

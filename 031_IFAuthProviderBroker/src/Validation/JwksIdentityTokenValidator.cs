@@ -116,7 +116,7 @@ internal sealed class JwksIdentityTokenValidator : IIdentityTokenValidator
     var parameters = new TokenValidationParameters
     {
       // The configured authority is the trust anchor; both spellings (with and without a trailing slash) are accepted.
-      ValidIssuers = new[] { this._pinnedIssuer.AbsoluteUri, BrokerIssuer.Normalize(this._pinnedIssuer.AbsoluteUri) },
+      ValidIssuers = new[] { this._pinnedIssuer.AbsoluteUri, BrokerIssuer.Normalize(this._pinnedIssuer.AbsoluteUri), this._pinnedIssuer.AbsoluteUri.TrimEnd('/') + "/" },
       ValidateIssuer = true,
       ValidAudience = this._clientId,
       ValidateAudience = true,
