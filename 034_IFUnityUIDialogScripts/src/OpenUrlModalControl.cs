@@ -41,8 +41,11 @@ namespace IF.Unity.UI.Dialog.Scripts
             this._url = normalized;
 
             // The address is shown as plain text, so no markup in it is drawn.
-            this.UrlValueLabel!.richText = false;
-            this.UrlValueLabel.text = WebLink.Display(normalized);
+            if (this.UrlValueLabel != null)
+            {
+                this.UrlValueLabel.richText = false;
+                this.UrlValueLabel.text = WebLink.Display(normalized);
+            }
 
             this.IsOpen = true;
         }
