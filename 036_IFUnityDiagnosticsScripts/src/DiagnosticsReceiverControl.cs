@@ -542,13 +542,27 @@ namespace IF.Unity.Diagnostics.Scripts
             }
 
             _logger.LogInformation("Connecting to bus via proxy: {ProxyUrl}", proxyUrl);
-            // Connection is set before the receivers start. If StartReceivers throws, Connection
-            // stays set until the next Disconnect, which Connect calls when Connection is not
-            // null.
+            // Connection is set before the receivers start. If creating or starting the receivers
+            // throws, the receivers and Connection are disposed and cleared before rethrowing.
             Connection = await IF.APM.Client.Direct.ConnectionFactory.GetConnectionAsync(connectionInformation, cancellationToken).ConfigureAwait(false);
 
-            CreateReceivers(connectionInformation, cancellationToken);
-            await StartReceivers(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                CreateReceivers(connectionInformation, cancellationToken);
+                await StartReceivers(cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                _traceReceiver?.Dispose();
+                _traceReceiver = null;
+
+                _logReceiver?.Dispose();
+                _logReceiver = null;
+
+                Connection?.Dispose();
+                Connection = null;
+                throw;
+            }
 
             _logger.LogInformation("Bus connected via proxy: {ProxyUrl}", proxyUrl);
 
