@@ -103,10 +103,10 @@ namespace IF.Unity.UX.Scripts
 
         protected override void Start()
         {
-            // Single throws if the current mode is not a key here, for example exclusive full
-            // screen or maximized window.
+            // A mode that is not a key here, for example exclusive full screen or maximized
+            // window, shows the label of position 0, matching the slider.
             CurrentModeLabel.text = _modes.Where(m => m.Key.Equals(Screen.fullScreenMode)).Select(m => m.Value)
-                                          .Single();
+                                          .DefaultIfEmpty(_modes.First().Value).Single();
         }
 
         protected override void Update()
