@@ -75,6 +75,9 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                     ParentTransform.SetPositionAndRotation(_lastConsolePosition.Value, _lastOrientationAtConsole);
                     Instantiate(Teleporter, ParentTransform.position, Quaternion.identity, ParentTransform);
                     _followingConsumable = false;
+                    _target = null;
+                    this.FollowingCamera.gameObject.SetActive(false);
+                    this.MainCamera.gameObject.SetActive(true);
                 }
             }
             else if (Input.GetKeyUp(KeyCode.F))
