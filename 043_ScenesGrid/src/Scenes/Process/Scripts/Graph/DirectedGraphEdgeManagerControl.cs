@@ -55,6 +55,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
 			// The edge is registered in the layout engine at weight 1. Later strengthening passes
 			// the edge's total weight.
 			_edges.TryAdd(key, edgeControl);
+			edgeControl.Strengthen(increment);
 
 			if (_layoutEngine != null)
 			{
@@ -91,7 +92,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
 				_layoutEngine.RemoveEdge(edge.StartTarget.gameObject, edge.EndTarget.gameObject);
 			}
 
-			Destroy(edge.gameObject);
+			if (edge != null) Destroy(edge.gameObject);
 			return true;
 		}
 

@@ -58,12 +58,13 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
             }
 
             _edges.TryAdd(key, newEdge);
+            edgeControl.Strengthen(increment);
 
             // Add edge to physics engine
             if (_layoutEngine != null)
             {
-                // A new edge enters the layout with weight 1, while its visual weight starts at 0
-                // until it is strengthened.
+                // A new edge enters the layout with weight 1, while its visual weight starts at
+                // the given increment.
                 _layoutEngine.AddEdge(gameObject, otherNode, 1f);
             }
         }
@@ -115,6 +116,11 @@ namespace Scenes.Grid.Scenes.Process.Scripts.Graph
             if (!_edges.TryRemove(key, out var edge))
             {
                 return false;
+            }
+
+            if (edge == null)
+            {
+                return true;
             }
             
             var edgeControl = edge.GetComponent<DirectedGraphEdgeControl>();
