@@ -164,6 +164,8 @@ public class ServiceDiagnosticsManagerControl : StrictMonoBehaviour
 
         PreferencesManager = this.GetSingleInstanceComponent<PreferencesManagerControl>(true, true);
 
+        PlayerControls = this.GetSingleInstanceComponent<PlayerControlsControl>(false, false);
+
         CohortMapProvider = new SpiralMapProvider(100f, new Vector3(0f, 125f, 0f));
 
         CohortCameraGroupProvider = this.GetSingleInstanceComponent<CohortServiceCameraTargetGroupProvider>(true, false);
