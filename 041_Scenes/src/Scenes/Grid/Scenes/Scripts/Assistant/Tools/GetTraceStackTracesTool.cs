@@ -82,8 +82,8 @@ namespace Scenes.Grid.Scenes.Scripts.Assistant.Tools
 
                 // 2. Fall back to APM server for error data
                 var apiResult = await GetErrorsFromApiAsync(parameters.TraceId, cancellationToken);
-                // A server reply counts as success even if it holds no errors; only an exception
-                // from the server call reaches the "none" result.
+                // A server reply counts as success even if it holds no errors; an exception
+                // from the server call is reported as a failure.
                 if (apiResult != null)
                     return ToolResult.Success(apiResult);
 
@@ -96,8 +96,8 @@ namespace Scenes.Grid.Scenes.Scripts.Assistant.Tools
             }
             catch (Exception ex)
             {
-                // Only failures outside the lookups reach here, since both lookups catch their own
-                // errors.
+                // Failures outside the lookups and from the server call reach here; the local
+                // storage lookup catches its own errors.
                 return ToolResult.Failure(ex.Message);
             }
         }
@@ -152,8 +152,8 @@ namespace Scenes.Grid.Scenes.Scripts.Assistant.Tools
             }
             catch (Exception)
             {
-                // API failed — return null to indicate not found
-                return null;
+                // API failed — let the caller report the failure
+                throw;
             }
         }
 
