@@ -389,8 +389,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
 
             if (IsStale())
             {
-                // Counted as lost here, and OnDestroy counts again if the block is still stale.
-                _stageMeter.Lost.Add(1);
+                // Counted as lost in OnDestroy.
                 _logger.LogDebug("Block is stale/lost");
                 return true;
             }

@@ -29,6 +29,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
         private Stopwatch              _processWatch;
         private TraceStageMeterProvider _stageMeter;
         private ILogger                 _logger;
+        private bool                    _lostCounted;
         
         public TimeSpan ProcessTime
         {
@@ -90,6 +91,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
         {
             base.OnEnable();
             _processWatch = Stopwatch.StartNew();
+            _lostCounted = false;
             _logger = this.GetLogger<SpanBlockControl>();
 
             _stageMeter = this.GetSingleInstanceComponent<TraceStageMeterProvider>();
@@ -267,9 +269,10 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
 
             if (IsStale())
             {
-                // Counts a lost block here when removal is decided; OnDestroy also counts if the
-                // block is still stale then.
+                // Counts a lost block here when removal is decided; OnDestroy counts only a stale
+                // block not already counted here.
                 _stageMeter.Lost.Add(1);
+                _lostCounted = true;
                 _logger.LogDebug("Block is stale/lost");
                 return true;
             }
@@ -279,7 +282,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
 
         protected override void OnDestroy()
         {
-            if (IsStale() && _stageMeter != null)
+            if (!_lostCounted && IsStale() && _stageMeter != null)
             {
                 _stageMeter.Lost.Add(1);
             }
