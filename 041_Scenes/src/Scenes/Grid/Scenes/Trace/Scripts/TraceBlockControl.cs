@@ -55,11 +55,11 @@ public class TraceBlockControl : GenericBlockControl<Span>
 
     /// <summary>
     /// Failed and Lost always win. Otherwise, one Published span is enough to report Published,
-    /// even when a later stage such as Processed has been seen.
+    /// unless a later stage such as Processed has been seen.
     /// </summary>
     public OperationStage HighestStage =>
         _cachedHighestStage is not OperationStage.Failed and not OperationStage.Lost
-            ? _publishedCount > 0
+            ? _publishedCount > 0 && _cachedHighestStage < OperationStage.Published
                 ? OperationStage.Published
                 : _cachedHighestStage
             : _cachedHighestStage;
@@ -460,9 +460,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
         // Keep lost blocks until they timeout
         if (IsStale())
         {
-            // A stale block is counted as Lost here and again in OnDestroy if it is still stale
-            // then, so a single block can add two to the meter.
-            _stageMeter.Lost.Add(1);
+            // A stale block is counted as Lost in OnDestroy.
             _logger.LogDebug("Block is stale/lost");
             return true;
         }
