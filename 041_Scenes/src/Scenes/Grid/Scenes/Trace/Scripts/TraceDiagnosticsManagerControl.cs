@@ -450,11 +450,11 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
         private static Guid TraceIdToCorrelationGuid(string traceId)
         {
             // Ids shorter than 32 characters map to Guid.Empty; a longer id with non-hex
-            // characters makes Guid.Parse throw.
+            // characters also maps to Guid.Empty.
             if (string.IsNullOrEmpty(traceId) || traceId.Length < 32)
                 return Guid.Empty;
 
-            return Guid.Parse(traceId.Substring(0, 32));
+            return Guid.TryParse(traceId.Substring(0, 32), out var parsed) ? parsed : Guid.Empty;
         }
 
         protected override void OnDestroy()
