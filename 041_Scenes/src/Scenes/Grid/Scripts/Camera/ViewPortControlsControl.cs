@@ -137,19 +137,20 @@ namespace Scenes.Grid.Scripts.Camera
             if (ResetOnAvatarTeleport)
                 this.GetSingleInstanceComponent<AvatarManagerControl>().OnTeleported.RemoveListener(OnTeleported);
 
+            var actionIndex = 0;
+            var buttonIndex = 0;
             for (var i = 0; i < ViewPorts.Count; i++)
             {
                 if (ViewPorts[i].Action != null)
                 {
                     // Action and button callbacks were only stored for view ports that had them,
-                    // so indexing by the view port position here relies on every port having both
-                    // or neither.
-                    ViewPorts[i].Action.action.performed -= _viewPortActionCallbacks[i];
+                    // so each list is walked with its own index.
+                    ViewPorts[i].Action.action.performed -= _viewPortActionCallbacks[actionIndex++];
                 }
                 
                 if (ViewPorts[i].Button != null)
                 {
-                    ViewPorts[i].Button.GetComponent<Button>().onClick.RemoveListener(_viewPortButtonCallbacks[i]);
+                    ViewPorts[i].Button.GetComponent<Button>().onClick.RemoveListener(_viewPortButtonCallbacks[buttonIndex++]);
                 }
             }
             
