@@ -273,18 +273,17 @@ namespace Scenes.Grid.Scripts
 
 		private IEnumerator Connector(EnterInstanceViewModel instanceConfig, CancellationToken cancellationToken)
 		{
+			// Guards against overlapping coroutines; this check sits outside the try so a second
+			// Connect call while connecting leaves the flag set for the first.
+			if (_connecting)
+			{
+				yield break;
+			}
+
+			_connecting = true;
+
 			try
 			{
-				// Guards against overlapping coroutines; the finally below clears the flag even on
-				// the early yield break paths, including this one, so a second Connect call while
-				// connecting resets it for the first.
-				if (_connecting)
-				{
-					yield break;
-				}
-
-				_connecting = true;
-
 				_logger.LogInformation("Connecting");
 
 				// Offline is an early exit with no OnConnectFailed, so listeners see neither
@@ -422,8 +421,8 @@ namespace Scenes.Grid.Scripts
 			}
 
 			_logger.LogInformation("Connecting to bus via proxy: {ProxyUrl}", proxyUrl);
-			// Assigned before the receivers are built because CreateReceivers reads Connection. A
-			// retry after a later failure overwrites it without disposing the earlier one.
+			// Assigned before the receivers are built because CreateReceivers reads Connection. If
+			// the receivers fail, they and Connection are disposed and cleared before rethrowing.
 			Connection = await IF.APM.Client.Direct.ConnectionFactory.GetConnectionAsync(connectionInformation, cancellationToken).ConfigureAwait(false);
 
 			var additionalRoutingKeys = new List<string>();
@@ -433,11 +432,23 @@ namespace Scenes.Grid.Scripts
 			}
 
 			// Receivers must exist before StartReceivers subscribes and binds them.
-			CreateReceivers(connectionInformation, cancellationToken);
-			// async void: this returns at the first await, so ConnectAsync reports success before
-			// the receivers have started, and the exception thrown on failure does not reach the
-			// retry pipeline.
-			StartReceivers(additionalRoutingKeys, cancellationToken);
+			try
+			{
+				CreateReceivers(connectionInformation, cancellationToken);
+				// Awaited so the receivers have started before success is reported, and a failure
+				// reaches the retry pipeline.
+				await StartReceivers(additionalRoutingKeys, cancellationToken).ConfigureAwait(false);
+			}
+			catch
+			{
+				_traceReceiver?.Dispose();
+				_traceReceiver = null;
+				_logReceiver?.Dispose();
+				_logReceiver = null;
+				Connection?.Dispose();
+				Connection = null;
+				throw;
+			}
 
 			_logger.LogInformation("Bus connected via proxy: {ProxyUrl}", proxyUrl);
 
@@ -571,7 +582,7 @@ namespace Scenes.Grid.Scripts
 			};
 		}
 
-		private async void StartReceivers(List<string> additionalRoutingKeys, CancellationToken cancellationToken)
+		private async Task StartReceivers(List<string> additionalRoutingKeys, CancellationToken cancellationToken)
 		{
 			_logger.LogInformation("Starting receivers");
 
