@@ -31,13 +31,18 @@ namespace IF.Unity.Diagnostics.Scripts
 		}
 
 		/// <summary>
-		/// Blank input becomes the placeholder, so an empty value is never base64-encoded.
+		/// Blank input becomes the placeholder; other input gives the Base64 form of its SHA-256
+		/// digest, which cannot be decoded back.
 		/// </summary>
 		private string SanitizeWithBase64Encoding(string value)
 		{
-			return string.IsNullOrWhiteSpace(value)
-				? UnexpectedRawValuePlaceHolder
-				: Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+			if (string.IsNullOrWhiteSpace(value))
+				return UnexpectedRawValuePlaceHolder;
+
+			using (var sha = System.Security.Cryptography.SHA256.Create())
+			{
+				return Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value)));
+			}
 		}
 
 		public string SanitizeEnvironment(string environment)

@@ -37,14 +37,18 @@ namespace Scenes.Grid.Scripts
         }
 
         /// <summary>
-        /// Base64 only re-encodes the text and can be decoded back; empty input becomes the
-        /// placeholder. For example "ab" becomes "YWI=".
+        /// Returns the Base64 form of a SHA-256 digest of the text, which cannot be decoded back;
+        /// empty input becomes the placeholder.
         /// </summary>
         private string SanitizeWithBase64Encoding(string value)
         {
-            return string.IsNullOrWhiteSpace(value)
-                ? UnexpectedRawValuePlaceHolder
-                : System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+            if (string.IsNullOrWhiteSpace(value))
+                return UnexpectedRawValuePlaceHolder;
+
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return System.Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value)));
+            }
         }
 
         public string SanitizeEnvironment(string environment) => $"if-e{SanitizeWithHashCode(environment)}";
