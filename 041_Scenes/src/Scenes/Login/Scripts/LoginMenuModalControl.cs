@@ -160,17 +160,19 @@ namespace Scenes.Login.Scripts
 
             string authenticationScheme = this._preferencesManager!.Value.AuthenticationScheme;
 
-            // First throws if no cloud matches the saved scheme. Because Select comes after Where,
-            // the result is always 0, not the position within Clouds.
+            // The position within Clouds of the cloud matching the saved scheme, or 0 if none
+            // matches.
             int cloudProviderIndex = !string.IsNullOrWhiteSpace(authenticationScheme)
-                ? CloudProvider.Instance.Clouds.Where(
-                    c => c.AuthenticationScheme.Equals(authenticationScheme, System.StringComparison.InvariantCultureIgnoreCase)).Select((v, i) => new { Index = i }).First().Index
+                ? CloudProvider.Instance.Clouds.Select((c, i) => new { Cloud = c, Index = i }).Where(
+                    x => x.Cloud.AuthenticationScheme.Equals(authenticationScheme, System.StringComparison.InvariantCultureIgnoreCase)).Select(x => x.Index).DefaultIfEmpty(0).First()
                 : 0;
 
             this.CloudProviderDropdown.options.Clear();
             this.CloudProviderDropdown.options.AddRange(
                 CloudProvider.Instance.Clouds.Select(
                     e => new Dropdown.OptionData(e.Name)));
+
+            this.CloudProviderDropdown.value = cloudProviderIndex;
 
             // With an index of 0 the selected value may not change, so onValueChanged is raised
             // explicitly to let listeners react to the first entry.
