@@ -75,12 +75,12 @@ namespace Shared.Scripts
 
         protected IEnumerator VersionChecker(CancellationToken cancellationToken)
         {
-            if (!this._apiClientProvider.IsOnline())
+            while (!this._apiClientProvider.IsOnline())
             {
                 yield return null;
             }
 
-            if (!this._apiClientProvider.ResourceAffinityProvider.IsConfigured)
+            while (!this._apiClientProvider.ResourceAffinityProvider.IsConfigured)
             {
                 yield return null;
             }
@@ -122,9 +122,16 @@ namespace Shared.Scripts
                     yield return this._waitHalfSecond;
                 }
 
+                if (versionTask.IsCanceled)
+                {
+                    this.GetComponent<ModalDialogControl>().IsLoading = false;
+                    yield break;
+                }
+
                 if (versionTask.Exception != null)
                 {
                     Debug.LogException(versionTask.Exception);
+                    this.GetComponent<ModalDialogControl>().IsLoading = false;
                     yield break;
                 }
 
