@@ -139,7 +139,7 @@ namespace Program.Tests
             Assert.Equal(new[] { -90f, -30f, 30f, 90f }, Find("ActionOverlay/Buttons").GetComponentsInChildren<Button>().Select(b => b.transform.localPosition.x));
             var light = Object.FindFirstObjectByType<LightOscillatationControl>().GetComponent<Light>();
             Engine.Run(1);
-            Assert.Equal(Mathf.Sin(Time.time * 5) * 0.75f, light.range, 4);
+            Assert.Equal(10f + Mathf.Sin(Time.time * 5) * 0.75f, light.range, 4);
 
             Assert.True(Engine.RunUntil(() => Object.FindFirstObjectByType<StartLogMessageControl>() == null, 1200));
             Assert.Single(logged, m => m.StartsWith("Walk with W A S D"));

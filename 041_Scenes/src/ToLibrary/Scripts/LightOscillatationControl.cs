@@ -9,9 +9,11 @@ namespace ToLibrary.Scripts
         public float RangeMultiplier = 0.75f;
         public bool Continuous;
         private Light _light;
+        private float _baseRange;
         void Start()
         {
             _light = GetComponent<Light>();
+            _baseRange = _light.range;
         }
         void Update()
         {
@@ -22,8 +24,8 @@ namespace ToLibrary.Scripts
                 return;
             }
             // Sine of 5t repeats about every 1.26 seconds; the default multiplier keeps it within
-            // -0.75 to 0.75.
-            _light.range = Mathf.Sin(Time.time * 5) * RangeMultiplier;
+            // 0.75 of the original range.
+            _light.range = _baseRange + Mathf.Sin(Time.time * 5) * RangeMultiplier;
         }
     }
 }
