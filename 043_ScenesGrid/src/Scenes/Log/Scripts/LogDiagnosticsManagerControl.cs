@@ -290,11 +290,11 @@ namespace Scenes.Grid.Scenes.Log.Scripts
 
         private static Guid TraceIdToCorrelationGuid(string traceId)
         {
-            // Guid.Parse accepts 32 hex digits with no separators, so only the first 32 characters
-            // are used; non-hex text there makes the parse throw.
+            // Guid.TryParse accepts 32 hex digits with no separators, so only the first 32 characters
+            // are used; non-hex text there maps to Guid.Empty.
             if (string.IsNullOrEmpty(traceId) || traceId.Length < 32)
                 return Guid.Empty;
-            return Guid.Parse(traceId.Substring(0, 32));
+            return Guid.TryParse(traceId.Substring(0, 32), out var guid) ? guid : Guid.Empty;
         }
 
         #endregion

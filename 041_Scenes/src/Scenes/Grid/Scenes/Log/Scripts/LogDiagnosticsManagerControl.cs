@@ -344,9 +344,9 @@ namespace Scenes.Grid.Scenes.Log.Scripts
             if (string.IsNullOrEmpty(traceId) || traceId.Length < 32)
                 return Guid.Empty;
 
-            // Only the first 32 characters are parsed; if they are not hexadecimal, Guid.Parse
-            // throws.
-            return Guid.Parse(traceId.Substring(0, 32));
+            // Only the first 32 characters are parsed; if they are not hexadecimal, the id maps
+            // to Guid.Empty.
+            return Guid.TryParse(traceId.Substring(0, 32), out var guid) ? guid : Guid.Empty;
         }
 
     }
