@@ -12,8 +12,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
         public float Radius = 50f;
 
         /// <summary>
-        /// Adds the target on enable but removes it only on destroy, so a disable followed by a
-        /// re-enable adds the same transform again.
+        /// Adds the target on enable and removes it on disable and on destroy.
         /// </summary>
         protected override void OnEnable()
         {
@@ -21,6 +20,14 @@ namespace Scenes.Grid.Scenes.Process.Scripts
 
             this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
                 .Add(transform, 1f, Radius);
+        }
+
+        protected override void OnDisable()
+        {
+            base.OnDisable();
+
+            this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
+                .Remove(transform);
         }
 
         protected override void OnDestroy()

@@ -4,21 +4,27 @@ using UnityEngine;
 namespace Scenes.Grid.Scenes.Process.Scripts
 {
     /// <summary>
-    /// Registers this object as a camera target while enabled and removes it when destroyed.
+    /// Registers this object as a camera target while enabled.
     /// </summary>
     public class AutoServiceCameraTargetControl : StrictMonoBehaviour
     {
         public float Radius = 50;
 
         /// <summary>
-        /// Weight 1 and Radius are passed to the group; disabling without destroying leaves the
-        /// entry in place.
+        /// Weight 1 and Radius are passed to the group.
         /// </summary>
         protected override void OnEnable()
         {
             base.OnEnable();
             this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
                 .Add(this.transform, 1, Radius);
+        }
+
+        protected override void OnDisable()
+        {
+            base.OnDisable();
+            this.GetSingleInstanceComponent<ServiceCameraTargetGroupProvider>()
+                .Remove(transform);
         }
 
         protected override void OnDestroy()
