@@ -290,6 +290,32 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ConsumableControls_BackWhileFollowing_ReturnsToTheMainCamera()
+        {
+            Open();
+            var traces = Object.FindAnyObjectByType<TraceDiagnosticsManagerControl>();
+            var orders = Chain();
+            orders[0].Attributes["immersive.tracked-consumable-type"] = "GET /checkout";
+            Feed(orders);
+            Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(orders[0].TraceId, out _) && Node("service:orders") != null, 120));
+            var publisher = new GameObject("Publisher orders", typeof(BoxCollider), typeof(PublisherBlockControl));
+            publisher.GetComponent<BoxCollider>().isTrigger = true;
+            publisher.GetComponent<PublisherBlockControl>().Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
+            publisher.GetComponent<PublisherBlockControl>().Message = orders[0];
+            var console = Object.FindAnyObjectByType<ConsumableBlockFocusControl>();
+            Engine.Run(60);   // the avatar carrying the console sensor has landed
+            publisher.transform.position = console.transform.position;
+            Engine.Run(2);
+
+            Press("F");
+            Engine.Run(1);
+            Assert.True(console.FollowingCamera.gameObject.activeSelf);
+            Press("B");
+            Assert.False(console.FollowingCamera.gameObject.activeSelf);
+            Assert.True(console.MainCamera.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void PhantomDetector_ShowsACalledHostThatNeverAnswers_AndClearsItOnceItAnswers()
         {
             Open();

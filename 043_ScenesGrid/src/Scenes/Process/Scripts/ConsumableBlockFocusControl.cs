@@ -78,6 +78,9 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                     ParentTransform.SetPositionAndRotation(_lastConsolePosition.Value, _lastOrientationAtConsole);
                     Instantiate(Teleporter, ParentTransform.position, Quaternion.identity, ParentTransform);
                     _followingConsumable = false; // Cancel any follow
+                    _target = null;
+                    FollowingCamera.gameObject.SetActive(false);
+                    MainCamera.gameObject.SetActive(true);
                     return;
                 }
             }
