@@ -316,6 +316,35 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ConsumableControls_TurningOneTypeOff_KeepsAnotherTypeHighlighted()
+        {
+            Open();
+            var traces = Object.FindAnyObjectByType<TraceDiagnosticsManagerControl>();
+            var orders = Chain();
+            orders[0].Attributes["immersive.tracked-consumable-type"] = "GET /checkout";
+            orders[1].Attributes["immersive.tracked-consumable-type"] = "POST /orders";
+            Feed(orders);
+            Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(orders[0].TraceId, out _) && Node("service:orders") != null, 120));
+            var console = Object.FindAnyObjectByType<ConsumableBlockFocusControl>();
+            Engine.Run(60);   // the avatar carrying the console sensor has landed
+            foreach (var order in orders.Take(2))
+            {
+                var publisher = new GameObject("Publisher " + order.ServiceName, typeof(BoxCollider), typeof(PublisherBlockControl));
+                publisher.GetComponent<BoxCollider>().isTrigger = true;
+                publisher.GetComponent<PublisherBlockControl>().Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
+                publisher.GetComponent<PublisherBlockControl>().Message = order;
+                publisher.transform.position = console.transform.position;
+                Engine.Run(2);
+                Press("H");
+            }
+
+            Press("H");   // POST /orders off again
+            Assert.False(traces.TraceHighlighter.IsHighlighted("POST /orders"));
+            Assert.True(traces.TraceHighlighter.IsHighlighted("GET /checkout"));
+            Assert.True(traces.TraceHighlighter.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void PhantomDetector_ShowsACalledHostThatNeverAnswers_AndClearsItOnceItAnswers()
         {
             Open();

@@ -32,9 +32,10 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                 var isHighlighted = !TraceHighlighter.IsHighlighted(_consumableType);
                 TraceHighlighter.SetHighlight(_consumableType, isHighlighted);
                 Debug.Log($"Toggling highlighting for {_consumableType} to {isHighlighted}");
-                // The highlighter object is shown only while the last toggle turned highlighting
-                // on.
-                TraceHighlighter.gameObject.SetActive(isHighlighted);
+                // The highlighter object is shown once a toggle turns highlighting on; turning one
+                // type off leaves other types' highlighting visible.
+                if (isHighlighted)
+                    TraceHighlighter.gameObject.SetActive(true);
             }
         }
 

@@ -34,9 +34,12 @@ namespace Scenes.Grid.Scenes.Process.Scripts
                     this.TraceHighlighter.SetHighlight(_consumableType, newState);
                     Debug.Log($"Toggling highlighting for {_consumableType} to {newState}");
 
-                    // The highlighter object stays active only while the last toggle turned
-                    // highlighting on, whatever other types are highlighted.
-                    this.TraceHighlighter.gameObject.SetActive(newState);
+                    // The highlighter object is shown once a toggle turns highlighting on; turning
+                    // one type off leaves other types' highlighting visible.
+                    if (newState)
+                    {
+                        this.TraceHighlighter.gameObject.SetActive(true);
+                    }
                 }
             }
         }
