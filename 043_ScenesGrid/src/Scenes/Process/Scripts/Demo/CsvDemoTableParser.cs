@@ -56,11 +56,11 @@ public sealed class CsvDemoTableParser: IDemoTableParser
             }
 
             // a commented line before the header is the title. A '#' after the header is just a row.
-            if (line.TrimStart().StartsWith("#"))
+            if (headers == null && line.TrimStart().StartsWith("#"))
             {
                 // Only the first comment line before the header sets the title; later comment
-                // lines before the header are skipped, and after the header this branch still
-                // skips them.
+                // lines before the header are skipped, and after the header this branch is not
+                // taken.
                 if (!titled && headers == null)
                 {
                     title = _text.Clean(line.TrimStart().Substring(1).TrimEnd().TrimEnd(','), limits.MaxTitleChars);
