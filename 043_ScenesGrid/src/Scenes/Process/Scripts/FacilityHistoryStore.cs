@@ -175,7 +175,7 @@ public sealed class FacilityHistoryStore
                 var shownOn = drawnAs(pair.Key);
                 // With a null name, a segment stays on its own key and is not archived; it is
                 // still marked unnamed, so it goes first if it is archived later.
-                Place(pair.Value, shownOn ?? pair.Key, !string.Equals(shownOn, pair.Key, StringComparison.Ordinal), shownOn != null);
+                Place(pair.Value, shownOn ?? pair.Key, shownOn != null && !string.Equals(shownOn, pair.Key, StringComparison.Ordinal), shownOn != null);
             }
 
             Trim();
