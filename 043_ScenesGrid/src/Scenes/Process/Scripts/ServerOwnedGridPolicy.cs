@@ -234,11 +234,10 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             // A node an inference READS — itself or a named client behind it —
             // keeps its place while that inference runs (the named client's
             // node must stay bound to host names a held phantom arrives under).
-            if (serverOwnedGrid || (isPhantom || feedsHeldPhantom) && inferenceRunning)
+            if (!serverOwnedGrid && (isPhantom || feedsHeldPhantom) && inferenceRunning)
             {
-                // This is parsed as serverOwnedGrid OR ((isPhantom OR feedsHeldPhantom) AND
-                // inferenceRunning), because && binds tighter than ||. On a server-owned grid this
-                // early return means the function never prunes at all.
+                // A server-owned grid runs no client inference, so this hold never applies there;
+                // its nodes fall through to the plain idle bar below.
                 return false;
             }
             // Phantoms use their own timeout and other nodes use the quiet removal bar; the

@@ -1380,7 +1380,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
 
         #region Server-owned grid
         [Header("Server-owned grid")]
-        [Tooltip("PBI 3688. When on, the server decides this grid's node positions (layout record) and node states (state push), and the client draws them and infers neither. Layout: the force-directed engine is removed, the arrival-order spiral is never built, and a node the record does not place stays hidden. State: PhantomDetectorControl builds no pipeline, and the pruner removes nothing for silence. Follows the layout receiver's mode at runtime (PBI 3530: on only when the grid is ServerOwned); the Inspector value is the start value. Off by default.")]
+        [Tooltip("PBI 3688. When on, the server decides this grid's node positions (layout record) and node states (state push), and the client draws them and infers neither. Layout: the force-directed engine is removed, the arrival-order spiral is never built, and a node the record does not place stays hidden. State: PhantomDetectorControl builds no pipeline. Follows the layout receiver's mode at runtime (PBI 3530: on only when the grid is ServerOwned); the Inspector value is the start value. Off by default.")]
         public bool ServerOwnedGrid = false;
 
         global::Scenes.Grid.Scenes.Process.Scripts.Graph.INodePositionSource _positionSource;
