@@ -145,6 +145,9 @@ namespace Scenes.Grid.Scenes.RalviTor
         // Track whether we have loaded initial data
         private bool _initialDataLoaded;
 
+        // The running layout coroutine, if any
+        private Coroutine _loadViewsCoroutine;
+
         public TraceDataService TraceDataService => _traceDataService ??= GetComponentInChildren<TraceDataService>(true);
 
         /// <summary>
@@ -314,7 +317,11 @@ namespace Scenes.Grid.Scenes.RalviTor
         private void OnInitialDataLoaded()
         {
             // Load all data at once when initial storage is complete
-            StartCoroutine(LoadViewsCoroutine());
+            if (_loadViewsCoroutine != null)
+            {
+                StopCoroutine(_loadViewsCoroutine);
+            }
+            _loadViewsCoroutine = StartCoroutine(LoadViewsCoroutine());
         }
 
         /// <summary>
@@ -654,6 +661,11 @@ namespace Scenes.Grid.Scenes.RalviTor
             // Blocks are destroyed before the layout is reset, because the destroy helpers also
             // clear the maps of rows and keys. Once the layout is reset, the next initial load can
             // run.
+            if (_loadViewsCoroutine != null)
+            {
+                StopCoroutine(_loadViewsCoroutine);
+                _loadViewsCoroutine = null;
+            }
             DestroyAllSpanBlocks();
             DestroyAllLogBlocks();
             ResetLayoutState();
@@ -990,7 +1002,7 @@ namespace Scenes.Grid.Scenes.RalviTor
 
         private void CreateRowLabel(string serviceName, int row)
         {
-            GameObject labelPlane = GameObject.CreatePrimitive(PrimitiveType.Plane);
+            GameObject labelPlane = GameObject.CreatePrimitive(PrimitiveType.Quad);
             labelPlane.name = $"RowLabel_{serviceName}";
             labelPlane.transform.SetParent(SpanViewAnchor);
 
@@ -1022,7 +1034,7 @@ namespace Scenes.Grid.Scenes.RalviTor
             // Center the plane horizontally across the trace width
             float targetCenterX = TargetTraceWidth / 2f;
             // Z = 0.5 puts the plane half a unit off the blocks along Z. It is centred on X
-            // because a Unity plane's pivot is at its centre.
+            // because a Unity quad's pivot is at its centre.
             labelPlane.transform.localPosition = new Vector3(targetCenterX, labelCenterY, 0.5f);
             labelPlane.transform.localRotation = Quaternion.identity;
 
