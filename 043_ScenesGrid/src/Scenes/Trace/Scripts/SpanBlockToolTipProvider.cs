@@ -85,9 +85,9 @@ public class SpanBlockToolTipProvider : MouseToolTipProviderControl
         text.Append("<b>Shard Key</b>: " + span.GetPartitionKey() + Environment.NewLine);
         text.Append("<b>Correlation Id</b>: " + span.TraceId + Environment.NewLine);
         text.Append(Environment.NewLine);
-        // Unlike the stage lookup above, this dereferences PrimaryControl without a null check.
-        text.Append($"<b>Duration</b>: {Parent.PrimaryControl.ProcessTime}" + Environment.NewLine);
-        text.Append($"<b>Lifetime</b>: {Parent.PrimaryControl.LifeTime}" + Environment.NewLine);
+        // Like the stage lookup above, these read from the primary block only when one exists.
+        text.Append($"<b>Duration</b>: {block?.ProcessTime}" + Environment.NewLine);
+        text.Append($"<b>Lifetime</b>: {block?.LifeTime}" + Environment.NewLine);
         text.Append(Environment.NewLine);
 
         // Tags with sorting

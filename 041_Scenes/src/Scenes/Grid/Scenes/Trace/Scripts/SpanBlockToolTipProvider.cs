@@ -84,10 +84,9 @@ public class SpanBlockToolTipProvider : MouseToolTipProviderControl
         sb.Append("<b>Shard Key</b>: " + model.GetPartitionKey() + Environment.NewLine);
         sb.Append("<b>Correlation Id</b>: " + model.TraceId + Environment.NewLine);
         sb.Append(Environment.NewLine);
-        // Unlike the stage line, this dereferences PrimaryControl without a null check, so it
-        // needs a primary block to be set.
-        sb.Append($"<b>Duration</b>: {Parent.PrimaryControl.ProcessTime}" + Environment.NewLine);
-        sb.Append($"<b>Lifetime</b>: {Parent.PrimaryControl.LifeTime}" + Environment.NewLine);
+        // Like the stage line, these read from the primary block only when one is set.
+        sb.Append($"<b>Duration</b>: {primaryControl?.ProcessTime}" + Environment.NewLine);
+        sb.Append($"<b>Lifetime</b>: {primaryControl?.LifeTime}" + Environment.NewLine);
 
         sb.Append(Environment.NewLine);
 
