@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Subjects;
+using IF.APM.Dto.Abstractions;
 using IF.APM.Dto.Adx.Data;
 using IF.Unity.APM.API.Scripts;
 using IF.Unity.APM.ResourceAffinity.Scripts;
@@ -203,6 +204,19 @@ namespace Program.Tests
 
             okBlock.DestroyRequested = true;
             Assert.True(Engine.RunUntil(() => !traces.TryGetTraceBlock(ok[0].TraceId, out _) && okBlock == null, 120));
+        }
+
+        [Fact]
+        public void TraceFeed_APublishedMessageThatIsThenProcessed_ReadsProcessed()
+        {
+            Open();
+            var traces = Object.FindAnyObjectByType<TraceDiagnosticsManagerControl>();
+            var (trace, send) = (Guid.NewGuid().ToString("N"), Id());
+            Feed(S("orders", 4, trace, send, "", "orders publish", false));
+            Feed(S("shipments", 2, trace, Id(), send, "shipments process", false));
+            TraceBlockControl block = null;
+            Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(trace, out block) && block.SpanCount == 2, 120));
+            Assert.Equal(OperationStage.Processed, block.HighestStage);
         }
 
         [Fact]

@@ -49,6 +49,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
     private long _cachedCombinedDurationMs;
     private bool _cachedHasErrors;
     private Material _lastMaterial;
+    private bool _lostCounted;
 
     public Span RootSpan => _cachedRootSpan;
 
@@ -58,7 +59,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
 
     /// <summary>
     /// Failed and Lost take priority; otherwise any Published span makes the whole trace read as
-    /// Published, even if other spans reached Processed.
+    /// Published, unless another span reached Processed.
     /// </summary>
     public OperationStage HighestStage
     {
@@ -69,7 +70,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
                 return _cachedHighestStage;
             }
 
-            if (_publishedCount > 0)
+            if (_publishedCount > 0 && _cachedHighestStage < OperationStage.Processed)
             {
                 return OperationStage.Published;
             }
@@ -435,6 +436,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
         if (IsStale())
         {
             _stageMeter.Lost.Add(1);
+            _lostCounted = true;
             _logger.LogDebug("Block is stale/lost");
             return true;
         }
@@ -449,7 +451,7 @@ public class TraceBlockControl : GenericBlockControl<Span>
     protected override void OnDestroy()
     {
         // Terminal stages never report stale, so only unfinished stale traces are counted as Lost.
-        if (IsStale())
+        if (!_lostCounted && IsStale())
         {
             _stageMeter.Lost.Add(1);
         }

@@ -55,11 +55,11 @@ public class TraceBlockControl : GenericBlockControl<Span>
 
     /// <summary>
     /// Failed and Lost always win. Otherwise, one Published span is enough to report Published,
-    /// unless a later stage such as Processed has been seen.
+    /// unless a Processed span has been seen.
     /// </summary>
     public OperationStage HighestStage =>
         _cachedHighestStage is not OperationStage.Failed and not OperationStage.Lost
-            ? _publishedCount > 0 && _cachedHighestStage < OperationStage.Published
+            ? _publishedCount > 0 && _cachedHighestStage < OperationStage.Processed
                 ? OperationStage.Published
                 : _cachedHighestStage
             : _cachedHighestStage;
