@@ -220,6 +220,16 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TraceFeed_ATraceIdThatIsNotHex_StillGetsABlock()
+        {
+            Open();
+            var traces = Object.FindAnyObjectByType<TraceDiagnosticsManagerControl>();
+            var trace = "checkout-order-4711-placed-by-the-web-shop";
+            Feed(S("web", 2, trace, Id(), "", "GET /checkout", false));
+            Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(trace, out _), 120));
+        }
+
+        [Fact]
         public void LogFeed_CollectsATracesLogsInOneBlock_WithTheirHighestSeverity()
         {
             Open();

@@ -463,7 +463,7 @@ namespace Scenes.Grid.Scenes.Trace.Scripts
                 return Guid.Empty;
             }
 
-            return Guid.Parse(traceId.Substring(0, 32));
+            return Guid.TryParse(traceId.Substring(0, 32), out var guid) ? guid : Guid.Empty;
         }
 
         protected override void OnDestroy()
