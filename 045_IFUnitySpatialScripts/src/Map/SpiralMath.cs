@@ -69,7 +69,7 @@ namespace IF.Unity.Spatial.Scripts.Map
                 // In the y-axis mode the planar z becomes y, and the Z coordinate is taken from
                 // startZ, not startY.
                 return useYAxis
-                        ? new Position3D(x, z, startZ) // z => y
+                        ? new Position3D(x, z - startZ + startY, startZ) // z => y
                         : new Position3D(x, startY, z); // z => z
             }
         }
