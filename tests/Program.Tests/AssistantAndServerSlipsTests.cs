@@ -171,6 +171,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ALineAfterTheAssistantWasHiddenAndShownAgainIsStillAnswered()
+        {
+            var controller = new GameObject("Assistant", typeof(AssistantController)).GetComponent<AssistantController>();
+            var queued = -1;
+            controller.OnQueueChanged.AddListener(count => queued = count);
+            controller.Process("first");
+            controller.gameObject.SetActive(false);
+            controller.gameObject.SetActive(true);
+            controller.Process("next");
+            Assert.True(Engine.RunUntil(() => queued == 0, 300), "the lines stay queued");
+        }
+
+        [Fact]
         public void AnUnknownSceneEndsTheStartWithALineAndExitCode2()
         {
             var error = new StringWriter();

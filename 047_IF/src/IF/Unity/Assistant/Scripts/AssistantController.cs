@@ -191,6 +191,11 @@ namespace IF.Unity.Assistant.Scripts
 
             OnReady.Invoke();
             StartCoroutine(DelayedGrowls());
+
+            if (_queueCoroutine == null && (!_promptQueue.IsEmpty || !_multimodalQueue.IsEmpty))
+            {
+                _queueCoroutine = StartCoroutine(ProcessQueueCoroutine());
+            }
         }
 
         /// <summary>
@@ -861,6 +866,12 @@ namespace IF.Unity.Assistant.Scripts
             _processingCts = null;
             _bridgeSubscription?.Dispose();
             _bridgeSubscription = null;
+            if (_queueCoroutine != null)
+            {
+                StopCoroutine(_queueCoroutine);
+                _queueCoroutine = null;
+            }
+            _isProcessing = false;
 
             if (_speechToText != null)
             {
