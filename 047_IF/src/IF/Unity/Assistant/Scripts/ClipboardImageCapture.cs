@@ -227,12 +227,18 @@ namespace IF.Unity.Assistant.Scripts
 
                         // Pixel stride (rows are padded to DWORD boundaries)
                         int bytesPerPixel = bitCount / 8;
+                        // Only 24-bit and 32-bit pixels hold direct colour; other depths are not converted.
+                        if (bytesPerPixel < 3)
+                        {
+                            return null;
+                        }
                         // Rows are padded to 4 bytes, e.g. width 3 at 24 bits is 72 bits, giving
                         // ((72 + 31) / 32) * 4 = 12 bytes per row.
                         int rowStride = ((width * bitCount + 31) / 32) * 4;
 
                         Texture2D tex = new Texture2D(width, height, TextureFormat.RGBA32, false);
                         Color32[] pixels = new Color32[width * height];
+                        bool anyAlpha = false;
 
                         for (int y = 0; y < height; y++)
                         {
@@ -255,9 +261,19 @@ namespace IF.Unity.Assistant.Scripts
                                     // Pixels with fewer than four bytes have no alpha and are made
                                     // fully opaque.
                                     byte a = bytesPerPixel >= 4 ? dib[offset + 3] : (byte)255;
+                                    anyAlpha |= a != 0;
 
                                     pixels[pixelIdx] = new Color32(r, g, b, a);
                                 }
+                            }
+                        }
+
+                        // A fourth byte that is zero everywhere is reserved rather than alpha.
+                        if (!anyAlpha)
+                        {
+                            for (int i = 0; i < pixels.Length; i++)
+                            {
+                                pixels[i].a = 255;
                             }
                         }
 
