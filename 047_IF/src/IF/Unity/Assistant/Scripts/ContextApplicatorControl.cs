@@ -190,7 +190,7 @@ public class ContextApplicatorControl : StrictMonoBehaviour, IContextApplicator
         // Clear all contexts on disable
         Clear();
 
-        // Clear() starts a coroutine on this behaviour while it is being disabled.
+        // Clear() runs the disposal directly while this behaviour is being disabled.
         base.OnDisable();
     }
 
@@ -335,7 +335,10 @@ public class ContextApplicatorControl : StrictMonoBehaviour, IContextApplicator
         // Providers are removed at once, but the scopes are disposed later inside the coroutine.
         // An apply that is already running may still see the old scopes.
         _providers.Clear();
-        StartCoroutine(this.RunAsyncInCoroutine(ClearAsync()));
+        if (isActiveAndEnabled)
+            StartCoroutine(this.RunAsyncInCoroutine(ClearAsync()));
+        else
+            _ = ClearAsync();
     }
 
     /// <summary>
