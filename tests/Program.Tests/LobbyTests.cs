@@ -197,6 +197,23 @@ namespace Program.Tests
             Assert.True(Engine.RunUntil(() => ActiveScene == "Scenes/Login", 500));
         }
 
+        [Fact]
+        public void AGridChosenWhileAnotherIsStillBeingEnteredIsEnteredNext()
+        {
+            SignedInAs(StandIns.Alice);
+            var enter = Lasting<DesktopConfigurationProviderControl>();
+            Engine.LoadFirstScene("Scenes/Lobby");
+            Assert.True(Engine.RunUntil(() => Cards().Length == 3, 2000));
+            Object.FindFirstObjectByType<GridSelectModalControl>().Close();
+
+            var affinity = Object.FindFirstObjectByType<ResourceAffinityProviderControl>();
+            affinity.SetAllIds(Production, Checkout);
+            affinity.SetAllIds(Production, Search);
+            Assert.True(Engine.RunUntil(() => enter.Value?.Instance?.Name == "Search", 1000), $"entered {enter.Value?.Instance?.Name}");
+            Engine.Run(30);
+            Assert.Equal(("Search", Search), (enter.Value?.Instance?.Name, enter.GridSecondaryId));
+        }
+
         [Theory]
         [InlineData(401, false, EnterRefusalNextScreen.SignIn)]
         [InlineData(401, true, EnterRefusalNextScreen.None)]

@@ -66,6 +66,7 @@ namespace IF.Unity.Assistant.Scripts
         private EnterInstanceViewModel _config;
         private bool _loading;
         private Guid? _gridSecondaryId;
+        private Guid? _pendingGridSecondaryId;
 
         /// <summary>
         /// This is derived from Refusal, so it is cleared exactly when an instance is entered.
@@ -217,9 +218,14 @@ namespace IF.Unity.Assistant.Scripts
             }
 
             // This check comes after the grid validation, so an invalid grid still warns even
-            // during a load.
-            if (_loading) return;
+            // during a load. The latest grid requested during a load is entered once it ends.
+            if (_loading)
+            {
+                _pendingGridSecondaryId = secondaryId.Value;
+                return;
+            }
 
+            _pendingGridSecondaryId = null;
             StartCoroutine(this.RunAsyncInCoroutine(
                 EnterByGridAsync(secondaryId.Value, CancellationToken),
                 OnInstanceEntered,
@@ -241,6 +247,19 @@ namespace IF.Unity.Assistant.Scripts
             {
                 _loading = false;
             }
+        }
+
+        private bool TryEnterPendingGrid()
+        {
+            var pending = _pendingGridSecondaryId;
+            _pendingGridSecondaryId = null;
+            if (pending == null || pending == _gridSecondaryId) return false;
+
+            StartCoroutine(this.RunAsyncInCoroutine(
+                EnterByGridAsync(pending.Value, CancellationToken),
+                OnInstanceEntered,
+                OnInstanceError));
+            return true;
         }
 
         private async Task<EnterInstanceViewModel> EnterInstanceAsync(Guid targetSecondaryId, System.Threading.CancellationToken cancellationToken)
@@ -275,6 +294,8 @@ namespace IF.Unity.Assistant.Scripts
 
         private void OnInstanceEntered(EnterInstanceViewModel config)
         {
+            if (TryEnterPendingGrid()) return;
+
             _config = config;
             // Entering successfully clears any earlier refusal, so AccessDenied turns false.
             Refusal = EnterRefusalKind.None;
@@ -301,6 +322,8 @@ namespace IF.Unity.Assistant.Scripts
             // The flag is reset again here as well as in finally, so a failure reported through
             // the coroutine never leaves loading stuck.
             _loading = false;
+
+            if (TryEnterPendingGrid()) return;
 
             // A refusal is the environment doing its job, not an error to log.
             var refusal = EnterRefusal.Classify(ex);
