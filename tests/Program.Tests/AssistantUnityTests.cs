@@ -85,6 +85,16 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void DisablingSpeechInputEndsTheMicrophone()
+        {
+            var (controller, _) = Scene();
+            controller.Unmute();
+            Assert.True(Engine.RunUntil(() => Microphone.IsRecording(null), 3000), "the microphone did not start");
+            controller.SpeechToText.enabled = false;
+            Assert.False(Microphone.IsRecording(null));
+        }
+
+        [Fact]
         public void TheVoiceChoiceIsReadFromAndSavedToTheServer()
         {
             Scene(StandIns.Bob);

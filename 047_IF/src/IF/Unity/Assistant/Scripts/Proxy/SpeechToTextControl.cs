@@ -117,8 +117,9 @@ public class SpeechToTextControl : StrictMonoBehaviour, ISpeechToText
         if (_recordCoroutine is not null)
         {
             // Stopping the coroutine does not call Microphone.End, so a device started by the loop
-            // may still be recording after disable.
+            // is ended here as well.
             StopCoroutine(_recordCoroutine);
+            Microphone.End(null);
             _recordCoroutine = null;
         }
 
@@ -364,9 +365,10 @@ public class SpeechToTextControl : StrictMonoBehaviour, ISpeechToText
             OnRecorded.Invoke();
 
             // Combine pre-buffer with main clip for complete utterance
-            var mainClipSamples = clip.samples * clip.channels;
+            var mainClipSamples = lastSample * clip.channels;
             var mainClipData = new float[mainClipSamples];
-            clip.GetData(mainClipData, 0);
+            if (mainClipSamples > 0)
+                clip.GetData(mainClipData, 0);
 
             // Rearrange circular buffer into chronological order
             var preBufferOrdered = new float[preBufferSamples];
@@ -548,6 +550,14 @@ public class SpeechToTextControl : StrictMonoBehaviour, ISpeechToText
         OnRecognized.AddListener(_recognizedHandler);
         OnError.AddListener(_errorHandler);
 
+        var recognizedHandler = _recognizedHandler;
+        var errorHandler = _errorHandler;
+        _continuousRecognitionCts.Token.Register(() =>
+        {
+            OnRecognized.RemoveListener(recognizedHandler);
+            OnError.RemoveListener(errorHandler);
+        });
+
         return Task.CompletedTask;
     }
 
@@ -557,8 +567,6 @@ public class SpeechToTextControl : StrictMonoBehaviour, ISpeechToText
     /// <returns>Task that completes when recognition has stopped.</returns>
     public Task StopContinuousRecognitionAsync()
     {
-        // Cancelling this source does not stop delivery by itself; only removing the listeners
-        // below ends the callbacks.
         _continuousRecognitionCts?.Cancel();
         _continuousRecognitionCts?.Dispose();
         _continuousRecognitionCts = null;
