@@ -235,6 +235,7 @@ public class TextToSpeechControl : StrictMonoBehaviour, ITextToSpeech
         }
 
         byte[]? audioData = null;
+        var failed = false;
 
         // Run async synthesis via coroutine helper - AI processing still happens on server
         yield return this.RunAsyncInCoroutine<byte[]?>(
@@ -243,13 +244,18 @@ public class TextToSpeechControl : StrictMonoBehaviour, ITextToSpeech
             ex =>
             {
                 IsSpeaking = false;
+                failed = true;
                 OnError.Invoke(ex?.InnerException?.Message ?? ex?.Message ?? "Synthesis failed");
             });
 
         // A null result has already been logged or reported, so playback is skipped without
-        // raising OnError a second time.
+        // raising OnError a second time; a skipped request still raises OnSpoke so waiters finish.
         if (audioData == null)
         {
+            if (!failed)
+            {
+                OnSpoke.Invoke();
+            }
             yield break;
         }
 
