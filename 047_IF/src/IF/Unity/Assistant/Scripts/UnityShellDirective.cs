@@ -180,7 +180,22 @@ namespace IF.Unity.Assistant.Scripts
             // earlier requests then leave it untouched when they resolve.
             this._pending = request;
 
-            var rebind = await this._rebindAsync!(request, ct).ConfigureAwait(false);
+            RebindResult rebind;
+            try
+            {
+                rebind = await this._rebindAsync!(request, ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A rebind that throws or is cancelled leaves no consumer either.
+                if (ReferenceEquals(this._pending, request)) this._pending = null;
+                if (spawned)
+                {
+                    try { this._mind.Value.CloseTrain(train); }
+                    catch { /* already gone */ }
+                }
+                throw;
+            }
 
             if (!rebind.Succeeded)
             {
