@@ -117,7 +117,7 @@ namespace IF.Unity.Assistant.Scripts
             {
                 var catalog = await this._apiClientProvider.GetGeneralClient()
                     .GetVoicesAsync(this.CancellationToken)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
                 // Cleared first so a retry after a partial failure does not leave duplicate
                 // options.
                 this._options.Clear();
