@@ -64,7 +64,8 @@ namespace IF.APM.Layout
             RequireBounds(algorithmVersion, topology);
             // Seen facts are dropped before offsets, counts and T are taken, so they never move a
             // record's offset or display time.
-            List<OffsetFact> folded = (facts ?? throw new ArgumentNullException("facts")).Where(f => f.Fact.IsTopology).ToList();
+            List<OffsetFact> folded = (facts ?? throw new ArgumentNullException("facts")).Where(f => f.Fact.IsTopology)
+                .GroupBy(f => f.FirstOffset).Select(g => g.First()).ToList();
             if (folded.Count == 0) throw new ArgumentException("A record covers at least one topology fact.", "facts");
             // The positions are sorted by id, so the positions digest does not depend on the order
             // they were given in.
