@@ -271,6 +271,7 @@ namespace IF.Unity.Chat.VuplexBridge.Scripts
             _bridge?.Dispose();
             _bridge = null;
             _tab = null;
+            IsCollapsed = false;
             // Lets the next OpenChatTabAsync start a fresh attempt instead of joining the finished
             // one.
             _opening.Release();
