@@ -225,7 +225,16 @@ namespace IF.APM.Client.Direct
             // tracking.
             if (!confirms || wrapper.Completion == null)
             {
-                await state.Channel.BasicPublishAsync(Exchange, routingKey, false, properties, body).ConfigureAwait(false);
+                try
+                {
+                    await state.Channel.BasicPublishAsync(Exchange, routingKey, false, properties, body).ConfigureAwait(false);
+                }
+                catch (Exception publishing)
+                {
+                    wrapper.Completion?.TrySetException(publishing);
+                    // Rethrown so the loop replaces the channel.
+                    throw;
+                }
                 wrapper.Completion?.TrySetResult(true);
                 return;
             }
