@@ -304,5 +304,30 @@ namespace Program.Tests
             Assert.Equal(2, receiver.GridMismatchesRefused);
             Assert.Equal(1, receiver.OversizedRefused);
         }
+
+        [Fact]
+        public async Task Restart_AfterADrainThatTimedOut_HandsHandlersALiveToken()
+        {
+            var receiver = Transient<JObject>(BindingStrategy.ZeroOrMore);
+            var inbox = await Receive(receiver);
+            var cancelled = new ConcurrentQueue<bool>();
+            receiver.MessageReceivedAsync = async (context, token) =>
+            {
+                cancelled.Enqueue(token.IsCancellationRequested);
+                if ((int)context.Message["n"] == 1)
+                    await Task.Delay(Timeout.Infinite, token).ContinueWith(_ => { });
+            };
+            var client = Client();
+
+            await client.SendAsync(Msg(1));
+            Assert.True(await inbox.Await(1));
+            await receiver.DrainAsync(TimeSpan.FromMilliseconds(100));
+            await receiver.StartAsync();
+            await client.SendAsync(Msg(2));
+
+            Assert.True(await inbox.Await(1));
+            Assert.True(SpinWait.SpinUntil(() => cancelled.Count == 2, 5000));
+            Assert.Equal(new[] { false, false }, cancelled);
+        }
     }
 }

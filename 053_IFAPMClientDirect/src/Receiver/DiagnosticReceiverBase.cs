@@ -27,7 +27,7 @@ namespace IF.APM.Client.Direct.Receiver
         private readonly ushort _prefetchCount;
         private readonly IReadOnlyList<EncryptionKeyInfo> _encryptionKeys;
         private readonly SemaphoreSlim _syncRoot = new SemaphoreSlim(1, 1);
-        private readonly CancellationTokenSource _consumingCancellation = new CancellationTokenSource();
+        private CancellationTokenSource _consumingCancellation = new CancellationTokenSource();
         private CancellationTokenSource _retryCancellation = new CancellationTokenSource();
         private int? _maxAttempts;
         private TimeSpan _retryDelay = TimeSpan.FromSeconds(1);
@@ -179,6 +179,8 @@ namespace IF.APM.Client.Direct.Receiver
                 // otherwise every backoff would end at once. After dispose it is left cancelled.
                 if (_retryCancellation.IsCancellationRequested && !_disposing)
                     _retryCancellation = new CancellationTokenSource();
+                if (_consumingCancellation.IsCancellationRequested && !_disposing)
+                    _consumingCancellation = new CancellationTokenSource();
                 await StartConsumingAsync(cancellationToken).ConfigureAwait(false);
             }
             finally
@@ -191,7 +193,8 @@ namespace IF.APM.Client.Direct.Receiver
         {
             _log.LogInformation("Consuming...");
 
-            // Each start creates a new channel and queue name; the old channel is not closed here.
+            // Each start creates a new channel and queue name; the old channel is closed first.
+            Channel?.Dispose();
             Channel = await Connection.CreateChannelAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             QueueName = GetQueueName();
 
@@ -227,6 +230,11 @@ namespace IF.APM.Client.Direct.Receiver
                     ExchangeName,
                     RoutingKey,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
+            }
+
+            foreach (var additionalKey in _additionalRoutingKeys)
+            {
+                await Channel.QueueBindAsync(QueueName, ExchangeName, additionalKey, cancellationToken: cancellationToken).ConfigureAwait(false);
             }
 
             var consumer = new AsyncEventingBasicConsumer(Channel);
@@ -318,6 +326,7 @@ namespace IF.APM.Client.Direct.Receiver
             Exception failure = null;
             var nacked = false;
             MessageContext<T> context = null;
+            var channel = Channel;
 
             try
             {
@@ -405,7 +414,7 @@ namespace IF.APM.Client.Direct.Receiver
                     nacked = true;
                     // Not requeued, so the broker routes it to the dead-letter exchange if the
                     // queue has one, and drops it otherwise.
-                    await Channel.BasicNackAsync(args.DeliveryTag, false, false).ConfigureAwait(false);
+                    await channel.BasicNackAsync(args.DeliveryTag, false, false).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -438,7 +447,7 @@ namespace IF.APM.Client.Direct.Receiver
                     // RetryAsync settles the delivery itself with an ack, a nack or a republish,
                     // so the finally block must not ack it too.
                     nacked = true;
-                    await RetryAsync(args, ex).ConfigureAwait(false);
+                    await RetryAsync(channel, args, ex).ConfigureAwait(false);
                 }
             }
             finally
@@ -446,7 +455,7 @@ namespace IF.APM.Client.Direct.Receiver
                 // Consumers run with autoAck off are acknowledged here so the
                 // handler does not have to.
                 if (!AutoAcknowledge && !nacked)
-                    await Channel.BasicAckAsync(args.DeliveryTag, false, CancellationToken.None).ConfigureAwait(false);
+                    await channel.BasicAckAsync(args.DeliveryTag, false, CancellationToken.None).ConfigureAwait(false);
             }
         }
 
@@ -546,7 +555,7 @@ namespace IF.APM.Client.Direct.Receiver
             }
         }
 
-        private async Task RetryAsync(BasicDeliverEventArgs args, Exception failure)
+        private async Task RetryAsync(IChannel channel, BasicDeliverEventArgs args, Exception failure)
         {
             // Raised for the whole retry so a drain waits out the backoff delay and the republish.
             Interlocked.Increment(ref _inFlight);
@@ -562,7 +571,7 @@ namespace IF.APM.Client.Direct.Receiver
             if (!shuttingDown && MaxAttempts is int max && failures >= max)
             {
                 _log.LogError(failure, $"Failed {failures} time(s), the most allowed; dead-lettering");
-                await DeadLetterAsync(args, originalRoutingKey).ConfigureAwait(false);
+                await DeadLetterAsync(channel, args, originalRoutingKey).ConfigureAwait(false);
                 return;
             }
 
@@ -585,7 +594,7 @@ namespace IF.APM.Client.Direct.Receiver
             // Cancelled, stopping, or without an attempt limit: requeue the delivery.
             if (shuttingDown || MaxAttempts == null)
             {
-                await NackAsync(args.DeliveryTag, requeue: true).ConfigureAwait(false);
+                await NackAsync(channel, args.DeliveryTag, requeue: true).ConfigureAwait(false);
                 return;
             }
 
@@ -604,16 +613,16 @@ namespace IF.APM.Client.Direct.Receiver
 
                 // The default exchange routes by the queue name, so this lands back on
                 // this queue.
-                await Channel!.BasicPublishAsync(string.Empty, QueueName, false, properties, args.Body)
+                await channel.BasicPublishAsync(string.Empty, QueueName, false, properties, args.Body)
                     .ConfigureAwait(false);
                 // The ack comes only after the publish, so a failure between the two duplicates
                 // the message rather than losing it.
-                await Channel.BasicAckAsync(args.DeliveryTag, false).ConfigureAwait(false);
+                await channel.BasicAckAsync(args.DeliveryTag, false).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Could not republish for retry; requeueing instead");
-                await NackAsync(args.DeliveryTag, requeue: true).ConfigureAwait(false);
+                await NackAsync(channel, args.DeliveryTag, requeue: true).ConfigureAwait(false);
             }
             }
             finally
@@ -622,13 +631,13 @@ namespace IF.APM.Client.Direct.Receiver
             }
         }
 
-        private async Task DeadLetterAsync(BasicDeliverEventArgs args, string originalRoutingKey)
+        private async Task DeadLetterAsync(IChannel channel, BasicDeliverEventArgs args, string originalRoutingKey)
         {
             // Without an exchange of our own, a nack without requeue leaves the delivery to the
             // queue's dead-letter argument, if it has one.
             if (string.IsNullOrWhiteSpace(DeadLetterExchange))
             {
-                await NackAsync(args.DeliveryTag, requeue: false).ConfigureAwait(false);
+                await NackAsync(channel, args.DeliveryTag, requeue: false).ConfigureAwait(false);
                 return;
             }
 
@@ -636,18 +645,18 @@ namespace IF.APM.Client.Direct.Receiver
             {
                 // The original routing key is used, not the queue name, so the dead-letter
                 // exchange sees where the message was first sent.
-                await Channel!.BasicPublishAsync(
+                await channel.BasicPublishAsync(
                     DeadLetterExchange,
                     originalRoutingKey,
                     false,
                     new BasicProperties(args.BasicProperties),
                     args.Body).ConfigureAwait(false);
-                await Channel.BasicAckAsync(args.DeliveryTag, false).ConfigureAwait(false);
+                await channel.BasicAckAsync(args.DeliveryTag, false).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "Could not publish to the dead-letter exchange; letting the broker dead-letter it");
-                await NackAsync(args.DeliveryTag, requeue: false).ConfigureAwait(false);
+                await NackAsync(channel, args.DeliveryTag, requeue: false).ConfigureAwait(false);
             }
         }
 
@@ -673,9 +682,9 @@ namespace IF.APM.Client.Direct.Receiver
             return backedOff >= MaxRetryDelay.Ticks ? MaxRetryDelay : TimeSpan.FromTicks((long)backedOff);
         }
 
-        private async Task NackAsync(ulong deliveryTag, bool requeue)
+        private async Task NackAsync(IChannel channel, ulong deliveryTag, bool requeue)
         {
-            await Channel.BasicNackAsync(deliveryTag, false, requeue)
+            await channel.BasicNackAsync(deliveryTag, false, requeue)
                 .ConfigureAwait(false);
         }
 
@@ -837,7 +846,15 @@ namespace IF.APM.Client.Direct.Receiver
                 var targetKey = _encryptionKeys.FirstOrDefault(k => k.Version == keyVersion);
                 if (targetKey != null)
                 {
-                    return AesGcmProvider.Decrypt(bodyArray, targetKey.Key);
+                    try
+                    {
+                        return AesGcmProvider.Decrypt(bodyArray, targetKey.Key);
+                    }
+                    catch (CryptographicException ex)
+                    {
+                        throw new PoisonMessageException(
+                            $"Message body could not be decrypted with key version {keyVersion}; refused.", ex);
+                    }
                 }
 
                 _log.LogWarning($"No encryption key found for version {keyVersion}, trying all keys");
