@@ -253,7 +253,7 @@ public sealed class IdentityResolver
         }
 
         // Collapsed to service grain; the store only holds service-level aliases.
-        return Confirm(gridId, calledHost, answeredAs.ForService(), at);
+        return Confirm(gridId, DependencyKeyResolver.NormalizeHost(calledHost), answeredAs.ForService(), at);
     }
 
     /// <inheritdoc cref="Learn(string,string,ServiceIdentity,DateTimeOffset)" />
