@@ -43,7 +43,7 @@ namespace IF.APM.Identity
         }
 
         /// <summary>How many spans are currently held, including those waiting for their parent.</summary>
-        public int HeldSpans => _held.Count + _waiting.Values.Sum(waiting => waiting.Count);
+        public int HeldSpans => _held.Count;
 
         /// <summary>Fold one span. False for an internal or replayed span, or one that names no service.</summary>
         public bool Add(SpanObservation span)
