@@ -21,7 +21,7 @@ using Object = UnityEngine.Object;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 17 (4-7) and 18 (5-8): the model stand-in's tool choice, energy, facets, charts; a turn that finished at once, who asked, log levels, the start.</summary>
+    /// <summary>The model stand-in's tool choice, energy, facets, charts; a turn that finished at once, who asked, log levels, the start.</summary>
     public class AssistantAndServerSlipsTests : EngineTest
     {
         private static readonly Guid Checkout = new("9c3e1f20-2222-4d6a-b7c8-000000000001");

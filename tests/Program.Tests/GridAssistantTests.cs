@@ -31,7 +31,7 @@ using Object = UnityEngine.Object;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 10 (and 7's end): Scenes/Grid with the grid assistant, its tools, the diagnostics room and the charts.</summary>
+    /// <summary>Scenes/Grid with the grid assistant, its tools, the diagnostics room and the charts.</summary>
     public class GridAssistantTests : EngineTest
     {
         private static readonly Guid Checkout = new("9c3e1f20-2222-4d6a-b7c8-000000000001");

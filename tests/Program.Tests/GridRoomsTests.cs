@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 19 in Scenes/Grid: the portal hub's rooms, where-am-I, riding a facility's platform.</summary>
+    /// <summary>Scenes/Grid: the portal hub's rooms, where-am-I, riding a facility's platform.</summary>
     public class GridRoomsTests : EngineTest
     {
         private AssistantController _controller;
