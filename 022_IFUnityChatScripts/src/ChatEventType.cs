@@ -1,40 +1,44 @@
 namespace IF.Unity.Chat.Scripts
 {
     /// <summary>
-    /// Payload shapes for ChatEvent. Their property names travel as camelCase, so renaming one
-    /// changes the wire format the page expects.
+    /// Standard event-type strings carried on chat envelopes. The panel's
+    /// shell dispatches on <c>type</c>, so these names are the contract.
     /// </summary>
-    public sealed class UserInputPayload { public string Text { get; set; } }
-    public sealed class OpenUrlPayload { public string Url { get; set; } }
-    /// <summary>
-    /// EndsTurn defaults to false, so a plain notice leaves the turn open.
-    /// </summary>
-    public sealed class NoticePayload { public string Message { get; set; } public bool EndsTurn { get; set; } }
-    public sealed class SetScalePayload { public float Scale { get; set; } }
-    public sealed class CommandInputPayload { public string Command { get; set; } public string[] Args { get; set; } }
-    public sealed class ImageAttachedPayload
+    public static class ChatEventType
     {
-        public bool Attached { get; set; }
+        // ---- OUT (host → JS) ----
+        public const string StreamingToken  = "StreamingToken";
         /// <summary>
-        /// Size in bytes; an int limits this to about 2 GB.
+        /// These values are matched by the page shell as exact strings; renaming one breaks that
+        /// event on the page without any compile error.
         /// </summary>
-        public int Bytes { get; set; }
-        public string Id { get; set; }
-        public string PreviewDataUri { get; set; }
-    }
-    public sealed class UserEchoPayload { public string Text { get; set; } public string[] Images { get; set; } }
-    public sealed class RemoveImagePayload { public string Id { get; set; } }
-    public sealed class UIActionPayload { public string Action { get; set; } }
+        public const string StreamingEnd    = "StreamingEnd";
+        public const string ThinkingStart   = "ThinkingStart";
+        public const string ThinkingEnd     = "ThinkingEnd";
+        public const string ToolCallStart   = "ToolCallStart";
+        public const string ToolCallEnd     = "ToolCallEnd";
+        public const string SpokenResponse  = "SpokenResponse";
+        public const string UserEcho        = "UserEcho";
+        public const string SessionNew      = "SessionNew";
+        public const string SessionRestore  = "SessionRestore";
+        public const string SessionInfo     = "SessionInfo";
+        public const string Error           = "Error";
+        public const string Interrupt       = "Interrupt";
+        public const string SetScale        = "SetScale";
+        public const string Notice          = "Notice";
+        public const string ImageAttached   = "ImageAttached";
 
-    /// <summary>
-    /// TrainId doubles as the session key in ChatSessionRegistry and as the SessionId of
-    /// SessionInfo events.
-    /// </summary>
-    public sealed class ChatSessionIdentity
-    {
-        public string TrainId { get; set; }
-        public string WorkspaceId { get; set; }
-        public string WorkspaceName { get; set; }
-        public string DisplayName { get; set; }
+        // ---- IN (JS → host) ----
+        public const string UserInput       = "UserInput";
+        /// <summary>
+        /// InputRouter handles only CommandInput, UserInput, Ready, RemoveImage and PasteImage;
+        /// UIAction and OpenUrl come back from TryRoute as not consumed.
+        /// </summary>
+        public const string CommandInput    = "CommandInput";
+        public const string Ready           = "Ready";
+        public const string UIAction        = "UIAction";
+        public const string PasteImage      = "PasteImage";
+        public const string RemoveImage     = "RemoveImage";
+        public const string OpenUrl         = "OpenUrl";
     }
 }
