@@ -289,16 +289,10 @@ namespace Program.Tests
             orders[0].Attributes["immersive.tracked-consumable-type"] = "GET /checkout";
             Feed(orders);
             Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(orders[0].TraceId, out _) && Node("service:orders") != null, 120));
-            var publisher = new GameObject("Publisher orders", typeof(BoxCollider), typeof(PublisherBlockControl));
-            publisher.GetComponent<BoxCollider>().isTrigger = true;
-            var block = publisher.GetComponent<PublisherBlockControl>();
-            block.Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
-            block.Message = orders[0];
             var console = Object.FindAnyObjectByType<ConsumableBlockFocusControl>();
             Engine.Run(60);   // the avatar carrying the console sensor has landed
             var start = console.transform.position;
-            publisher.transform.position = start;
-            Engine.Run(2);
+            PublisherAt(start, orders[0]);
 
             Press("H");
             Assert.True(traces.TraceHighlighter.IsHighlighted("GET /checkout"));
@@ -322,14 +316,9 @@ namespace Program.Tests
             orders[0].Attributes["immersive.tracked-consumable-type"] = "GET /checkout";
             Feed(orders);
             Assert.True(Engine.RunUntil(() => traces.TryGetTraceBlock(orders[0].TraceId, out _) && Node("service:orders") != null, 120));
-            var publisher = new GameObject("Publisher orders", typeof(BoxCollider), typeof(PublisherBlockControl));
-            publisher.GetComponent<BoxCollider>().isTrigger = true;
-            publisher.GetComponent<PublisherBlockControl>().Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
-            publisher.GetComponent<PublisherBlockControl>().Message = orders[0];
             var console = Object.FindAnyObjectByType<ConsumableBlockFocusControl>();
             Engine.Run(60);   // the avatar carrying the console sensor has landed
-            publisher.transform.position = console.transform.position;
-            Engine.Run(2);
+            PublisherAt(console.transform.position, orders[0]);
 
             Press("F");
             Engine.Run(1);
@@ -353,12 +342,7 @@ namespace Program.Tests
             Engine.Run(60);   // the avatar carrying the console sensor has landed
             foreach (var order in orders.Take(2))
             {
-                var publisher = new GameObject("Publisher " + order.ServiceName, typeof(BoxCollider), typeof(PublisherBlockControl));
-                publisher.GetComponent<BoxCollider>().isTrigger = true;
-                publisher.GetComponent<PublisherBlockControl>().Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
-                publisher.GetComponent<PublisherBlockControl>().Message = order;
-                publisher.transform.position = console.transform.position;
-                Engine.Run(2);
+                PublisherAt(console.transform.position, order);
                 Press("H");
             }
 
@@ -413,6 +397,17 @@ namespace Program.Tests
         }
 
         /// <summary>A key pressed for a frame and released on the next, as the console's `key` line does.</summary>
+        /// <summary>A publisher block of the orders facility carrying the message, set down where the console sensor meets it.</summary>
+        private void PublisherAt(Vector3 position, Span message)
+        {
+            var publisher = new GameObject("Publisher orders", typeof(BoxCollider), typeof(PublisherBlockControl));
+            publisher.GetComponent<BoxCollider>().isTrigger = true;
+            publisher.GetComponent<PublisherBlockControl>().Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
+            publisher.GetComponent<PublisherBlockControl>().Message = message;
+            publisher.transform.position = position;
+            Engine.Run(2);
+        }
+
         private static void Press(string key)
         {
             ConsoleInput.Execute("key " + key);
