@@ -54,12 +54,12 @@ namespace IF.Unity.Spacial.Scripts.Map
         {
             lock (_groups)
             {
-                // The key is expected to be shifted by _origin and its y is zeroed, so with origin
-                // (5,0,5) a key of (7,3,5) matches a stored (2,0,0).
+                // The key is expected to be shifted by _origin and y is zeroed on both sides, so with
+                // origin (5,0,5) a key of (7,3,5) matches a stored (2,0,0) or (2,1,0).
                 Vector3 origin = key - _origin;
                 Vector3 normalizedKey = new Vector3(origin.x, 0, origin.z);
                 // SingleOrDefault throws if two groups hold the same position.
-                GroupPositionUsage value = _groups.Where(g => g.Value.Position == normalizedKey)
+                GroupPositionUsage value = _groups.Where(g => new Vector3(g.Value.Position.x, 0, g.Value.Position.z) == normalizedKey)
                     .Select(g => g.Value).SingleOrDefault();
                 if (value == null)
                     return;
@@ -68,9 +68,9 @@ namespace IF.Unity.Spacial.Scripts.Map
                 value.Count--;
                 if (value.Count == 0)
                 {
-                    _groups.TryRemove(_groups.Where(g => g.Value.Position == normalizedKey).Select(g => g.Key)
+                    _groups.TryRemove(_groups.Where(g => g.Value == value).Select(g => g.Key)
                         .SingleOrDefault(), out GroupPositionUsage _);
-                    RawProvider.ReleasePosition(normalizedKey);
+                    RawProvider.ReleasePosition(value.Position);
                 }
             }
         }
