@@ -41,7 +41,7 @@ namespace IF.Unity.UI.Dialog.Scripts
 
         /// <summary>
         /// A BehaviorSubject replays its value to new subscribers, so OnDataRefreshed fires on
-        /// subscribe in OnEnable as well as from Refresh.
+        /// subscribe in Awake as well as from Refresh.
         /// </summary>
         private readonly BehaviorSubject<Noop> _dataRefreshed = new BehaviorSubject<Noop>(Noop.Instance);
         private readonly Subject<Noop> _dialogOpened = new Subject<Noop>();
@@ -189,6 +189,13 @@ namespace IF.Unity.UI.Dialog.Scripts
             this._dialogOpened.DisposeWith(this);
             this._dialogToggled.DisposeWith(this);
             this._dialogClosed.DisposeWith(this);
+
+            // Made once, before the first OnEnable applies DefaultOpen, and disposed with the
+            // object, so each Unity event fires once per change.
+            this._dataRefreshed.Subscribe(_ => this.OnDataRefreshed.Invoke()).DisposeWith(this);
+            this._dialogOpened.Subscribe(_ => this.OnDialogOpened.Invoke()).DisposeWith(this);
+            this._dialogToggled.Subscribe(_ => this.OnDialogToggled.Invoke()).DisposeWith(this);
+            this._dialogClosed.Subscribe(_ => this.OnDialogClosed.Invoke()).DisposeWith(this);
         }
 
         protected override void OnEnable()
@@ -203,28 +210,24 @@ namespace IF.Unity.UI.Dialog.Scripts
 
             this._uiThreadRunner = this.GetSingleInstanceComponent<UIThreadRunner>(true, true);
 
-            // These subscriptions are made in each OnEnable and disposed only with the object, so
-            // re-enabling adds another set and the Unity events then fire more than once.
-            this._dataRefreshed.Subscribe(_ => this.OnDataRefreshed.Invoke()).DisposeWith(this);
-            this._dialogOpened.Subscribe(_ => this.OnDialogOpened.Invoke()).DisposeWith(this);
-            this._dialogToggled.Subscribe(_ => this.OnDialogToggled.Invoke()).DisposeWith(this);
-            this._dialogClosed.Subscribe(_ => this.OnDialogClosed.Invoke()).DisposeWith(this);
-
             this.OpenActions.ForEach(ta =>
             {
                 // The whole action map is enabled so the action can fire even if nothing else
                 // enabled it.
                 ta.action.actionMap!.Enable();
+                ta.action!.performed -= this.OnDialogOpen;
                 ta.action!.performed += this.OnDialogOpen;
             });
             this.ToggleActions.ForEach(ta =>
             {
                 ta.action.actionMap!.Enable();
+                ta.action!.performed -= this.OnDialogToggle;
                 ta.action!.performed += this.OnDialogToggle;
             });
             this.CloseActions.ForEach(ta =>
             {
                 ta.action.actionMap!.Enable();
+                ta.action!.performed -= this.OnDialogClose;
                 ta.action!.performed += this.OnDialogClose;
             });
 

@@ -125,10 +125,13 @@ namespace Program.Tests
         [Fact]
         public void ModalDialogOpensTogglesAndClosesFromInputAndAnExclusiveOneClosesTheOthers()
         {
-            ModalDialogControl first, exclusive;
-            int toggled = 0, opened = 0, closed = 0;
+            ModalDialogControl first, exclusive, notice;
+            int toggled = 0, opened = 0, closed = 0, noticeOpened = 0;
             using (Engine.Deferred())
             {
+                notice = Dialog<ModalDialogControl>("Notice");
+                notice.DefaultOpen = true;
+                notice.OnDialogOpened.AddListener(() => noticeOpened++);
                 first = Dialog<ModalDialogControl>("First");
                 first.ToggleActions.Add(InputActionReference.Create(new InputActionMap("UI").AddAction("Toggle", binding: "<Keyboard>/f1")));
                 first.LoadingIndicator = new GameObject("Spinner");
@@ -151,6 +154,13 @@ namespace Program.Tests
             Engine.Run(1);
             Assert.False(first.IsOpen);
             Assert.Same(exclusive, ModalDialogControl.CurrentDialog);
+            Assert.Equal(1, noticeOpened);
+
+            first.enabled = false;
+            first.enabled = true;
+            ConsoleInput.Execute("key f1");
+            Assert.True(first.IsOpen);
+            Assert.Equal((3, 3, 2), (toggled, opened, closed));
 
             first.IsLoading = true;
             first.IsLoading = false;
