@@ -201,6 +201,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             }
 
             _timeSinceLastUpdate += Time.deltaTime;
+            _timeSinceLastBlock += Time.deltaTime;
         }
 
         /// <summary>
@@ -311,8 +312,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             if (ErrorAmbiance != null)
                 ErrorAmbiance.SetActive(false);
 
-            // This timer only advances here, which runs once per refresh, so it adds one frame's
-            // delta per refresh rather than the real elapsed time. AddProcessBlock resets it.
+            // Update advances this timer every playing frame; AddProcessBlock resets it.
             var isIdle = _timeSinceLastBlock >= MaxSecondsBeforeIdle;
 
             if (SuccessNeon != null)
@@ -320,10 +320,6 @@ namespace Scenes.Grid.Scenes.Process.Scripts
 
             if (IdleNeon != null)
                 IdleNeon.SetActive(isIdle);
-
-            // It is not advanced while the error state is shown, because the branch above returns
-            // first.
-            _timeSinceLastBlock += Time.deltaTime;
         }
 
         protected virtual void UpdateErrorAmbiance()
