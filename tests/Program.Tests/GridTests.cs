@@ -353,6 +353,28 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ConsumerBlock_ShowsActivityUntilNoMessageHasComeForItsIdleLimit()
+        {
+            Open();
+            var orders = Chain();
+            Feed(orders);
+            Assert.True(Engine.RunUntil(() => Node("service:orders") != null, 120));
+            var consumer = new GameObject("Consumer orders").AddComponent<ConsumerBlockControl>();
+            consumer.Parent = Node("service:orders").GetComponent<GenericFacilityControl>();
+            (consumer.ActivityAmbiance, consumer.HightlightIndicator) = (new GameObject("Ambiance"), new GameObject("Highlight"));
+            (consumer.ConsumableTypeValue, consumer.ConsumerTypeValue, consumer.StopWatchValue) = (Label(), Label(), Label());
+            consumer.MaxSecondsBeforeIdle = 1;
+            consumer.Message = orders[0];
+            Engine.Run(2);
+            Assert.True(consumer.ActivityAmbiance.activeSelf);
+
+            System.Threading.Thread.Sleep(1100);
+            Engine.Run(1);
+            Assert.False(consumer.ActivityAmbiance.activeSelf);
+            static TMPro.TMP_Text Label() => new GameObject("Label").AddComponent<TMPro.TextMeshProUGUI>();
+        }
+
+        [Fact]
         public void PhantomDetector_ShowsACalledHostThatNeverAnswers_AndClearsItOnceItAnswers()
         {
             Open();
@@ -396,7 +418,6 @@ namespace Program.Tests
             return answered ? new[] { web, S("billing", 2, trace, Id(), call, "GET /pay", false) } : new[] { web };
         }
 
-        /// <summary>A key pressed for a frame and released on the next, as the console's `key` line does.</summary>
         /// <summary>A publisher block of the orders facility carrying the message, set down where the console sensor meets it.</summary>
         private void PublisherAt(Vector3 position, Span message)
         {
@@ -408,6 +429,7 @@ namespace Program.Tests
             Engine.Run(2);
         }
 
+        /// <summary>A key pressed for a frame and released on the next, as the console's `key` line does.</summary>
         private static void Press(string key)
         {
             ConsoleInput.Execute("key " + key);

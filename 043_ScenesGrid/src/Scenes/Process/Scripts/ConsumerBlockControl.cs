@@ -64,14 +64,14 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             UpdateMaterial();
             UpdateHighlighting();
             UpdateStopWatchValueLabel();
+            UpdateState();
 
-            // Labels and active state are refreshed only after Message changes, while the
-            // stopwatch label updates every frame.
+            // Labels are refreshed only after Message changes, while the stopwatch label and the
+            // active state update every frame.
             if (!_invalidated)
                 return;
 
 
-            UpdateState();
             UpdateConsumerTypeValueLabel();
             UpdateConsumableTypeValueLabel();
 

@@ -71,6 +71,7 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             UpdateMaterial();
             UpdateHighlighting();
             UpdateStopWatchValueLabel();
+            UpdateState();
 
             if (!_invalidated)
             {
@@ -78,7 +79,6 @@ namespace Scenes.Grid.Scenes.Process.Scripts
             }
 
 
-            UpdateState();
             UpdateConsumerTypeValueLabel();
             UpdateConsumableTypeValueLabel();
 
@@ -87,8 +87,8 @@ namespace Scenes.Grid.Scenes.Process.Scripts
 
         private void UpdateState()
         {
-            // Activity is checked only when Message changes, so the ambiance does not turn off by
-            // itself when time passes without a new message.
+            // Checked every frame, so the ambiance turns off by itself once no message has come
+            // for MaxSecondsBeforeIdle.
             var isActive = _stopWatch.Elapsed < TimeSpan.FromSeconds(MaxSecondsBeforeIdle);
             if (_isActive == isActive)
             {
