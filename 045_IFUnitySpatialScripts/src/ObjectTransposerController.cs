@@ -62,9 +62,9 @@ namespace IF.Unity.Spatial.Scripts
             }
 
             Vector3 cur = new Vector3(
-                Mathf.Lerp(transform.position.x, Target.position.x - _distanceX, LerpRate),
-                Mathf.Lerp(transform.position.y, Target.position.y - _distanceY, LerpRate),
-                Mathf.Lerp(transform.position.z, Target.position.z - _distanceZ, LerpRate));
+                Mathf.Lerp(Target.position.x, transform.position.x + _distanceX, LerpRate),
+                Mathf.Lerp(Target.position.y, transform.position.y + _distanceY, LerpRate),
+                Mathf.Lerp(Target.position.z, transform.position.z + _distanceZ, LerpRate));
 
             Target.position = cur;
             Target.rotation = transform.rotation;

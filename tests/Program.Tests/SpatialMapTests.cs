@@ -150,13 +150,14 @@ namespace Program.Tests
             zoomer.Target.position = new Vector3(0, 100, 0);
             zoomer.Delta = 10f;
             var follower = new GameObject("Follower").transform;
+            follower.position = new Vector3(0, 0, 2);
             var parent = new GameObject("Row").transform;
             follower.SetParent(parent);
             var sibling = new GameObject("Sibling").transform;
             sibling.SetParent(parent);
             var transposer = Make<ObjectTransposerController>();
             transposer.Target = follower;
-            transposer.LerpRate = 0f;
+            transposer.LerpRate = 1f;
             Engine.Run(60);
             Assert.Equal(60f, spinner.transform.eulerAngles.y, 1);
 
@@ -168,8 +169,8 @@ namespace Program.Tests
 
             transposer.transform.position = new Vector3(3, 0, 0);
             Engine.Run(1);
-            Assert.Equal(new Vector3(3, 0, 0), follower.position);
-            Assert.Equal(new Vector3(3, 0, 0), sibling.position);
+            Assert.Equal(new Vector3(3, 0, 2), follower.position);
+            Assert.Equal(new Vector3(3, 0, 2), sibling.position);
         }
     }
 }
