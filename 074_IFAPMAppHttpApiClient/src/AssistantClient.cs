@@ -186,6 +186,7 @@ namespace IF.APM.App.Http.Api.Client
     {
         public SynthesizeSpeechRequestModel(string text) { Text = text; }
         public string Text { get; set; }
+        public string Voice { get; set; }
     }
 
     public class VoiceCatalogViewModel

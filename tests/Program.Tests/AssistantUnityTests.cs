@@ -95,9 +95,13 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void TheVoiceChoiceIsReadFromAndSavedToTheServer()
+        public void TheVoiceChoiceIsReadFromAndSavedToTheServerAndAChosenVoiceIsTheOneSynthesized()
         {
-            Scene(StandIns.Bob);
+            var tts = Scene(StandIns.Bob).Controller.TextToSpeech;
+            Assert.True(Engine.RunUntil(() => tts.IsReady, 600));
+            var preferred = tts.SynthesizeToAudioAsync("Hello there").Result;
+            tts.SetVoice("en-GB-sonia");
+            Assert.NotEqual(preferred, tts.SynthesizeToAudioAsync("Hello there").Result);
             var voice = Make<VoicePreferenceControl>();
             Assert.True(Engine.RunUntil(() => voice.Read() != null, 600));
             Assert.Equal("en-US-ava", voice.Read());

@@ -80,7 +80,8 @@ public sealed class AssistantArea : IApiArea
         api.MapPost("/instances/{instance:guid}/assistant/speech/synthesize", (HttpContext http, Guid instance, SynthesizeBody body) =>
             Instance(instance, ApiCaller.Of(http).Subject) is not { Tiers: not null } ? ApiServer.Problem(403, "Speech is not available here.")
             : string.IsNullOrWhiteSpace(body?.Text) ? ApiServer.Problem(400, "text is required.")
-            : Results.File(Tone(body.Text), "audio/wav"));
+            : Results.File(Tone(body.Text, (data.Read<JsonArray>("voices") ?? new JsonArray()).Select(v => v?["ifId"]?.ToString())
+                .ToList().IndexOf(body.Voice ?? Preferences(http).GetValueOrDefault("preferred_voice"))), "audio/wav"));
 
         api.MapGet("/assistant/voices", () => Results.Json(new { voices = data.Read<JsonArray>("voices") }, StandInData.Json));
 
@@ -163,8 +164,9 @@ public sealed class AssistantArea : IApiArea
         return loud == 0 || rate <= 0 ? "" : $"({loud / (double)(rate * channels):0.0} seconds of speech)";
     }
 
-    /// <summary>A 440 Hz tone, 16 kHz mono 16-bit PCM, a fifth of a second per word (at most 10 s).</summary>
-    private static byte[] Tone(string text)
+    /// <summary>A tone 110 Hz higher per place of the voice in the list (440 Hz for the first or an unknown one), 16 kHz
+    /// mono 16-bit PCM, a fifth of a second per word (at most 10 s).</summary>
+    private static byte[] Tone(string text, int voice)
     {
         const int rate = 16000;
         var samples = (int)(rate * Math.Min(10.0, 0.2 * Math.Max(1, Words(text))));
@@ -173,11 +175,11 @@ public sealed class AssistantArea : IApiArea
         w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
         w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples * 2);
-        for (var i = 0; i < samples; i++) w.Write((short)(Math.Sin(2 * Math.PI * 440 * i / rate) * 8000));
+        for (var i = 0; i < samples; i++) w.Write((short)(Math.Sin(2 * Math.PI * (440 + 110 * Math.Max(0, voice)) * i / rate) * 8000));
         w.Flush();
         return stream.ToArray();
     }
 
-    public sealed class SynthesizeBody { public string Text { get; set; } }
+    public sealed class SynthesizeBody { public string Text { get; set; } public string Voice { get; set; } }
     public sealed class PreferencesBody { public Dictionary<string, string> Preferences { get; set; } }
 }

@@ -173,7 +173,7 @@ public class TextToSpeechControl : StrictMonoBehaviour, ITextToSpeech
         try
         {
             var client = _clientFactory();
-            var request = new SynthesizeSpeechRequestModel(text);
+            var request = new SynthesizeSpeechRequestModel(text) { Voice = _currentVoice };
             using var response = await client.SynthesizeSpeechWithResponseAsync(
                 _instanceSecondaryId, request, cancellationToken).ConfigureAwait(false);
             var audioData = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
