@@ -267,11 +267,10 @@ namespace IF.Unity.Assistant.Scripts
             }
 
             // The spawned train's id is taken from the catalog, not from SpawnTrain: it is the
-            // most recently active entry for this workspace. With no entry it is empty, which
+            // entry whose train is the one just spawned. With no entry it is empty, which
             // shouldResume treats as resumable and the event args keep as empty.
             var spawnedTrainId = _mind.Value.Catalog
-                .Where(c => string.Equals(c.WorkspaceId, resolved.Id, StringComparison.Ordinal))
-                .OrderByDescending(c => c.LastActivity)
+                .Where(c => ReferenceEquals(_mind.Value.GetTrain(c.TrainId), newTrain))
                 .Select(c => c.TrainId)
                 .FirstOrDefault() ?? string.Empty;
 
