@@ -65,6 +65,26 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void OpeningAnotherConversationAndFocusingTheFirstAgainNamesTheConversationInFocus()
+        {
+            var (controller, host) = Scene();
+            ConsoleInput.Execute("click Canvas/Chat");
+            Assert.True(Engine.RunUntil(() => host.Bridge != null && controller.SessionIdentity.TrainId != null, 600));
+            var first = controller.SessionIdentity.TrainId;
+            string Train() => ((IF.AI.Assistant.Core.Assistant)controller.Shell.Assistant).TrainId;
+            void Ask(string tool, string arguments, Func<bool> done)
+            {
+                ConsoleInput.Execute("chat Please " + tool + " " + arguments);
+                Assert.True(Engine.RunUntil(() => { ConsoleInput.Execute("click ToolApproval/Panel/Allow"); return done(); }, 3000), Page());
+                Engine.Run(60);
+                Assert.Equal(Train(), controller.SessionIdentity.TrainId);
+            }
+
+            Ask("OpenConversation", "{\"Workspace\":\"default\"}", () => Train() != first);
+            Ask("FocusConversation", "{\"ConversationId\":\"" + first + "\"}", () => Train() == first);
+        }
+
+        [Fact]
         public void SpokenWordsBecomeATurnTheReplyIsSpokenAndTheEnergyMeterFollows()
         {
             var (controller, _) = Scene();

@@ -1113,11 +1113,12 @@ namespace IF.Unity.Assistant.Scripts
 				if (mind == null)
 					return string.Empty;
 
-				// Ordinal workspace match. The entry with the latest activity wins, and empty is
-				// returned when there is none.
+				// Ordinal workspace match. The entry of the train in the shell wins, then the one
+				// with the latest activity, and empty is returned when there is none.
 				return mind.Catalog
 					.Where(c => string.Equals(c.WorkspaceId, workspace.Id, StringComparison.Ordinal))
-					.OrderByDescending(c => c.LastActivity)
+					.OrderByDescending(c => ReferenceEquals(mind.GetTrain(c.TrainId), _shellAssistant))
+					.ThenByDescending(c => c.LastActivity)
 					.Select(c => c.TrainId)
 					.FirstOrDefault() ?? string.Empty;
 			}
