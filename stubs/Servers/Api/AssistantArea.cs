@@ -80,10 +80,11 @@ public sealed class AssistantArea : IApiArea
         api.MapPost("/instances/{instance:guid}/assistant/speech/synthesize", (HttpContext http, Guid instance, SynthesizeBody body) =>
             Instance(instance, ApiCaller.Of(http).Subject) is not { Tiers: not null } ? ApiServer.Problem(403, "Speech is not available here.")
             : string.IsNullOrWhiteSpace(body?.Text) ? ApiServer.Problem(400, "text is required.")
-            : Results.File(Tone(body.Text, (data.Read<JsonArray>("voices") ?? new JsonArray()).Select(v => v?["ifId"]?.ToString())
-                .ToList().IndexOf(body.Voice ?? Preferences(http).GetValueOrDefault("preferred_voice"))), "audio/wav"));
+            : Results.File(Tone(body.Text, VoiceIds().IndexOf(body.Voice ?? Preferences(http).GetValueOrDefault("preferred_voice"))), "audio/wav"));
 
         api.MapGet("/assistant/voices", () => Results.Json(new { voices = data.Read<JsonArray>("voices") }, StandInData.Json));
+
+        List<string> VoiceIds() => (data.Read<JsonArray>("voices") ?? new JsonArray()).Select(v => v?["ifId"]?.ToString()).ToList();
 
         ConcurrentDictionary<string, string> Preferences(HttpContext http) => _preferences.GetOrAdd(ApiCaller.Of(http).Subject,
             _ => new ConcurrentDictionary<string, string>(data.Read<Dictionary<string, string>>("globalPreferences") ?? new()));
@@ -95,7 +96,7 @@ public sealed class AssistantArea : IApiArea
 
         api.MapPut("/preferences/global", (HttpContext http, PreferencesBody body) =>
         {
-            var voices = (data.Read<JsonArray>("voices") ?? new JsonArray()).Select(v => v?["ifId"]?.ToString()).ToHashSet();
+            var voices = VoiceIds();
             var values = body?.Preferences ?? new();
             var accepted = values.Count > 0 && values.All(p => !string.IsNullOrWhiteSpace(p.Value) && (p.Key != "preferred_voice" || voices.Contains(p.Value)));
             if (accepted) foreach (var (k, v) in values) Preferences(http)[k] = v;
